@@ -1,9 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using WorldEvolution.App.Geography;
-using WorldEvolution.App.Memory;
-using WorldEvolution.App.Player;
 using WorldEvolution.App.Simulation;
 
 namespace WorldEvolution.App.AI;

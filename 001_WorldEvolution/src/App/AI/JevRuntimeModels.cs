@@ -1,5 +1,3 @@
-using WorldEvolution.App.Memory;
-using WorldEvolution.App.Player;
 using WorldEvolution.App.Simulation;
 
 namespace WorldEvolution.App.AI;

@@ -1,4 +1,3 @@
-using WorldEvolution.Core;
 
 namespace WorldEvolution.App.Simulation;
 

@@ -1,5 +1,4 @@
 using System.Linq;
-using WorldEvolution.App.Events;
 using WorldEvolution.Shared;
 
 namespace WorldEvolution.App.Simulation;

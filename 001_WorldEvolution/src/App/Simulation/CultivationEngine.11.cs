@@ -1,4 +1,3 @@
-using WorldEvolution.App.State;
 
 namespace WorldEvolution.App.Simulation;
 

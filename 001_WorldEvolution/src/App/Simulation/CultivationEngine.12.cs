@@ -4,7 +4,6 @@ namespace WorldEvolution.App.Simulation;
 
 using System.IO;
 using System.Linq;
-using WorldEvolution.App.Multiplayer;
 using WorldEvolution.Shared;
 
 public static partial class CultivationEngine

@@ -1,4 +1,3 @@
-using WorldEvolution.App.Generation;
 
 namespace WorldEvolution.App.Simulation;
 

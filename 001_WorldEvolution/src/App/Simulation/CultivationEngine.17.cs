@@ -1,11 +1,4 @@
 using System.Text.Json;
-using WorldEvolution.App.Diplomacy;
-using WorldEvolution.App.Core;
-using WorldEvolution.App.Geography;
-using WorldEvolution.App.Maps;
-using WorldEvolution.App.Names;
-using WorldEvolution.App.People;
-using WorldEvolution.App.Simulation.Cultivation;
 
 namespace WorldEvolution.App.Simulation;
 

@@ -1,4 +1,3 @@
-using WorldEvolution.App.Domain;
 
 namespace WorldEvolution.App.Simulation;
 

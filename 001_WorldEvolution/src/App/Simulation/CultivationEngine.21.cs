@@ -1,5 +1,4 @@
 using System;
-using WorldEvolution.App.Models;
 using System.Collections.Generic;
 
 namespace WorldEvolution.App.Simulation

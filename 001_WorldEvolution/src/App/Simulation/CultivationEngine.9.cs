@@ -1,4 +1,3 @@
-using WorldEvolution.App.Model;
 using WorldEvolution.Shared;
 
 namespace WorldEvolution.App.Simulation;

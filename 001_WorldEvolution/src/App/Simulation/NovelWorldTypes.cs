@@ -1,6 +1,5 @@
 using System.IO;
 using System.Text.Json;
-using WorldEvolution.Core.Simulation;
 
 namespace WorldEvolution.App.Simulation;
 

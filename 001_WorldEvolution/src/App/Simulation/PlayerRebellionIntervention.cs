@@ -1,7 +1,5 @@
 namespace WorldEvolution.App.Simulation;
 
-using CountryTools;
-using Models;
 
 public static class PlayerRebellionIntervention
 {

@@ -1,4 +1,3 @@
-using WorldEvolution.Core.Simulation;
 
 namespace WorldEvolution.App.Simulation;
 

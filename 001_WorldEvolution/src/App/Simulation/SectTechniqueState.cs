@@ -1,4 +1,3 @@
-using WorldEvolution.App.Models;
 
 namespace WorldEvolution.App.Simulation;
 
