@@ -156,12 +156,12 @@ public static partial class CultivationEngine
         {
             // One allySupport report per ally sect, side and goal province, whether already
             // recorded or added earlier in this batch.
-            if ((w.Events.Concat(events)).Any(e => e.Type == WorldEventType.StrategicWar &&
-                e.SubjectCountryId == group.Key && e.OtherCountryId == sideId &&
-                e.ProvinceId == war.GoalProvinceId && e.ReportKind == "allySupport"))
+            if ((w.Events.Concat(events)).Any(e => e.Type == WorldEventType.Battle &&
+                e.CountryId == group.Key && e.OtherCountryId == sideId &&
+                e.ProvinceId == war.GoalProvinceId && e.Subtype == "allySupport"))
                 continue;
             var names = string.Join("、", group.Take(3).Select(a => a.Name));
-            AddEvent(w, events, WorldEventType.StrategicWar, group.Key, sideId,
+            AddEvent(w, events, WorldEventType.Battle, group.Key, sideId,
                 $"{w.GetCountry(group.Key)!.Name}履行可信盟约，{names}在{w.Provinces.First(p => p.Id == war.GoalProvinceId).Name}实际参战，支援{w.GetCountry(sideId)!.Name}争守这处灵脉。",
                 war.GoalProvinceId, null, "allySupport");
         }
@@ -217,7 +217,7 @@ public static partial class CultivationEngine
                         StopTravel(w, a);
                         a.JourneyProvinceId = target.Id; a.JourneyPurpose = "盟约驰援"; a.TargetProvinceId = target.Id;
                         a.Activity = "盟约驰援";
-                        StartWarJourney(w, a, target.Id, enemyId, resetBattle: false);
+                        StartWarJourney(w, a, target.Id, enemyId, rally: false);
                     }
                 }
             }

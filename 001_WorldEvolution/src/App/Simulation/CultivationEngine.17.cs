@@ -367,13 +367,13 @@ public static partial class CultivationEngine
             StartedAtDay = CultivationCalendarDay(w),
             InitialProvinceOwners = w.Provinces.Where(p => p.CountryId == first.Id || p.CountryId == second.Id).ToDictionary(p => p.Id, p => p.CountryId)
         });
-        AddEvent(w, events, WorldEventType.WarStarted, first.Id, second.Id,
-            goalType == CultivationWarGoal.Conquest
+        AddEvent(w, events, WorldEventType.WarDeclared, first.Id, second.Id,
+            goalType == CultivationWarGoal.SpiritVein
                 ? $"{first.Name}向{second.Name}发起有限争脉，以{frontline.Name}为唯一灵脉目标。"
                 : goalType == CultivationWarGoal.BorderExpansion
                     ? $"{first.Name}向{second.Name}发起边境扩张，以{frontline.Name}为起点，至多争取{3}处相连边境，保留对方山门。"
                     : $"{first.Name}向{second.Name}发起全面征伐，首要战线为{frontline.Name}。",
-            frontline.Id, detail: goalType.ToString());
+            frontline.Id, subtype: goalType.ToString());
     }
 
     private static bool IsPair(WarCampaignState w, int a, int b) => w.AttackerId == a && w.DefenderId == b || w.AttackerId == b && w.DefenderId == a;

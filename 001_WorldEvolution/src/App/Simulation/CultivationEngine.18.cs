@@ -98,7 +98,7 @@ public static partial class CultivationEngine
                 (attacker.CultivationStrategy ??= new()).LastBorderExpansionAtMonth = w.ElapsedMonths;
         }
 
-        AddEvent(w, events, WorldEventType.WarEnded, first.Id, second.Id,
+        AddEvent(w, events, WorldEventType.Peace, first.Id, second.Id,
             $"{first.Name}与{second.Name}停战：{reason}。");
         foreach (var extinct in extinguished)
         {
@@ -114,7 +114,7 @@ public static partial class CultivationEngine
                 EndWar(w, extinct, country, events, "宗门失去最后传承地区");
             }
             extinct.AlliedWith.Clear();
-            AddEvent(w, events, WorldEventType.CountryDestroyed, extinct.Id, null,
+            AddEvent(w, events, WorldEventType.Extinction, extinct.Id, null,
                 $"{extinct.Name}的原本疆域已尽失，停战撤回孤立占领后失去最后的传承地区，幸存修士流落四方。");
         }
     }

@@ -68,7 +68,7 @@ public static partial class CultivationEngine
                         else Transfer(w, a, 0, events);
                     }
                     CloseBattle(w, battle, own.Name + "获胜并夺取" + province.Name, events);
-                    AddEvent(w, events, WorldEventType.TerritoryChanged, own.Id, foe.Id, war.CultivationGoal == CultivationWarGoal.SpiritVein ? own.Name + "在有限争脉中夺取" + province.Name + "，围绕这一处灵脉继续争守。" : war.CultivationGoal == CultivationWarGoal.BorderExpansion ? own.Name + "在边境扩张中实际夺取" + province.Name + "，重新核对能否继续推进。" : province.Name + "归入" + own.Name + "，灵脉与疆域随之易主。", province.Id, null, war.CultivationGoal == CultivationWarGoal.BorderExpansion ? "BorderExpansion" : "");
+                    AddEvent(w, events, WorldEventType.ProvinceChanged, own.Id, foe.Id, war.CultivationGoal == CultivationWarGoal.SpiritVein ? own.Name + "在有限争脉中夺取" + province.Name + "，围绕这一处灵脉继续争守。" : war.CultivationGoal == CultivationWarGoal.BorderExpansion ? own.Name + "在边境扩张中实际夺取" + province.Name + "，重新核对能否继续推进。" : province.Name + "归入" + own.Name + "，灵脉与疆域随之易主。", province.Id, null, war.CultivationGoal == CultivationWarGoal.BorderExpansion ? "BorderExpansion" : "");
                     if (war.CultivationGoal == CultivationWarGoal.BorderExpansion && own.Id == war.AttackerId)
                     {
                         RecordBorderExpansionCapture(war, province, own.Id);
@@ -83,7 +83,7 @@ public static partial class CultivationEngine
                         foreach (var army in WorldQueryIndex.CountryArmies(w, foe.Id).ToArray()) { Transfer(w, army, 0, events); }
                         // A destroyed faction is dropped from every alliance and every war.
                         foreach (var third in w.Countries.ToArray()) { third.AlliedWith.Remove(foe.Id); EndWar(w, foe, third, events, "宗门覆灭"); }
-                        AddEvent(w, events, WorldEventType.CountryCollapsed, foe.Id, own.Id, foe.Name + "失去最后的地盘而覆灭，幸存修士流落四方。", province.Id, null, "");
+                        AddEvent(w, events, WorldEventType.Extinction, foe.Id, own.Id, foe.Name + "失去最后的地盘而覆灭，幸存修士流落四方。", province.Id, null, "");
                     }
                 }
             }

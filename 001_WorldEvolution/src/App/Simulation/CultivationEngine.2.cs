@@ -25,7 +25,7 @@ public static partial class CultivationEngine
         {
             string targetName = d.TargetCountryId is int targetId ? $" · {world.GetCountry(targetId)?.Name}" : "";
             string reason = string.IsNullOrWhiteSpace(d.Reason) ? "" : "原因：" + d.Reason;
-            AddEvent(world, events, WorldEventType.Politics, c.Id, d.TargetCountryId, $"{c.Name}调整方针：{PolicyLabel(d.Action)}{targetName}。{reason}", Capital(world, c.Id));
+            AddEvent(world, events, WorldEventType.Policy, c.Id, d.TargetCountryId, $"{c.Name}调整方针：{PolicyLabel(d.Action)}{targetName}。{reason}", Capital(world, c.Id));
             plans.LastPlanChangeDay = day;
         }
         if (d.Action == NationalAction.PrepareForWar)

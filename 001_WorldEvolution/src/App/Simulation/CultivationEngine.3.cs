@@ -65,7 +65,7 @@ public static partial class CultivationEngine
             // decision.
             var decision = sect.PendingPlayerPolicy ?? (decisions?.TryGetValue(sect.Id, out var supplied) == true ? supplied : RuleDecision(world, sect, random));
             bool playerDirected = sect.PendingPlayerPolicy is not null || decisions?.ContainsKey(sect.Id) == true;
-            ApplyPolicy(world, sect, decision, events, userInitiated: true);
+            ApplyPolicy(world, sect, decision, events, monthlyEffects: true);
             if (playerDirected) // §2.6：玩家政令优先生效数日，期满后宗门才自行考虑更新
                 sect.CultivationStrategy.PlayerPolicyUntilDay = (world.ElapsedMonths + 1) * MaximumWarTravelFields + 1;
             ObserveStrategy(world, sect);

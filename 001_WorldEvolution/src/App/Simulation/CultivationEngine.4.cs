@@ -98,7 +98,7 @@ public static partial class CultivationEngine
                 memory.Trust = Math.Max(0, memory.Trust - harm - 2);
                 if (!memory.DisputeAnnounced)
                 {
-                    AddEvent(world, events, WorldEventType.LimitedConflict, first.Id, second.Id,
+                    AddEvent(world, events, WorldEventType.Diplomacy, first.Id, second.Id,
                         $"{first.Name}与{second.Name}因{conflict.Reason}发生交涉，关系转冷。", conflict.Province.Id, null, "InterestDispute");
                     memory.DisputeAnnounced = true;
                 }
@@ -111,14 +111,14 @@ public static partial class CultivationEngine
                     first.AlliedWith.Remove(second.Id); second.AlliedWith.Remove(first.Id);
                     AdjustDiplomaticRelation(first, second, -15); memory.Trust = Math.Max(0, memory.Trust - 20);
                     memory.LastBreachMonth = world.ElapsedMonths; memory.AllianceCooldownUntilMonth = world.ElapsedMonths + 6;
-                    AddEvent(world, events, WorldEventType.DiplomaticBreach, first.Id, second.Id,
+                    AddEvent(world, events, WorldEventType.Alliance, first.Id, second.Id,
                         $"{first.Name}与{second.Name}因{conflict.Reason}持续未能达成共识，解除盟约；背盟损耗信任，暂不再结盟。", conflict.Province.Id, null, "AllianceEnded");
                     allied = false;
                     RequestStrategyAssessment(first); RequestStrategyAssessment(second);
                 }
                 else if (allied && memory.ConflictObservations >= 3 && !memory.StrainAnnounced)
                 {
-                    AddEvent(world, events, WorldEventType.LimitedConflict, first.Id, second.Id,
+                    AddEvent(world, events, WorldEventType.Diplomacy, first.Id, second.Id,
                         $"{first.Name}与{second.Name}对{conflict.Province.Name}的利益分歧持续，盟约互信受损。", conflict.Province.Id, null, "AllianceStrained");
                     memory.StrainAnnounced = true;
                 }
@@ -137,7 +137,7 @@ public static partial class CultivationEngine
                          && Math.Min(first.Relations.GetValueOrDefault(second.Id), second.Relations.GetValueOrDefault(first.Id)) < 0)
                     AdjustDiplomaticRelation(first, second, 1);
                 if (wasDispute && memory.DisputeAnnounced)
-                    AddEvent(world, events, WorldEventType.LimitedConflict, first.Id, second.Id,
+                    AddEvent(world, events, WorldEventType.Diplomacy, first.Id, second.Id,
                         $"{first.Name}与{second.Name}的利益分歧缓和，{(protection >= 8 ? "共同御敌使互信恢复" : "关系开始修复")}。",
                         memory.ConflictProvinceId, null, "DisputeResolved");
                 memory.StrainAnnounced = memory.DisputeAnnounced = false;

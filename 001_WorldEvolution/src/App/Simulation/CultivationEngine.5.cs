@@ -47,8 +47,8 @@ public static partial class CultivationEngine
             OpeningAnnounced = true
         };
         w.SecretRealms.Add(realm);
-        AddEvent(w, events, WorldEventType.Opening, province.CountryId, null, realm.Name + "开启，附近修士可陆续探索，取得收获后自行归返。",
-            provinceId: province.Id, kind: "Opening", linkedId: realm.Id, value: realm.Scale);
+        AddEvent(w, events, WorldEventType.SecretRealm, province.CountryId, null, realm.Name + "开启，附近修士可陆续探索，取得收获后自行归返。",
+            province: province.Id, subtype: "Opening", opportunityId: realm.Id, opportunityScale: realm.Scale);
         return realm;
     }
 
@@ -58,7 +58,7 @@ public static partial class CultivationEngine
         var province = w.Provinces.FirstOrDefault(p => p.Id == provinceId) ?? throw new ArgumentException("地区不存在。");
         var old = province.SpiritEnergy;
         province.SpiritEnergy = value;
-        AddEvent(w, events, WorldEventType.SpiritVein, province.CountryId, null, $"{province.Name}灵气由{old:0}变为{value:0}，地区修炼与供养条件改变。", provinceId: province.Id);
+        AddEvent(w, events, WorldEventType.SpiritVein, province.CountryId, null, $"{province.Name}灵气由{old:0}变为{value:0}，地区修炼与供养条件改变。", province: province.Id);
     }
 
     private static void TickWorldEvents(WorldState w, Random random, List<WorldEvent> events)
@@ -124,7 +124,7 @@ public static partial class CultivationEngine
             // Cells and derived totals are rebuilt after each founding so the next founding in the
             // same pass sees the province as owned.
             SyncCells(w); Recalculate(w);
-            AddEvent(w, events, WorldEventType.Founding, sect.Id, null, sect.FoundingReason, provinceId: province.Id, actorId: army.Id);
+            AddEvent(w, events, WorldEventType.Founding, sect.Id, null, sect.FoundingReason, province: province.Id, person: army.Id);
         }
     }
 
@@ -336,10 +336,10 @@ public static partial class CultivationEngine
         }
         var lore = NaturalTreasureLore[rng.Next(NaturalTreasureLore.Length)];
         var prefix = province.Name.Length > 40 ? province.Name[..40] : province.Name;
-        var name = prefix + lore.Suffix;
+        var name = prefix + lore.Name;
         // On a name clash the next treasure id replaces the suffix to keep names distinct.
         if (w.SpiritualTreasures.Any(t => t.Name == name))
             name = prefix + "·" + w.NextTreasureId;
-        ManifestTreasure(w, province, name, lore.Preparation, lore.Talisman, events, null, true);
+        ManifestTreasure(w, province, name, lore.Flavor, lore.Deed, events, null, true);
     }
 }

@@ -79,14 +79,14 @@ public static partial class CultivationEngine
             // Seed-dependent wobble of up to ±7.5% on the squared land radius. It roughens
             // coastlines while keeping each map reproducible for its seed.
             double coast = 1d + .075 * Math.Sin(x * 39 + seed % 37) * Math.Cos(y * 31 + seed % 23);
-            NovelRegion nearest = land.MinBy(r => Distance2(x, y, r))!;
-            bool inLand = land.Any(r => Distance2(x, y, r) < r.Radius * r.Radius * coast);
+            NovelRegion nearest = land.MinBy(r => tc(x, y, r))!;
+            bool inLand = land.Any(r => tc(x, y, r) < r.Radius * r.Radius * coast);
             // A cell within squared distance .001 of its nearest land center (about 0.0316 in
             // normalized units) stays land even when a sea region covers it.
-            bool ocean = Distance2(x, y, nearest) < .001;
+            bool ocean = tc(x, y, nearest) < .001;
             // Cells outside every land disk, or inside a sea disk, become ocean. Their Cells and
             // ProvinceIds stay -1 and only elevation and moisture are set.
-            if (!inLand || (!ocean && seas.Any(r => Distance2(x, y, r) < r.Radius * r.Radius)))
+            if (!inLand || (!ocean && seas.Any(r => tc(x, y, r) < r.Radius * r.Radius)))
             {
                 world.Elevation[i] = 25; world.Moisture[i] = 100; continue;
             }
@@ -350,9 +350,9 @@ public static partial class CultivationEngine
             OpeningAnnounced = openingDelay == 0
         };
         w.SecretRealms.Add(realm);
-        AddEvent(w, events, WorldEventType.SecretRealm, province.CountryId,
+        AddEvent(w, events, WorldEventType.SecretRealm, province.CountryId, null,
             text: openingDelay == 0 ? realm.Name + "显露，附近修士开始寻访。" : $"{realm.Name}出现异象，预计{openingDelay}个月后开启，传闻引来寻访。",
-            provinceId: province.Id, relatedSecretRealmId: realm.Id, eventKind: "Manifestation", secretRealmScale: realm.Scale);
+            province: province.Id, opportunityId: realm.Id, subtype: "Manifestation", opportunityScale: realm.Scale);
     }
 
     private static OpportunityRoutes RoutesFor(WorldState w)

@@ -346,7 +346,7 @@ public static partial class CultivationEngine
             if (!realm.OpeningAnnounced)
             {
                 realm.OpeningAnnounced = true;
-                AddEvent(w, events, WorldEventType.SectPath,
+                AddEvent(w, events, WorldEventType.SecretRealm,
                     w.Provinces.First(p => p.Id == realm.ProvinceId).CountryId, null,
                     realm.Name + "正式开启，抵达的修士开始分批探索。",
                     realm.ProvinceId, null, "Opening", null, realm.Id, realm.Scale);
@@ -412,7 +412,7 @@ public static partial class CultivationEngine
         }
         var text = $"{actor.Name}在{realm.Name}{(major ? "悟得一段传承" : "取得修炼机缘")}，修为增加{gain}{(harmHealth > 0 ? "，负伤退出。" : "，结束探索。")}";
         actor.Career.Add($"{w.Year}年{w.Month}月：{text}");
-        AddEvent(w, events, WorldEventType.SectPath, actor.CountryId, null, text,
+        AddEvent(w, events, WorldEventType.SecretRealm, actor.CountryId, null, text,
             realm.ProvinceId, actor.Id, "Reward", null, realm.Id, realm.Scale);
         TryDiscoverSectTechnique(w, realm, actor, events);
         ReturnFromOpportunity(w, realm, actor);
@@ -434,7 +434,7 @@ public static partial class CultivationEngine
         }
         realm.SelectedIds.Clear();
         realm.Explorers.Clear();
-        AddEvent(w, events, WorldEventType.SectPath,
+        AddEvent(w, events, WorldEventType.SecretRealm,
             w.Provinces.First(p => p.Id == realm.ProvinceId).CountryId, null,
             realm.Name + "结束：" + realm.Result, realm.ProvinceId, null,
             "Closure", null, realm.Id, realm.Scale);

@@ -16,7 +16,7 @@ public static partial class CultivationEngine
         a.DeathReason = reason; a.DeathMonth = w.ElapsedMonths + 1; a.Career.Add($"{w.Year}年{w.Month}月：{reason}，陨落。"); w.Deceased.Add(a);
         var c = w.GetCountry(a.CountryId);
         if (c != null && a.Office == "宗主") c.Stability = Math.Max(0, c.Stability - 12);
-        AddEvent(w, events, WorldEventType.Death, a.CountryId, message: $"{a.Name}（{RealmNames[a.Realm]}，{a.Office}）因{reason}陨落。", provinceId: a.CurrentProvinceId, armyId: a.Id);
+        AddEvent(w, events, WorldEventType.Death, a.CountryId, null, text: $"{a.Name}（{RealmNames[a.Realm]}，{a.Office}）因{reason}陨落。", province: a.CurrentProvinceId, person: a.Id);
         RecordTreasureExpeditionDeath(w, a, events);
     }
 
@@ -26,7 +26,7 @@ public static partial class CultivationEngine
         if (a.CountryId == 0 && office.Length > 0) throw new ArgumentException("散修须先加入宗门才能任职。");
         if (office == "镇守" && !w.Provinces.Any(p => p.Id == provinceId && p.CountryId == a.CountryId)) throw new ArgumentException("镇守地区必须属于本宗。");
         if (office != "镇守") provinceId = 0;
-        // Events involving the 宗主 go out with a priority of 2 in targetCountryId; other
+        // Events involving the 宗主 go out with a priority of 2 in chronicleImportance; other
         // appointments go out with 0.
         var priority = a.Office == "宗主" || office == "宗主" ? 2 : 0;
         var sect = w.GetCountry(a.CountryId);
@@ -41,7 +41,7 @@ public static partial class CultivationEngine
         a.Office = office;
         a.OfficeProvinceId = provinceId;
         if (office == "宗主") { var current = w.GetCountry(a.CountryId); if (current != null) SectPolitics(w, current).LastLeaderId = a.Id; }
-        AddEvent(w, events, WorldEventType.Appointment, a.CountryId, message: a.Name + (office.Length == 0 ? "卸任职务" : "出任" + office) + "。", provinceId: provinceId > 0 ? provinceId : a.CurrentProvinceId, armyId: a.Id, targetCountryId: priority);
+        AddEvent(w, events, WorldEventType.Appointment, a.CountryId, null, text: a.Name + (office.Length == 0 ? "卸任职务" : "出任" + office) + "。", province: provinceId > 0 ? provinceId : a.CurrentProvinceId, person: a.Id, chronicleImportance: priority);
     }
 
     private static void AssignOffices(WorldState w, List<WorldEvent> events)
@@ -78,7 +78,7 @@ public static partial class CultivationEngine
         WorldQueryIndex.Active(w)?.TransferArmy(a, from);
         a.TreasureTargetId = null; a.PlayerDestinationProvinceId = null; a.AttackCountryId = null; a.RetreatProvinceId = null; a.IsRetreating = false; a.JourneyProvinceId = null; a.JourneyPurpose = "";
         StopTravel(w, a);
-        AddEvent(w, events, WorldEventType.DiplomaticIncident, sectId, from > 0 ? from : (int?)null, $"{a.Name}离开{oldName}，{(sectId == 0 ? "成为散修" : "加入" + newName)}。", provinceId: a.CurrentProvinceId, armyId: a.Id, targetCountryId: priority);
+        AddEvent(w, events, WorldEventType.Recruitment, sectId, from > 0 ? from : (int?)null, $"{a.Name}离开{oldName}，{(sectId == 0 ? "成为散修" : "加入" + newName)}。", province: a.CurrentProvinceId, person: a.Id, chronicleImportance: priority);
     }
 
     public static CountryState Rebel(WorldState w, int sectId, int provinceId, List<WorldEvent> events)

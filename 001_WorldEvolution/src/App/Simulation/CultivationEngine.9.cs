@@ -306,7 +306,7 @@ public static partial class CultivationEngine
                 var dx = GeographyEngine.CellCenterX(world, cell) - centreX;
                 var dy = GeographyEngine.CellCenterY(world, cell) - centreY;
                 var terrainPreference = world.Biomes[cell] is (int)BiomeKind.Forest ? .06d
-                    : world.Biomes[cell] is (int)BiomeKind.Plain or (int)BiomeKind.Wetland ? .12d : 0d;
+                    : world.Biomes[cell] is (int)BiomeKind.Plains or (int)BiomeKind.Wetland ? .12d : 0d;
                 var settlementSpacing = placed.Count == 0 ? 0d :
                     Math.Max(0d, 6d - placed.Min(other => Math.Sqrt(Math.Pow(
                         GeographyEngine.CellCenterX(world, cell) - GeographyEngine.CellCenterX(world, other), 2) +

@@ -86,7 +86,7 @@ public static partial class CultivationEngine
             p.LastConqueredAtMonth = w.ElapsedMonths + 1;
             NotifySectProvinceLost(w, war.AttackerId, p.Id, owner);
             string restoration = defenderSurvives ? $"地区归还{w.GetCountry(war.DefenderId)?.Name}" : "原守方已覆灭，地区恢复无主";
-            AddEvent(w, events, WorldEventType.WarConclusion, owner, war.AttackerId, $"{p.Name}与后方的相连战线已被切断，{w.GetCountry(war.AttackerId)?.Name}停战撤回孤立占领，{restoration}。", p.Id, null, "BorderExpansionWithdrawal");
+            AddEvent(w, events, WorldEventType.ProvinceChanged, owner, war.AttackerId, $"{p.Name}与后方的相连战线已被切断，{w.GetCountry(war.AttackerId)?.Name}停战撤回孤立占领，{restoration}。", p.Id, null, "BorderExpansionWithdrawal");
         }
         // Cells and derived totals are resynced only when something changed hands, and before the
         // retreat so that movement sees the new owners.
@@ -178,7 +178,7 @@ public static partial class CultivationEngine
         {
             if (sect.Species == "human") sect.Name = SectNames[(sect.Id - 1) % SectNames.Length];
             SetSectDisposition(sect, OpeningDispositions[(sect.Id - 1) % OpeningDispositions.Length]);
-            sect.SectPath = sect.Id == 4 ? SectPath.Demonic : SectPath.Orthodox;
+            sect.SectPath = sect.Id == 4 ? SectPath.Demonic : SectPath.Immortal;
             sect.Religion = SectPathCatalog.Name(sect.SectPath!.Value);
             sect.CustomSetting = $"{sect.Name}奉行{sect.Culture}，珍惜自身传承；行动会随灵脉、盟友与战争经历调整。";
             sect.PendingAiSetup = false;

@@ -54,7 +54,7 @@ public static class SimulationEngine
             TerrainGenerationVersion = 2, IsCultivation = cultivationOpening, SharedBackground = sharedBackground,
             Width = mapWidth, Height = mapHeight, Cells = new int[mapWidth * mapHeight]
         };
-        GeographyEngine.PopulateTerrain(world, overwrite: false, openingTemplate);
+        GeographyEngine.PopulateTerrain(world, preserveLandMask: false, openingTemplate);
         List<int> seeds = TerritoryGenerator.PopulateOpening(world, countryCount, cultivationOpening);
 
         for (int i = 0; i < countryCount; i++)
@@ -80,7 +80,7 @@ public static class SimulationEngine
         // Territory seed index i maps to country id i+1, which matches the ids assigned in the
         // loop above.
         var seedToProvince = seeds.Select((cell, index) => (Seed: index + 1, Cell: cell)).ToDictionary(item => item.Seed, item => item.Cell);
-        GeographyEngine.BuildSettlements(world, seedToProvince, usePopulationWeights: false);
+        GeographyEngine.BuildSettlements(world, seedToProvince, preserveCountryPopulation: false);
         return world;
     }
 
@@ -193,8 +193,8 @@ public static class SimulationEngine
         // Drainage is rebuilt whenever its length no longer matches the map.
         if (world.SaveVersion < 2)
         {
-            GeographyEngine.PopulateTerrain(world, overwrite: true);
-            GeographyEngine.BuildSettlements(world, usePopulationWeights: true);
+            GeographyEngine.PopulateTerrain(world, preserveLandMask: true);
+            GeographyEngine.BuildSettlements(world, preserveCountryPopulation: true);
             world.Wars = [];
         }
         if (world.RiverDownstream == null || world.RiverDownstream.Length != world.Cells.Length)
@@ -319,7 +319,7 @@ public static class SimulationEngine
                         other.AlliedWith.Remove(country.Id);
                         ShiftRelations(country, other, -55);
                         country.Stability = Clamp(country.Stability - 1.5);
-                        Record(WorldEventType.War, country, other, $"{country.Name}向{other.Name}宣战。", events, world);
+                        Record(WorldEventType.WarDeclared, country, other, $"{country.Name}向{other.Name}宣战。", events, world);
                         CampaignEngine.StartWar(world, country, other, events);
                     }
                     break;

@@ -28,6 +28,7 @@ public enum EcologyKind
     Savannah,
     TropicalSeasonalForest,
     SubtropicalForest,
+    Ice,
 }
 
 public enum BiomeKind

@@ -736,7 +736,7 @@ public static class WorldMapEditor
             world.EcoBiomes[cell] = ecology == 13 ? (int)EcologyKind.Ice : ecology;
             world.SnowCover[cell] = ecology == 13;
             world.Biomes[cell] = (int)(ecology == 13 ? BiomeKind.Snow
-                : world.Landforms[cell] == (int)LandformKind.Mountains ? BiomeKind.Mountain
+                : world.Landforms[cell] == (int)LandformKind.Mountain ? BiomeKind.Mountain
                 : world.Landforms[cell] == (int)LandformKind.Hills ? BiomeKind.Hills
                 : (EcologyKind)ecology switch
                 {
