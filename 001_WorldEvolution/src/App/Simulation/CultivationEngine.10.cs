@@ -62,6 +62,29 @@ public static partial class CultivationEngine
             ApplyPolicy(w, c, decision, events); ObserveStrategy(w, c);
         }
     }
+    /// <summary>
+    /// Whether the sect's own province borders land of the other sect, so that the sect can march to it from there.
+    /// </summary>
+    private static bool OtherExpeditionApproach(WorldState w, int provinceId, int otherId, int ownId)
+    {
+        var provinces = WorldQueryIndex.ProvinceLookup(w);
+        return provinces[provinceId].CountryId == ownId &&
+            StrategyProvinceAdjacency(w)[provinceId].Any(id => provinces[id].CountryId == otherId);
+    }
+    /// <summary>
+    /// War options lose score for high ground on the front: the target's provinces bordering the sect cost their
+    /// capital cell's elevation above 65 over 60 (the climb factor of ExpeditionRouteCost), averaged, times 8 and
+    /// at most 12. Other options score 0.
+    /// </summary>
+    private static double TerrainTradeoffScore(WorldState w, CountryState c, CountryDecision d)
+    {
+        if (d.Action is not (NationalAction.PrepareForWar or NationalAction.DeclareWar) || d.TargetCountryId is not int foeId) return 0;
+        var provinces = WorldQueryIndex.ProvinceLookup(w);
+        var adjacency = StrategyProvinceAdjacency(w);
+        var front = WorldQueryIndex.CountryProvinces(w, foeId)
+            .Where(p => adjacency[p.Id].Any(id => provinces[id].CountryId == c.Id)).ToArray();
+        return front.Length == 0 ? 0 : -Math.Min(12, front.Average(p => Math.Max(0, w.Elevation[p.CapitalCell] - 65) / 60d) * 8);
+    }
     internal static CountryDecision EvaluateSectStrategy(WorldState w, CountryState c)
     {
         int day = StrategyDay(w); var ownPower = StrategyReadyPower(w, c.Id); var neighbors = StrategyNeighbors(w, c);
@@ -76,7 +99,7 @@ public static partial class CultivationEngine
         {
             var rivals = c.AtWarWith.Select(w.GetCountry).Cast<CountryState>().Where(x => x?.IsAlive == true)
                 .OrderByDescending(x => StrategyReadyPower(w, x.Id)).ToArray();
-            if (rivals.Length == 0) return te(NationalAction.ImproveCulture, "战线已经结束，休整门人。");
+            if (rivals.Length == 0) return te(NationalAction.Hold, "战线已经结束，休整门人。");
             // An entry in Wars means a limited war; it is handled by holding or withdrawing, never
             // by the general war logic below.
             var limited = w.Wars.FirstOrDefault(x => c.Id == x.AttackerId || c.Id == x.DefenderId);
@@ -89,24 +112,24 @@ public static partial class CultivationEngine
                 // defender withdraws only on low stability or debt.
                 if (c.Stability < 40 || c.Treasury < 0 || (limited.AttackerId == c.Id && goal.CountryId != c.Id && LimitedWarLosses(w, limited, c.Id)))
                     return te(NationalAction.SeekPeace, objective + goal.Name + "已难承担伤亡与供养，撤回休整。", rivalId, limited.CultivationGoal);
-                return te(NationalAction.ImproveCulture, (limited.CultivationGoal == CultivationWarGoal.SpiritVein ? "有限争脉" : "边境扩张") + "围绕" + goal.Name + "，维持这处战线并留力守住传承。", rivalId, limited.CultivationGoal);
+                return te(NationalAction.Hold, (limited.CultivationGoal == CultivationWarGoal.SpiritVein ? "有限争脉" : "边境扩张") + "围绕" + goal.Name + "，维持这处战线并留力守住传承。", rivalId, limited.CultivationGoal);
             }
             double rivalReady = rivals.Sum(x => StrategyReadyPower(w, x.Id));
             // Collapse means readiness below 70% of the last assessment, or being attacked in a
             // battle within the last day.
-            bool ownCollapse = state is not null && ownPower < state.AssessedReadyPower * .7 || w.CultivationBattles.Any(b => b.DefenderId == c.Id && b.Day >= StrategyDay(w) - 1);
+            bool ownCollapse = state is not null && ownPower < state.AssessedReadyPower * .7 || w.CultivationBattles.Any(b => b.DefenderId == c.Id && (b.StartedAtMonth - 1) * MaximumWarTravelFields + b.StartedAtDay >= StrategyDay(w) - 1);
             if (c.Stability < 40 || c.Treasury < 0 || (ownCollapse && ownPower < rivalReady * .65))
                 return te(NationalAction.SeekPeace, ownPower < rivalReady * .65 ? "主力已不足以支撑战线，止战保全传承。" : "宗门已难以承担战争损耗，止战休整。", rivals[0].Id);
-            return te(NationalAction.ImproveCulture, ownPower < rivalReady * .65 ? "敌宗主力占优，集中门人守住战线，争取援助。" : "维持现有战线，集中可调动修士，避免再开战端。");
+            return te(NationalAction.Hold, ownPower < rivalReady * .65 ? "敌宗主力占优，集中门人守住战线，争取援助。" : "维持现有战线，集中可调动修士，避免再开战端。");
         }
         // Low stability or a treasury under 150 rules out every diplomatic and expedition option.
-        if (c.Stability < 55) return te(NationalAction.Consolidate, "凝聚不足，先整顿宗门。");
+        if (c.Stability < 55) return te(NationalAction.ReformGovernment, "凝聚不足，先整顿宗门。");
         if (c.Treasury < 150) return te(NationalAction.DevelopEconomy, "灵石不足以支撑出征，先经营灵脉。");
         var options = new List<StrategyOption>
         {
                 new(te(NationalAction.DevelopEconomy, "积蓄灵石，维持传承与修士供养。"), 22 + Math.Max(0, 500 - c.Treasury) / 20),
-                new(te(NationalAction.ImproveCulture, scholarly ? "保障门人潜修，积累下一次突破的实力。" : "培养门人，补充可调动修士。"), scholarly ? 34 : 27),
-                new(te(NationalAction.Consolidate, "稳固宗门与后方灵脉。"), 18 + Math.Max(0, 75 - c.Stability) * 1.4 + (defensive ? 6 : 0))
+                new(te(NationalAction.BuildMilitary, scholarly ? "保障门人潜修，积累下一次突破的实力。" : "培养门人，补充可调动修士。"), scholarly ? 34 : 27),
+                new(te(NationalAction.ReformGovernment, "稳固宗门与后方灵脉。"), 18 + Math.Max(0, 75 - c.Stability) * 1.4 + (defensive ? 6 : 0))
             };
         foreach (var other in neighbors.Where(n => !c.AtWarWith.Contains(n.Id)))
         {
@@ -117,7 +140,7 @@ public static partial class CultivationEngine
             // Power ratio on a log2 scale clamped to 0..4: being 8 times stronger gives 3, while
             // being weaker gives 0.
             double ratio = Math.Clamp(Math.Log2(Math.Max(1, ownPower / Math.Max(90, StrategyReadyPower(w, other.Id)))), 0, 4);
-            var action = relation >= 25 && CanFormSectAlliance(w, c, other) ? NationalAction.SeekAlliance : NationalAction.ProposeNonAggression;
+            var action = relation >= 25 && CanFormSectAlliance(w, c, other) ? NationalAction.OfferAlliance : NationalAction.DiplomaticOutreach;
             string reason = pressure > 1.2 ? "邻境强宗带来压力，联络" + other.Name + "争取互保。"
                 : diplomatic ? "以现有实力巩固交往，争取与" + other.Name + "互为支援。"
                 : "改善与" + other.Name + "的关系，减少边境冲突。";
@@ -171,7 +194,7 @@ public static partial class CultivationEngine
                 // Launch only after at least 3 days of preparation and with at least 60% of
                 // planned strength standing idle at the rally province.
                 bool committed = preparationDays >= 3 && rallied >= plan.Power * .6;
-                var action = committed ? NationalAction.LaunchExpedition : NationalAction.PrepareForWar;
+                var action = committed ? NationalAction.DeclareWar : NationalAction.PrepareForWar;
                 string reason = goal switch
                 {
                     CultivationWarGoal.BorderExpansion => $"以{goalProvince.Name}为起点进行边境扩张，依当地驻防与及时援军核对优势；每夺一处重新评估，至多争取3处相连边境，保留对方山门。",

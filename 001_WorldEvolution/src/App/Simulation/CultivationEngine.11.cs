@@ -5,7 +5,7 @@ public static partial class CultivationEngine
 {
     static FieldArmyState[] ExpeditionCandidates(WorldState world, CountryState own, int foeId)
     {
-        var candidates = world.CountryArmies(own.Id).Where(a => ExpeditionEligible(a, own.Id, foeId))
+        var candidates = WorldQueryIndex.CountryArmies(world, own.Id).Where(a => ExpeditionEligible(a, own.Id, foeId))
             .OrderByDescending(a => a.Strength).ThenBy(a => a.Id).ToArray();
         // Hold back reserves only when there are at least four candidates, one per other war
         // (minimum one), and always leave at least three. Example: 6 candidates and 2 other wars
@@ -34,8 +34,8 @@ public static partial class CultivationEngine
         // is infinity and the check then returns true. Other goals face the foe's eligible armies
         // plus ten percent.
         double required = IsFiniteWarGoal(goal)
-            ? world.CountryProvinces(foeId).Select(p => Math.Max(0, p.GarrisonStrength)).DefaultIfEmpty(double.PositiveInfinity).Min()
-            : world.CountryArmies(foeId).Where(a => ExpeditionEligible(a, foeId, own.Id)).Sum(a => a.Strength) * 1.1;
+            ? WorldQueryIndex.CountryProvinces(world, foeId).Select(p => Math.Max(0, p.GarrisonStrength)).DefaultIfEmpty(double.PositiveInfinity).Min()
+            : WorldQueryIndex.CountryArmies(world, foeId).Where(a => ExpeditionEligible(a, foeId, own.Id)).Sum(a => a.Strength) * 1.1;
         // Power must exceed the requirement by a quarter. Example: foe armies of 100 give 110
         // required, so 137.5 own power is needed.
         return !double.IsFinite(power) || !double.IsFinite(required) || power >= required * 1.25;
@@ -114,12 +114,12 @@ public static partial class CultivationEngine
         if (ownId == foeId || world.GetCountry(ownId) is not { IsAlive: true } own ||
             world.GetCountry(foeId) is not { IsAlive: true } foe)
             return plan;
-        var provinces = world.ProvinceLookup();
+        var provinces = WorldQueryIndex.ProvinceLookup(world);
         var adjacency = StrategyProvinceAdjacency(world);
         var candidates = ExpeditionCandidates(world, own, foeId);
         if (candidates.Length == 0) return plan;
         ExpeditionRoutesFor(world);
-        double attackerPower = world.CountryArmies(foeId).Where(a => ExpeditionEligible(a, foeId, ownId))
+        double attackerPower = WorldQueryIndex.CountryArmies(world, foeId).Where(a => ExpeditionEligible(a, foeId, ownId))
             .Sum(a => a.Strength);
         int? fixedGoal = null, fixedRally = null;
         // A stored preparation is reused only if its goal still belongs to the foe, its rally
@@ -150,9 +150,9 @@ public static partial class CultivationEngine
                 world.Provinces.Count(region => region.CountryId == foeId) > 1) &&
             (campaign is null || LimitedWarAllowsProvince(world, campaign, ownId, p)) &&
             adjacency[p.Id].Any(id => provinces[id].CountryId == ownId))
-            .OrderByDescending(p => world.ProvinceArmies(p.Id).Any(a => a.CountryId == ownId && a.AttackCountryId == foeId))
+            .OrderByDescending(p => WorldQueryIndex.ProvinceArmies(world, p.Id).Any(a => a.CountryId == ownId && a.AttackCountryId == foeId))
             .ThenByDescending(p => p.SpiritEnergy * 2 - p.GarrisonStrength * .03 -
-                world.ProvinceArmies(p.Id).Where(a => a.CountryId == foeId).Sum(a => a.Strength) * .02)
+                WorldQueryIndex.ProvinceArmies(world, p.Id).Where(a => a.CountryId == foeId).Sum(a => a.Strength) * .02)
             .ThenBy(p => p.Id).Take(3).ToArray();
         CultivationExpeditionPlan? best = null;
         double bestScore = double.NegativeInfinity;
@@ -223,7 +223,7 @@ public static partial class CultivationEngine
             if (!allReachable || rallyDays > campaignTravelDays) continue;
             // The foe may respond during travel, the four-day window, and any hold period.
             int responseWindow = rallyDays + 4 + preparationDays;
-            double undefendedEnemy = world.ProvinceArmies(target.Id)
+            double undefendedEnemy = WorldQueryIndex.ProvinceArmies(world, target.Id)
                 .Where(a => a.CountryId == foeId && !a.IsRetreating).Sum(a => a.Strength);
             double enemy = IsFiniteWarGoal(goalType)
                 ? ResponseFieldPower(world, own, foe, target, responseWindow)
@@ -294,7 +294,7 @@ public static partial class CultivationEngine
             p.OfficeProvinceId == province.Id ? 0 : p.CurrentProvinceId == province.Id ? 1 : 2)
             .ThenBy(p => p.Strength).ThenBy(p => p.Id))
         {
-            var provinces = w.ProvinceLookup();
+            var provinces = WorldQueryIndex.ProvinceLookup(w);
             // The replacement must reach the post over its own country's land only.
             if (LandRoute(w, PersonCell(w, other), province.CapitalCell, id => provinces[id].CountryId == a.CountryId) is null)
                 continue;
@@ -354,7 +354,7 @@ public static partial class CultivationEngine
                 member.JourneyPurpose = "集结备战";
                 member.TargetProvinceId = rallyProvinceId;
                 member.Activity = "集结备战";
-                var provinces = world.ProvinceLookup();
+                var provinces = WorldQueryIndex.ProvinceLookup(world);
                 var rallyRoute = IsFiniteWarGoal(plan.GoalType)
                     ? WarTravelRoute(world, country.Id, foeId, PersonCell(world, member), provinces[rallyProvinceId].CapitalCell, true)
                     : ExpeditionRoute(world, ExpeditionRoutesFor(world), provinces, country.Id, foeId,

@@ -67,14 +67,21 @@ public static partial class CultivationEngine
         a.JourneyProvinceId = null; a.JourneyPurpose = ""; a.TargetProvinceId = a.CurrentProvinceId;
     }
 
+    /// <summary>Distance between two cells' centres along the map's x axis.</summary>
+    static double Dx(WorldState w, int firstCell, int secondCell) =>
+        Math.Abs(GeographyEngine.CellCenterX(w, firstCell) - GeographyEngine.CellCenterX(w, secondCell));
+    /// <summary>Distance between two cells' centres along the map's y axis.</summary>
+    static double Dy(WorldState w, int firstCell, int secondCell) =>
+        Math.Abs(GeographyEngine.CellCenterY(w, firstCell) - GeographyEngine.CellCenterY(w, secondCell));
+
     static void RequestTreasureSupport(WorldState w, TreasureExpeditionState e, TreasureExpeditionParticipantState principal, List<WorldEvent> events)
     {
         // Each principal asks for help at most once per expedition, and support members never ask.
         if (principal.Role == "Support" || !e.SupportRequestedBy.Add(principal.CultivatorId)) return;
-        var helped = w.Armies.FirstOrDefault(a => a.CultivatorId == principal.CultivatorId && a.Health > 0); var treasure = w.SpiritualTreasures.FirstOrDefault(t => t.Id == e.TreasureId);
-        if (helped == null || treasure == null || e.Participants.Any(p => p.CultivatorId == helped.CultivatorId)) return;
+        var helped = w.Armies.FirstOrDefault(a => a.Id == principal.CultivatorId && a.Health > 0); var treasure = w.SpiritualTreasures.FirstOrDefault(t => t.Id == e.TreasureId);
+        if (helped == null || treasure == null || e.Participants.Any(p => p.CultivatorId == helped.Id)) return;
         var elapsed = CultivationCalendarDay(w);
-        foreach (var candidate in w.Armies.Where(a => a.Health > 0 && a.CountryId == helped.CountryId && a.CultivatorId != helped.CultivatorId && a.CultivatorId != principal.CultivatorId && a.TreasureExpeditionId == null && a.StrategicNeed != "TreasureSupport" && a.FieldActionLockedUntil <= elapsed && !a.IsPanicking).OrderByDescending(a => a.HostAffinity).ThenBy(a => Dx(w, PersonCell(w, a), e.CellIndex) + Dy(w, PersonCell(w, a), e.CellIndex)).ThenBy(a => a.Id).Take(4))
+        foreach (var candidate in w.Armies.Where(a => a.Health > 0 && a.CountryId == helped.CountryId && a.Id != helped.Id && a.Id != principal.CultivatorId && a.TreasureExpeditionId == null && a.JourneyPurpose != "驰援同伴" && a.TreasureAvailableAtDay <= elapsed && !a.IsRetreating).OrderByDescending(a => TreasureRelationshipAffinity(w, a.Id, helped.Id)).ThenBy(a => Dx(w, PersonCell(w, a), e.CellIndex) + Dy(w, PersonCell(w, a), e.CellIndex)).ThenBy(a => a.Id).Take(4))
         {
             var route = LandRoute(w, PersonCell(w, candidate), e.CellIndex, _ => true); if (route == null) continue;
             // The distance is the straight-line sum along the route centres, starting from the

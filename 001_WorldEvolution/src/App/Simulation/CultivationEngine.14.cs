@@ -20,7 +20,7 @@ public static partial class CultivationEngine
         e.LastResolvedDay = day;
 
         var newcomers = w.Armies
-            .Where(a => CanTreasureParticipate(a) && TreasureVisitorEligible(w, a))
+            .Where(a => CanTreasureParticipate(w, e, a) && TreasureVisitorEligible(w, a))
             .OrderBy(a => a.Id)
             .ToArray();
         foreach (var a in newcomers)
@@ -40,8 +40,8 @@ public static partial class CultivationEngine
         }
 
         var present = e.Participants
-            .Where(p => CanTreasureParticipate(p, out _))
-            .Select(p => (p, GetCultivator(w, p)))
+            .Where(p => CanTreasureParticipate(w, p, out _))
+            .Select(p => (p, WorldQueryIndex.Army(w, p.CultivatorId)))
             .Where(x => x.Item2 != null && AtTreasureEncounter(w, x.Item2, e))
             .Select(x => (x.Item1, x.Item2!))
             .OrderBy(x => x.Item2!.Id)
@@ -50,12 +50,12 @@ public static partial class CultivationEngine
         // otherwise travellers may still arrive.
         if (present.Length == 0)
         {
-            if (!e.Participants.Any(p => CanTreasureParticipate(p, out _))) ReturnTreasureEncounter(w, e, events, "到场者已退出争夺");
+            if (!e.Participants.Any(p => CanTreasureParticipate(w, p, out _))) ReturnTreasureEncounter(w, e, events, "到场者已退出争夺");
             return;
         }
 
         var opponents = present
-            .Where(x => present.Any(y => y.Item1.Id != x.Item1.Id &&
+            .Where(x => present.Any(y => y.Item1.CultivatorId != x.Item1.CultivatorId &&
                 TreasureEncounterOpponents(w, e, x.Item2!, y.Item2!)))
             .ToArray();
         if (opponents.Length > 0)
@@ -65,7 +65,7 @@ public static partial class CultivationEngine
             if (e.ContestedAtDay < 0) e.ContestedAtDay = day;
             // Requires at least two distinct opponents; this holds because each entry in opponents
             // has an opponent that is also in opponents.
-            var first = opponents.First(x => x.Item1.Id != opponents[0].Item1.Id);
+            var first = opponents.First(x => x.Item1.CultivatorId != opponents[0].Item1.CultivatorId);
             var b = EnsureTreasureBattle(w, e, opponents[0].Item2!, first.Item2!, events);
             foreach (var o in opponents)
             {
@@ -102,7 +102,7 @@ public static partial class CultivationEngine
                     StartTreasureReturn(w, e, x.Item1, events, "受援同伴已离场，结束支援");
                     continue;
                 }
-                var target = present.Where(c => c.Item1.Id != x.Item1.Id &&
+                var target = present.Where(c => c.Item1.CultivatorId != x.Item1.CultivatorId &&
                     c.Item1.Status == "Fighting" && !c.Item2!.IsDead &&
                     TreasureEncounterOpponents(w, e, x.Item2!, c.Item2)).ToArray();
                 if (target.Length == 0) continue;
@@ -164,7 +164,7 @@ public static partial class CultivationEngine
         var holder = trustPresent[random.Next(trustPresent.Length)].Item2!;
         t.HolderId = holder.Id; e.HolderId = holder.Id;
         MoveTreasureWithHolder(w, t, holder);
-        var place = w.Provinces.First(p => p.CellIndex == t.CellIndex).Name;
+        var place = w.Provinces.First(p => p.Id == t.ProvinceId).Name;
         var text = "机缘巧合，" + holder.Name + "在" + place + "发现" + t.Name + "，此物自此与其履历相连。";
         holder.Career.Add((w.Year) + "年" + (w.Month) + "月：" + text);
         TreasureChainEvent(w, e, events, holder, "Acquired", text,
@@ -177,6 +177,27 @@ public static partial class CultivationEngine
     private static bool TreasureParticipantFinished(
         TreasureExpeditionParticipantState p) => p.Status is "Returned" or "Withdrawn" or
         "Fallen" or "Cancelled" or "Stranded";
+
+    /// <summary>A cultivator takes part in an encounter while alive and standing at its site.</summary>
+    private static bool CanTreasureParticipate(WorldState w, TreasureExpeditionState e, FieldArmyState a) =>
+        !a.IsDead && a.Health > 0 && AtTreasureEncounter(w, a, e);
+
+    /// <summary>
+    /// A participant can still take part while its entry is not finished and its cultivator lives; travellers
+    /// count, as they may still arrive.
+    /// </summary>
+    private static bool CanTreasureParticipate(WorldState w, TreasureExpeditionParticipantState p, out FieldArmyState? a)
+    {
+        a = TreasureParticipantFinished(p) ? null : WorldQueryIndex.Army(w, p.CultivatorId);
+        return a is not null;
+    }
+
+    /// <summary>
+    /// A fighter's claim to stay in a long contest: its current strength, a fifth more for a cultivator that set
+    /// out to seek this treasure.
+    /// </summary>
+    private static double TreasureHolderBasis(SpiritualTreasureState t, FieldArmyState a) =>
+        a.Strength * (t.SeekerIds.Contains(a.Id) ? 1.2 : 1.0);
 
     private static bool TreasureVisitorEligible(WorldState w, FieldArmyState a)
     {

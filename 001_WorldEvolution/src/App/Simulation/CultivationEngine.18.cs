@@ -14,6 +14,7 @@ public static partial class CultivationEngine
             (war.AttackerId == first.Id && war.DefenderId == second.Id)
             || (war.AttackerId == second.Id && war.DefenderId == first.Id)).ToArray();
         bool limited = allCampaigns.Any(IsLimitedWar);
+        foreach (var war in allCampaigns) war.EndReason = reason;
         bool orderedWithdrawal = allCampaigns.Any(war => war.EndReason == "战后归还边界占领");
         // For each campaign between the pair, this takes the opposite side of its attacker, so it
         // collects the countries that were attacked. Distinct keeps a country attacked in several
@@ -24,7 +25,7 @@ public static partial class CultivationEngine
             .Where(country => country is not null)
             .Cast<CountryState>()
             .Distinct().ToArray();
-        foreach (var war in allCampaigns.Where(war => IsLimitedWar(war) && war.GoalType == CultivationWarGoal.Occupation))
+        foreach (var war in allCampaigns.Where(war => IsLimitedWar(war) && war.CultivationGoal == CultivationWarGoal.BorderExpansion))
             WithdrawIsolatedBorderOccupations(w, war, events);
         // This runs after the border occupations are withdrawn, so the governance states it reads
         // already reflect those withdrawals.
@@ -68,9 +69,9 @@ public static partial class CultivationEngine
             // Allied helpers are removed only when one of the ending campaigns is a limited war.
             var supporters = w.CultivationBattles
                 .Where(battle => ending.Contains(battle.WarId))
-                .SelectMany(battle => battle.SupporterIds)
+                .SelectMany(battle => battle.ParticipantIds)
                 .ToHashSet();
-            foreach (var supporter in w.Armies.Where(army => supporters.Contains(army.Id)))
+            foreach (var supporter in w.Armies.Where(army => supporters.Contains(army.Id) && army.CountryId != first.Id && army.CountryId != second.Id))
                 WithdrawAlliedSupport(w, supporter);
         }
 
@@ -91,7 +92,7 @@ public static partial class CultivationEngine
         // Both sides get the same end day, so neither can declare war on the other earlier.
         first.CultivationStrategy.PeaceUntilDays[second.Id] = until;
         second.CultivationStrategy.PeaceUntilDays[first.Id] = until;
-        foreach (var war in allCampaigns.Where(war => war.GoalType == CultivationWarGoal.Occupation))
+        foreach (var war in allCampaigns.Where(war => war.CultivationGoal == CultivationWarGoal.BorderExpansion))
         {
             var attacker = w.GetCountry(war.AttackerId);
             if (attacker is not null)

@@ -113,6 +113,8 @@ namespace WorldEvolution.App.Simulation
         public int ArrivedAtDay { get; set; } = -1;
         public int FinishedAtDay { get; set; } = -1;
         public string Outcome { get; set; } = "";
+        /// <summary>Set on joining when the cultivator was travelling on the player's order.</summary>
+        public bool IsPlayer { get; set; }
     }
 }
 namespace WorldEvolution.App.Simulation

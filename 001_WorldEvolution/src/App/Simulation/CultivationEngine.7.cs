@@ -242,8 +242,8 @@ public static partial class CultivationEngine
                     .Where(c => !double.IsInfinity(c.Cost))
                     .OrderByDescending(c => 400 / (c.Cost + 150) + c.Person.Realm * 5 +
                         (c.Person.Career.Any(text => text.Contains("秘境") || text.Contains("遗藏")) ? 8 : 0) +
-                        (w.ActiveWars.Any(wr => wr.AttackerCountryId == c.Person.CountryId ||
-                            wr.DefenderCountryId == c.Person.CountryId) ? -18 : 0))
+                        (w.Wars.Any(wr => wr.AttackerId == c.Person.CountryId ||
+                            wr.DefenderId == c.Person.CountryId) ? -18 : 0))
                     .ThenBy(c => c.Person.Id)
                     .ToArray();
                 foreach (var candidate in candidates)
@@ -484,6 +484,8 @@ public static partial class CultivationEngine
             }
             var country = w.GetCountry(person.CountryId);
             var province = provinces[person.CurrentProvinceId];
+            foreach (var wound in person.Wounds.Where(wound => wound.SeverityMilestone < MedicalCatalog.RecoveredMilestone))
+                wound.SeverityMilestone++;
             if (person.Health < 100)
             {
                 // Healing is 5 points a month when the sect treasury is positive, otherwise 2.
@@ -516,6 +518,7 @@ public static partial class CultivationEngine
                 else
                 {
                     person.Health -= 25 + random.Next(21);
+                    person.Wounds.Add(new CultivatorWound());
                     AddEvent(w, events, WorldEventType.Cultivation, person.CountryId, null, person.Name + "突破失败，受伤闭关。", person.CurrentProvinceId, person.Id);
                     // A failed breakthrough costs 25–45 health and can kill.
                     if (person.Health <= 0) { Die(w, person, "突破反噬", events); continue; }

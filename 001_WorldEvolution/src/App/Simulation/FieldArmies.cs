@@ -58,6 +58,7 @@ public sealed class FieldArmyState {
     public int TravelRouteIndex { get; set; }
     public int TravelRoutePhase { get; set; }
     public List<int> DailyTravelCells { get; set; } = new();
+    public List<CultivatorWound> Wounds { get; set; } = new();
     /// <summary>
     /// Travel state is keyed only on TravelToProvinceId; a route or index left over without it does
     /// not count as travelling.
@@ -103,6 +104,8 @@ public sealed class WarCampaignState {
     public Dictionary<int, int> InitialProvinceOwners { get; set; } = new();
     public List<int> BorderExpansionProvinceIds { get; set; } = new();
     public List<int> ConqueredProvinceIds { get; set; } = new();
+    /// <summary>The reason EndWar was given when the war ended; empty while it runs.</summary>
+    public string EndReason { get; set; } = "";
 }
 
 public sealed class CultivationBattleState {
@@ -227,6 +230,20 @@ public sealed class CountryState {
     public CountryGoal? PlayerGoal { get; set; }
     public List<CountryMemory> Memories { get; set; } = new();
     public List<string> DeletedMemoryTexts { get; set; } = new();
+    /// <summary>
+    /// Sovereign while the sect holds land. Without land it is a Subject while its main gate city is still named,
+    /// and Renounced once that is cleared too. Derived from the state Recalculate leaves, so never saved.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public CountryGovernanceState GovernanceState =>
+        IsAlive ? CountryGovernanceState.Sovereign : CapitalCityId != 0 ? CountryGovernanceState.Subject : CountryGovernanceState.Renounced;
+}
+
+public enum CountryGovernanceState
+{
+    Sovereign,
+    Subject,
+    Renounced,
 }
 
 /// <summary>

@@ -16,7 +16,7 @@ public static partial class CultivationEngine
         // country, or the cultivator has no country (0). Otherwise they return to where they
         // joined.
         var returnProvince = w.Provinces.Any(p => p.Id == a.HomeProvinceId && (a.CountryId == 0 || p.CountryId == a.CountryId)) ? a.HomeProvinceId : a.CurrentProvinceId;
-        var p = new TreasureExpeditionParticipantState { CultivatorId = a.Id, CountryId = a.CountryId, ReturnProvinceId = returnProvince, Role = role, SupportedCultivatorId = helped, JoinedAtDay = CultivationCalendarDay(w) };
+        var p = new TreasureExpeditionParticipantState { CultivatorId = a.Id, CountryId = a.CountryId, ReturnProvinceId = returnProvince, Role = role, SupportedCultivatorId = helped, JoinedAtDay = CultivationCalendarDay(w), IsPlayer = a.PlayerDestinationProvinceId is not null };
         e.Participants.Add(p);
         a.TreasureExpeditionId = e.Id;
         a.TreasureTargetId = t.Id;
