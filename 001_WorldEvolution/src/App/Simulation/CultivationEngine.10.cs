@@ -65,7 +65,7 @@ public static partial class CultivationEngine
     /// <summary>
     /// Whether the sect's own province borders land of the other sect, so that the sect can march to it from there.
     /// </summary>
-    private static bool OtherExpeditionApproach(WorldState w, int provinceId, int otherId, int ownId)
+    internal static bool OtherExpeditionApproach(WorldState w, int provinceId, int otherId, int ownId)
     {
         var provinces = WorldQueryIndex.ProvinceLookup(w);
         return provinces[provinceId].CountryId == ownId &&
@@ -76,7 +76,7 @@ public static partial class CultivationEngine
     /// capital cell's elevation above 65 over 60 (the climb factor of ExpeditionRouteCost), averaged, times 8 and
     /// at most 12. Other options score 0.
     /// </summary>
-    private static double TerrainTradeoffScore(WorldState w, CountryState c, CountryDecision d)
+    internal static double TerrainTradeoffScore(WorldState w, CountryState c, CountryDecision d)
     {
         if (d.Action is not (NationalAction.PrepareForWar or NationalAction.DeclareWar) || d.TargetCountryId is not int foeId) return 0;
         var provinces = WorldQueryIndex.ProvinceLookup(w);

@@ -179,14 +179,14 @@ public static partial class CultivationEngine
         "Fallen" or "Cancelled" or "Stranded";
 
     /// <summary>A cultivator takes part in an encounter while alive and standing at its site.</summary>
-    private static bool CanTreasureParticipate(WorldState w, TreasureExpeditionState e, FieldArmyState a) =>
+    internal static bool CanTreasureParticipate(WorldState w, TreasureExpeditionState e, FieldArmyState a) =>
         !a.IsDead && a.Health > 0 && AtTreasureEncounter(w, a, e);
 
     /// <summary>
     /// A participant can still take part while its entry is not finished and its cultivator lives; travellers
     /// count, as they may still arrive.
     /// </summary>
-    private static bool CanTreasureParticipate(WorldState w, TreasureExpeditionParticipantState p, out FieldArmyState? a)
+    internal static bool CanTreasureParticipate(WorldState w, TreasureExpeditionParticipantState p, out FieldArmyState? a)
     {
         a = TreasureParticipantFinished(p) ? null : WorldQueryIndex.Army(w, p.CultivatorId);
         return a is not null;
@@ -196,7 +196,7 @@ public static partial class CultivationEngine
     /// A fighter's claim to stay in a long contest: its current strength, a fifth more for a cultivator that set
     /// out to seek this treasure.
     /// </summary>
-    private static double TreasureHolderBasis(SpiritualTreasureState t, FieldArmyState a) =>
+    internal static double TreasureHolderBasis(SpiritualTreasureState t, FieldArmyState a) =>
         a.Strength * (t.SeekerIds.Contains(a.Id) ? 1.2 : 1.0);
 
     private static bool TreasureVisitorEligible(WorldState w, FieldArmyState a)

@@ -1,0 +1,126 @@
+using WorldEvolution.App.Simulation;
+using Xunit;
+
+namespace WorldEvolution.Tests.Simulation;
+
+public class CultivationRuleTests
+{
+    [Fact]
+    public void NewWorldAdvancesDaysAndMonths()
+    {
+        var world = CultivationEngine.CreateNew(1, "", 12);
+        for (int day = 0; day < 40; day++) CultivationEngine.AdvanceDay(world);
+        for (int month = 0; month < 2; month++) SimulationEngine.AdvanceMonth(world);
+        Assert.True(world.ElapsedMonths >= 3);
+        Assert.Contains(world.Countries, country => country.IsAlive);
+    }
+
+    static (CountryState Own, CountryState Foe, int Province) Neighbours(WorldState world)
+    {
+        var adjacency = GeographyEngine.ProvinceAdjacency(world);
+        var owners = world.Provinces.ToDictionary(p => p.Id, p => p.CountryId);
+        var province = world.Provinces.First(p => p.CountryId > 0 && adjacency[p.Id].Any(id => owners[id] > 0 && owners[id] != p.CountryId));
+        var foeId = adjacency[province.Id].Select(id => owners[id]).First(id => id > 0 && id != province.CountryId);
+        return (world.GetCountry(province.CountryId)!, world.GetCountry(foeId)!, province.Id);
+    }
+
+    [Fact]
+    public void ApproachNeedsOwnProvinceBorderingTheOtherSect()
+    {
+        var world = CultivationEngine.CreateNew(3, "", 12);
+        var (own, foe, province) = Neighbours(world);
+        var adjacency = GeographyEngine.ProvinceAdjacency(world);
+        Assert.True(CultivationEngine.OtherExpeditionApproach(world, province, foe.Id, own.Id));
+        Assert.False(CultivationEngine.OtherExpeditionApproach(world, province, foe.Id, foe.Id));
+        var inland = world.Provinces.FirstOrDefault(p => p.CountryId == own.Id
+            && !adjacency[p.Id].Any(id => world.Provinces.First(x => x.Id == id).CountryId == foe.Id));
+        if (inland is not null) Assert.False(CultivationEngine.OtherExpeditionApproach(world, inland.Id, foe.Id, own.Id));
+    }
+
+    [Fact]
+    public void TerrainScoreChargesWarOptionsForHighFrontierGround()
+    {
+        var world = CultivationEngine.CreateNew(3, "", 12);
+        var (own, foe, _) = Neighbours(world);
+        var war = new CountryDecision { Action = NationalAction.PrepareForWar, TargetCountryId = foe.Id };
+        Assert.Equal(0, CultivationEngine.TerrainTradeoffScore(world, own, new CountryDecision { Action = NationalAction.DevelopEconomy }));
+        foreach (var p in world.Provinces.Where(p => p.CountryId == foe.Id)) world.Elevation[p.CapitalCell] = 65;
+        Assert.Equal(0, CultivationEngine.TerrainTradeoffScore(world, own, war));
+        foreach (var p in world.Provinces.Where(p => p.CountryId == foe.Id)) world.Elevation[p.CapitalCell] = 125;
+        Assert.Equal(-8, CultivationEngine.TerrainTradeoffScore(world, own, war), 6);
+        foreach (var p in world.Provinces.Where(p => p.CountryId == foe.Id)) world.Elevation[p.CapitalCell] = 255;
+        Assert.Equal(-12, CultivationEngine.TerrainTradeoffScore(world, own, war), 6);
+    }
+
+    [Fact]
+    public void EndWarKeepsItsReasonAndAnOrderedWithdrawalGivesTheLongTruce()
+    {
+        var world = CultivationEngine.CreateNew(5, "", 12);
+        var events = new List<WorldEvent>();
+        CountryState? attacker = null, defender = null;
+        foreach (var first in world.LivingCountries.ToArray())
+        foreach (var second in world.LivingCountries.Where(c => c.Id != first.Id && SimulationEngine.AreAdjacent(world, first.Id, c.Id)))
+        {
+            if (attacker is not null) break;
+            try { CultivationEngine.StartWar(world, first, second, events, CultivationWarGoal.SpiritVein); (attacker, defender) = (first, second); }
+            catch (ArgumentException) { }
+        }
+        Assert.NotNull(attacker);
+        int day = world.ElapsedMonths * 32 + world.Day;
+        var campaign = world.Wars.Single();
+        CultivationEngine.EndWar(world, attacker!, defender!, events, "双方约定停战");
+        Assert.Equal("双方约定停战", campaign.EndReason);
+        Assert.Equal(day + 64, attacker!.CultivationStrategy.PeaceUntilDays[defender!.Id]);
+
+        CultivationEngine.StartWar(world, attacker, defender, events, CultivationWarGoal.SpiritVein);
+        CultivationEngine.EndWar(world, attacker, defender, events, "战后归还边界占领");
+        Assert.Equal(day + CultivationEngine.BorderExpansionTruceDays, defender.CultivationStrategy.PeaceUntilDays[attacker.Id]);
+    }
+
+    [Fact]
+    public void GovernanceFollowsLandThenMainGate()
+    {
+        var country = new CountryState { IsAlive = true, CapitalCityId = 4 };
+        Assert.Equal(CountryGovernanceState.Sovereign, country.GovernanceState);
+        country.IsAlive = false;
+        Assert.Equal(CountryGovernanceState.Subject, country.GovernanceState);
+        country.CapitalCityId = 0;
+        Assert.Equal(CountryGovernanceState.Renounced, country.GovernanceState);
+    }
+
+    [Fact]
+    public void TreasureParticipationNeedsPresenceOrAnOpenEntry()
+    {
+        var world = CultivationEngine.CreateNew(7, "", 12);
+        var army = world.Armies.First();
+        var entry = new TreasureExpeditionParticipantState { CultivatorId = army.Id };
+        Assert.True(CultivationEngine.CanTreasureParticipate(world, entry, out var found) && found == army);
+        entry.Status = "Returned";
+        Assert.False(CultivationEngine.CanTreasureParticipate(world, entry, out _));
+        Assert.False(CultivationEngine.CanTreasureParticipate(world, new TreasureExpeditionParticipantState { CultivatorId = -5 }, out _));
+
+        var encounter = new TreasureExpeditionState { CellIndex = world.Provinces.First().CapitalCell };
+        army.TravelToProvinceId = null; army.TravelRoute.Clear(); army.HasMapPosition = true;
+        (army.MapX, army.MapY) = (GeographyEngine.CellCenterX(world, encounter.CellIndex), GeographyEngine.CellCenterY(world, encounter.CellIndex));
+        Assert.True(CultivationEngine.CanTreasureParticipate(world, encounter, army));
+        army.MapX += 1;
+        Assert.False(CultivationEngine.CanTreasureParticipate(world, encounter, army));
+
+        var treasure = new SpiritualTreasureState();
+        double basis = CultivationEngine.TreasureHolderBasis(treasure, army);
+        treasure.SeekerIds.Add(army.Id);
+        Assert.True(CultivationEngine.TreasureHolderBasis(treasure, army) > basis || army.Strength == 0);
+    }
+
+    [Fact]
+    public void WoundsHealOneMilestoneAMonthUpToRecovered()
+    {
+        var world = CultivationEngine.CreateNew(9, "", 12);
+        var army = world.Armies.OrderByDescending(a => a.Health).First();
+        army.Wounds.Add(new CultivatorWound());
+        army.Wounds.Add(new CultivatorWound { SeverityMilestone = MedicalCatalog.RecoveredMilestone });
+        int month = world.ElapsedMonths;
+        while (world.ElapsedMonths == month) CultivationEngine.AdvanceDay(world);
+        Assert.Equal([1, MedicalCatalog.RecoveredMilestone], army.Wounds.Select(wound => wound.SeverityMilestone));
+    }
+}
