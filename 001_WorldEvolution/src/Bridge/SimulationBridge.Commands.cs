@@ -36,6 +36,8 @@ internal sealed partial class SimulationBridge
             "mapEditRedo" => MapEditHistory(_redo, _undo, "没有可重做的地图编辑。"),
             _ => throw new BridgeCommandException($"未知命令：{name}。")
         };
+        // Undo would also rewind whatever changed the world since the edit, so any other change ends the map editor's history.
+        if (name is not ("status" or "pause" or "speed" or "select" or "historyAt" or "mapEdit" or "mapEditUndo" or "mapEditRedo")) { _undo.Clear(); _redo.Clear(); }
         // Everything that may have changed the world is saved at once; running worlds also save at each month's end.
         if (_world is not null && name is not ("status" or "start" or "speed" or "select" or "historyAt" or "newWorld" or "importSample"))
             await WorldStorage.SaveAsync(_world, _worldPath, ct);
@@ -70,13 +72,7 @@ internal sealed partial class SimulationBridge
     {
         var world = RequireWorld();
         world.IsPaused = !running;
-        if (running)
-        {
-            // Undo would rewind the months run since the edit, so the map editor's history ends here.
-            _undo.Clear(); _redo.Clear();
-            _clock.Start(now);
-        }
-        else _clock.Pause(now);
+        if (running) _clock.Start(now); else _clock.Pause(now);
         return "";
     }
 
@@ -84,7 +80,6 @@ internal sealed partial class SimulationBridge
     {
         var world = RequireWorld();
         await StepAsync(world, ct);
-        _undo.Clear(); _redo.Clear();
         return $"已推演至{world.Year}年{world.Month}月{(world.IsCultivation ? world.Day + "日" : "")}。";
     }
 
@@ -119,7 +114,6 @@ internal sealed partial class SimulationBridge
         await _journal.ResetAsync(world, ct);
         await WorldStorage.SaveAsync(world, _worldPath, ct);
         (_world, _selectedCountryId, _month) = (world, null, null);
-        _undo.Clear(); _redo.Clear();
         _stream.Reset();
         _clock.Reset(now);
         return $"已载入世界：{world.Width}×{world.Height}，{world.Countries.Count}个宗门。";

@@ -15,7 +15,7 @@ internal sealed partial class SimulationBridge
 {
     static readonly TimeSpan TickInterval = TimeSpan.FromMilliseconds(50);
     /// <summary>Map edits older than this many steps drop off the undo list.</summary>
-    const int UndoLimit = 30;
+    const int UndoLimit = 20;
     /// <summary>WorldStorage's settings without indentation: a map-edit snapshot reads back as the world it was taken from.</summary>
     static readonly JsonSerializerOptions SnapshotJson = new() { PropertyNameCaseInsensitive = true, Converters = { new JsonStringEnumConverter() } };
     readonly object _worldGate = new();
@@ -129,6 +129,8 @@ internal sealed partial class SimulationBridge
     async Task StepAsync(WorldState world, CancellationToken ct)
     {
         _busy = true;
+        // Undo would rewind the days run since the edit, so the map editor's history ends here.
+        _undo.Clear(); _redo.Clear();
         try
         {
             if (_month is null || !world.IsCultivation || !world.CultivationMonthStarted) _month = await _ai.DecideMonthWithRecordsAsync(world, ct);
@@ -168,6 +170,7 @@ internal sealed partial class SimulationBridge
     static string Reason(Exception exception) => exception switch
     {
         JsonException => "命令不是有效的 JSON。",
+        FileNotFoundException missing => $"找不到文件：{missing.FileName}。",
         ArgumentException { ParamName: { } name } argument => argument.Message.Replace($" (Parameter '{name}')", ""),
         _ => exception.Message
     };

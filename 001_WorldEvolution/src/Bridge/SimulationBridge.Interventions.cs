@@ -54,7 +54,13 @@ internal sealed partial class SimulationBridge
             case "treasure": CultivationEngine.DescendTreasure(world, RequiredInt(command, "provinceId"), Text("name"), Text("origin"), Text("description"), events, Holder()); break;
             case "editTreasure": CultivationEngine.EditTreasure(world, RequiredInt(command, "treasureId"), Text("name"), Text("origin"), Text("description"), RequiredInt(command, "provinceId"), Holder(), events); break;
             case "war": { var (_, first, second) = Pair(command); CultivationEngine.StartWar(world, first, second, events); break; }
-            case "peace": { var (_, first, second) = Pair(command); CultivationEngine.EndWar(world, first, second, events, "天道令双方罢战"); break; }
+            case "peace":
+                {
+                    var (_, first, second) = Pair(command);
+                    if (!first.AtWarWith.Contains(second.Id)) status = "双方并未交战。";
+                    CultivationEngine.EndWar(world, first, second, events, "天道令双方罢战");
+                    break;
+                }
             case "grantTechnique": CultivationEngine.GrantSectTechnique(world, Country(command), Text("name"), RequiredInt(command, "grade"), Text("description"), events); break;
             case "editTechnique":
                 if (!CultivationEngine.EditSectTechnique(world, Country(command), RequiredInt(command, "techniqueId"), Text("name"), RequiredInt(command, "grade"), Text("description"), events)) status = "功法没有改动。";

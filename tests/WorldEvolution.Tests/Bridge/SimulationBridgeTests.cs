@@ -131,6 +131,7 @@ public class SimulationBridgeTests
         snapshot = await session.SendAsync("""{"id":"3","cmd":"mapEditRedo"}""");
         Assert.Equal(edited, session.World.Elevation);
         Assert.Equal((1, 0), (snapshot.GetProperty("mapEditUndoCount").GetInt32(), snapshot.GetProperty("mapEditRedoCount").GetInt32()));
+        Assert.Equal(0, (await session.SendAsync("""{"id":"4","cmd":"saveBackground","background":"群山"}""")).GetProperty("mapEditUndoCount").GetInt32());
     }
 
     [Fact]
