@@ -109,7 +109,7 @@ public class CultivationRuleTests
         var treasure = new SpiritualTreasureState();
         double basis = CultivationEngine.TreasureHolderBasis(treasure, army);
         treasure.SeekerIds.Add(army.Id);
-        Assert.True(CultivationEngine.TreasureHolderBasis(treasure, army) > basis || army.Strength == 0);
+        Assert.Equal(basis * 1.2, CultivationEngine.TreasureHolderBasis(treasure, army), 6);
     }
 
     [Fact]
