@@ -706,9 +706,9 @@ namespace WorldEvolution.Unity
         /// </summary>
         private const double WallpaperPublishInterval = 0.25;
         /// <summary>
-        /// Created with the component so publishing never has to check for a missing publisher.
+        /// Created lazily by the first publication, once Awake has set the wallpaper path.
         /// </summary>
-        private WallpaperWorldPublisher _wallpaperPublisher = new WallpaperWorldPublisher();
+        private WallpaperWorldPublisher _wallpaperPublisher = null;
         private double _nextWallpaperPublication;
         private bool _wallpaperPublicationRequested;
         /// <summary>
