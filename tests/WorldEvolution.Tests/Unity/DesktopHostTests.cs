@@ -1,0 +1,49 @@
+extern alias unity;
+using System.Diagnostics;
+using UnityEngine;
+using Unity = unity::WorldEvolution.Unity;
+
+namespace WorldEvolution.Tests.Unity;
+
+/// <summary>The game's end of the desktop host pipe against the host stand-in.</summary>
+public class DesktopHostTests
+{
+    static Process StartHost() => Process.Start(new ProcessStartInfo("dotnet",
+        [Path.Combine(AppContext.BaseDirectory, "DesktopHost.dll"), "--wallpaper-pipe", Unity.DesktopHostClient.ResolvePipeName()])
+    { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true })!;
+
+    [Fact]
+    public void StatusMessageReadsIntoHostStatus()
+    {
+        using var host = StartHost();
+        using var client = new Unity.DesktopHostClient(false);
+        try
+        {
+            client.Start();
+            string json = null;
+            Assert.True(SpinWait.SpinUntil(() => client.TryRead(out json), 20000));
+
+            var status = JsonUtility.FromJson<Unity.HostStatus>(json);
+
+            Assert.False(status.visible);
+            Assert.True(status.monitors[0].primary);
+            client.SendCommand("exitHost");
+            Assert.True(host.WaitForExit(10000));
+        }
+        finally { if (!host.HasExited) host.Kill(); }
+    }
+
+    [Fact]
+    public void SecondHostIsRefused()
+    {
+        using var host = StartHost();
+        try
+        {
+            Assert.StartsWith("桌面宿主已启动", host.StandardOutput.ReadLine());
+            using var second = StartHost();
+            Assert.True(second.WaitForExit(20000));
+            Assert.Equal(1, second.ExitCode);
+        }
+        finally { host.Kill(); }
+    }
+}
