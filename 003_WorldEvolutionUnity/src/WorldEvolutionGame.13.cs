@@ -3,13 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
-using WorldEvolution.Core;
-using WorldEvolution.Generation;
 using WorldEvolution.Maps;
-using WorldEvolution.Persistence;
-using WorldEvolution.Simulation;
-using WorldEvolution.Simulation.Feats;
-using WorldEvolution.Unity.UI;
 
 namespace WorldEvolution.Unity
 {

@@ -341,18 +341,12 @@ public sealed partial class WorldEvolutionGame : MonoBehaviour
 
     // These preferences are deliberately separate from the UI-effect preferences. Wallpaper Host toggling music or effects
     // must never be able to mute the app, and the host's effect menu does not expose a music level.
-    private const string AtlasMusicVolumePreference = "WorldEvolution.Music.Volume";
-    private const string AtlasDisplayModePreference = "WorldEvolution.DisplayMode";
     private const string AtlasWallpaperOfferedPreference = "WorldEvolution.WallpaperOffered";
     private const string AtlasWelcomeOfferedPreference = "WorldEvolution.WelcomeOffered";
     // 只检查简体官网根路径；项目页和其他语言版本可由发布者设置 _latestReleaseCheckUrl。
     private const string AtlasOfficialSiteUrl = "http://www.sect-studio.example/";
     private const string AtlasMusicAssetPath = "Audio/Music/GuzhengCity";
-    private const string AtlasMusicSourceUrl = "https://incompetech.com/music/royalty-free/index.html?isrc=USUAN2100047";
-    private const string AtlasMusicLicenseUrl = "https://creativecommons.org/licenses/by/4.0/";
-    private const float AtlasDefaultMusicVolume = 0.25f;
     private const float AtlasMusicFadeDuration = 0.8f;
-    private const float AtlasScaleBaseline = 0.8f;
 
     private void LoadAtlasMusicSettings()
     {

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Linq;
 using UnityEngine;
 using WorldEvolution;
-using WorldEvolution.Simulation;
 
 namespace WorldEvolution.Unity
 {

@@ -5,7 +5,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using UnityEngine;
-using WorldEvolution.CivilizationSim;
 using WorldEvolution.Shared;
 
 namespace WorldEvolution.Unity

@@ -5,7 +5,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using WorldEvolution.Contracts;
 using TMPro;
 using Action = System.Action;
 
