@@ -331,7 +331,7 @@ namespace WorldEvolution.Unity
                 if (from != to && graph.TrySharedEdgeMidpoint(
                     from, to, out MapPoint joint
                 ))
-                    path.Add(new Vector2(joint.X, joint.Y));
+                    path.Add(new Vector2((float)joint.X, (float)joint.Y));
             }
             path.Add(target);
         }
@@ -376,7 +376,7 @@ namespace WorldEvolution.Unity
                     // Goes 85 % of the way toward the shared border, so it stays inside the
                     // capital cell.
                     return Vector2.Lerp(
-                        post, new Vector2(joint.X, joint.Y), 0.85f
+                        post, new Vector2((float)joint.X, (float)joint.Y), 0.85f
                     );
                 }
                 return post;

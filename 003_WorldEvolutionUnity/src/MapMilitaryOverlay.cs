@@ -1454,7 +1454,7 @@ namespace WorldEvolution.Unity
                 string type = item.Value.kind == RecentKind.Capture ? "ProvinceChanged"
                     : item.Value.kind == RecentKind.Battle ? "Battle"
                     : item.Value.kind == RecentKind.Rebellion ? "Rebellion" : "Siege";
-                if (!MapEventIcons.DrawActivity(badge, type)) continue;
+                if (!MapEventIcons.DrawActivity(badge, type, null)) continue;
                 if (badge.Contains(mouse))
                 {
                     string owner = countries.TryGetValue(province.countryId, out CountryData country)

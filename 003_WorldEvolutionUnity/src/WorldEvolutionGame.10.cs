@@ -246,7 +246,7 @@ namespace WorldEvolution.Unity
 
         private bool HandleAtlasMapEditingInput(Rect map, WorldData world)
         {
-            if (!AtlasMapEditing || world == null || _confirmation != EndingChoice.None) return false;
+            if (!AtlasMapEditing || world == null || _confirmation != 0) return false;
             EnsureAtlasMapEditWorld();
             Event e = Event.current; Vector2 point = MapPointerPosition(); bool inside = GUI.enabled && map.Contains(point) && !IsAtlasOverlayAt(point);
             if (e.type == EventType.ScrollWheel && inside && (e.control || e.command || e.alt))

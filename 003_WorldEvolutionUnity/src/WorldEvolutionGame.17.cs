@@ -17,7 +17,7 @@ namespace WorldEvolution.Unity
             if (!_atlasUiActive) return false; point *= _atlasMapToUi;
             // While a pane or log window is being dragged, or a modal is open, the whole map
             // counts as covered, so map input is swallowed everywhere.
-            if (_atlasDraggingPane != AtlasPane.Closed || AtlasLogWindowIsDragging || AtlasActiveModal != AtlasModalKind.None) return true;
+            if (_atlasDraggingPane != AtlasPane.None || AtlasLogWindowIsDragging || AtlasActiveModal != AtlasModal.None) return true;
             if (_tab == 2 && AtlasHeaderRect.Contains(point)) return true;
             if (AtlasEventBulletinVisible && AtlasEventBulletinRect.Contains(point)) return true;
             // The history tab (2) shows the timeline in place of the bottom bar, so only one of
@@ -76,7 +76,7 @@ namespace WorldEvolution.Unity
             }
             // Re-check after the shell: the close button above may have just closed the pane
             // during this same frame.
-            if (_atlasPane == AtlasPane.Closed) return;
+            if (_atlasPane == AtlasPane.None) return;
             if (_atlasPane == AtlasPane.NewWorld)
             {
                 GUILayout.BeginArea(body);

@@ -301,7 +301,7 @@ namespace WorldEvolution.Unity
         /// The bulletin counts as hidden when any visible window or the log overlaps its bar. With
         /// no window list, the single non-map pane is checked instead.
         /// </summary>
-        private bool AtlasEventBulletinOccluded{get{Rect bar=AtlasEventBulletinRect;foreach(AtlasWindowState w in _atlasWindows)if(AtlasWindowVisible(w.pane)&&AtlasWindowRect(w.pane).Overlaps(bar))return true;if(_atlasWindows.Count==0&&_atlasPane!=AtlasPane.Map&&AtlasWindowVisible(_atlasPane)&&AtlasWindowRect(_atlasPane).Overlaps(bar))return true;return AtlasLogIsVisible&&AtlasLogRect.Overlaps(bar);}}
+        private bool AtlasEventBulletinOccluded{get{Rect bar=AtlasEventBulletinRect;foreach(AtlasWindowState w in _atlasWindows)if(AtlasWindowVisible(w.pane)&&AtlasWindowRect(w.pane).Overlaps(bar))return true;if(_atlasWindows.Count==0&&_atlasPane!=AtlasPane.None&&AtlasWindowVisible(_atlasPane)&&AtlasWindowRect(_atlasPane).Overlaps(bar))return true;return AtlasLogIsVisible&&AtlasLogRect.Overlaps(bar);}}
         private bool AtlasEventBulletinVisible=>AtlasEventBulletinContextVisible&&_atlasEventBulletin.Current!=null&&!AtlasEventBulletinOccluded;
         /// <summary>
         /// Losing focus drops hover and any pending press, so a release after refocus cannot open

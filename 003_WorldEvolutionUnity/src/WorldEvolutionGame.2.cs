@@ -185,7 +185,7 @@ public sealed partial class WorldEvolutionGame : MonoBehaviour
             {
                 switch (modal)
                 {
-                    case AtlasModal.Confirmation: _confirmation = Confirmation.None; break;
+                    case AtlasModal.Confirmation: _confirmation = 0; break;
                     case AtlasModal.Welcome: CloseAtlasWelcome(); break;
                     case AtlasModal.WallpaperSetup: CloseAtlasWallpaperSetup(); break;
                     case AtlasModal.Intervention: _interventionConfirmation = null; break;

@@ -258,7 +258,7 @@ namespace WorldEvolution.Unity
             if (!TryAtlasOpeningSeed(out int seed)) return;
             // Tracking the request as ReplaceWorld makes AtlasNewWorldBlockReason report it as in
             // progress, which blocks a second submit until it finishes.
-            Track(Send(AtlasOpeningCommand(seed)), PendingKind.ReplaceWorld);
+            Track(Send(AtlasOpeningCommand(seed)), PendingKind.ReplaceWorld, 0);
         }
 
         private void DrawAtlasRelations(CountryData country)
@@ -550,7 +550,7 @@ namespace WorldEvolution.Unity
             DrawAtlasCountryRow(
                 "当前方针",
                 CultivationPolicySummary(World, sect),
-                valueHeight: 68);
+                labelWidth: 68);
             string reason = CultivationSectPolicyReason(sect);
             if (string.IsNullOrWhiteSpace(reason)) return;
             // The state is read before the button, so the click takes effect on the next frame and
@@ -688,11 +688,11 @@ namespace WorldEvolution.Unity
                     .Count(province => province != null
                         && province.countryId == country.id)
                     + " 处灵境",
-                valueHeight: 68);
+                labelWidth: 68);
             DrawAtlasCountryRow(
-                "灵石", country.treasury.ToString("0"), valueHeight: 68);
+                "灵石", country.treasury.ToString("0"), labelWidth: 68);
             DrawAtlasCountryRow(
-                "总战力", members.Sum(person => person.strength).ToString("0"), valueHeight: 68);
+                "总战力", members.Sum(person => person.strength).ToString("0"), labelWidth: 68);
             // The region link appears only when the selected province belongs to this sect.
             ProvinceData provinceLink = (World.provinces ?? Array.Empty<ProvinceData>())
                 .FirstOrDefault(province => province != null
@@ -712,9 +712,9 @@ namespace WorldEvolution.Unity
                 "风格",
                 WorldEvolution.Shared.SectPathCatalog.Name(AtlasSectPath(country)) + " · " +
                 WorldEvolution.Shared.SectDispositionCatalog.Name(AtlasSectDisposition(country)),
-                valueHeight: 68);
+                labelWidth: 68);
             DrawAtlasCountryRow(
-                "凝聚", country.stability.ToString("0"), valueHeight: 68);
+                "凝聚", country.stability.ToString("0"), labelWidth: 68);
             AtlasTextLayout.Label(
                 WorldEvolution.Shared.SectDispositionCatalog.Description(AtlasSectDisposition(country)),
                 _bodyStyle);
@@ -728,7 +728,7 @@ namespace WorldEvolution.Unity
             {
                 string realm = WorldEvolution.Shared.CultivationRealmCatalog.Name(group.Key);
                 DrawAtlasCountryRow(
-                    realm, group.Count() + " 人", valueHeight: 68);
+                    realm, group.Count() + " 人", labelWidth: 68);
             }
             if (AtlasTextLayout.Button(
                     "查看与管理宗门记忆",

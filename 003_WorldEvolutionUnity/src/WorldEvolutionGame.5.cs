@@ -15,7 +15,7 @@ namespace WorldEvolution.Unity
             var world = World;
             if (world == null) return;
             var province = world.provinces == null
-                ? null : world.provinces.FirstOrDefault(p => p.id == country.capitalId);
+                ? null : world.provinces.FirstOrDefault(p => world.cities != null && world.cities.Any(c => c.id == country.capitalCityId && c.provinceId == p.id));
             if (province != null && province.countryId == country.id) {
                 GUILayout.Space(5);
                 AtlasTextLayout.Label("所选地区：" + province.name + " · " + province.resource, _bodyStyle);
@@ -44,9 +44,9 @@ namespace WorldEvolution.Unity
                     " · 补给 " + (primary.supply * 100).ToString("0", CultureInfo.InvariantCulture) + "%", _mutedStyle);
             }
             if (world.wars != null) foreach (var war in world.wars.Where(
-                        w => (w.attackerId == country.id || w.defenderId == country.id) && w.status == "active")) {
+                        w => (w.attackerId == country.id || w.defenderId == country.id))) {
                 var target = world.provinces == null
-                    ? null : world.provinces.FirstOrDefault(p => p.id == war.provinceId);
+                    ? null : world.provinces.FirstOrDefault(p => p.id == war.goalProvinceId);
                 AtlasTextLayout.Label("战争目标：" + (target == null ? "边境地区" : target.name) +
                     " · 战争分数 " + war.attackerWarScore.ToString("0", CultureInfo.InvariantCulture), _bodyStyle);
             }

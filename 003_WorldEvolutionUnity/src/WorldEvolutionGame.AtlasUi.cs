@@ -151,7 +151,7 @@ namespace WorldEvolution.Unity {
             var e=Event.current;
             // Dragging is cancelled whenever no menu is open, the GUI is disabled, or a
             // confirmation is showing, so a drag never outlives its menu.
-            if(_atlasMenu==AtlasMenu.None||!GUI.enabled||_confirmation!=AtlasConfirmation.None){_atlasNavigationDragging=AtlasMenu.None;return;}
+            if(_atlasMenu==AtlasMenu.None||!GUI.enabled||_confirmation!=0){_atlasNavigationDragging=AtlasMenu.None;return;}
             if(_atlasNavigationDragging!=AtlasMenu.None){
                 // The first assignment stores the raw pointer position, then
                 // AtlasNavigationRootRect re-clamps it to the screen and the stored value is

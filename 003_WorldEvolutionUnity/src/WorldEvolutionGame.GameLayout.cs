@@ -544,7 +544,7 @@ namespace WorldEvolution.Unity
                 // Only one modal is shown at a time. This order sets the precedence: a pending
                 // confirmation hides the welcome screen, which hides wallpaper setup, and so on
                 // down to the discard prompt.
-                if (_confirmation != ConfirmAction.None)
+                if (_confirmation != 0)
                     return AtlasModal.Confirmation;
                 if (_atlasWelcomeOpen)
                     return AtlasModal.Welcome;

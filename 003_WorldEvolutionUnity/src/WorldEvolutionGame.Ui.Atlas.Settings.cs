@@ -634,7 +634,7 @@ namespace WorldEvolution.Unity
             {
                 _atlasUiSoundNext.Add((int)_atlasPane);
             }
-            if (AtlasNavigationRoot != AtlasPane.None)
+            if (AtlasNavigationRoot != AtlasMenu.None)
             {
                 // Key ranges keep the sources apart: pane values as they are, navigation root from
                 // 1000, paired menus at 1002, modals from 2000, the log at 3000. The same enum

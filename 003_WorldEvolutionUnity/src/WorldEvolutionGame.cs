@@ -489,7 +489,7 @@ namespace WorldEvolution.Unity
         private float _atlasHistoryRequestTime = float.NegativeInfinity;
         private GUIStyle _atlasChronicleCardStyle;
         private GUIStyle _atlasHistoryTickStyle;
-        private AtlasLogWindowState _atlasDraggingLogWindow = AtlasLogWindowState.None;
+        private AtlasLogWindowState _atlasDraggingLogWindow = null;
     private Vector2 _atlasLogDragOffset;
     private float _atlasLogContentWidth;
     private GUIStyle _atlasLogTextSource;

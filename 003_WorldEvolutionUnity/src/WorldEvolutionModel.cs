@@ -342,8 +342,8 @@ namespace WorldEvolution.Unity
         public int lastMovedAtDay;
         public bool hasMapPosition;
         public bool isTraveling;
-        public double mapX;
-        public double mapY;
+        public float mapX;
+        public float mapY;
         public double movementSpeed;
         public int travelToProvinceId;
         public int travelRouteIndex;
