@@ -374,6 +374,10 @@ namespace WorldEvolution.Unity
         /// </summary>
         private static readonly int[] AtlasSectTabSections = { 0, 1, 5, 2, 3 };
         private static readonly string[] AtlasSettingsTabs = { "桌面", "显示", "声音", "联系我们" };
+        private const int AtlasSettingsDesktopSection = 0;
+        private const int AtlasSettingsDisplaySection = 1;
+        private const int AtlasSettingsAudioSection = 2;
+        private const int AtlasSettingsContactSection = 3;
         private static readonly string[] AtlasDatePositions = { "左上", "右上", "左下", "右下", "隐藏" };
         private static readonly string[] AtlasWorldTabs = { "概览", "宗门", "修士", "灵境", "灵宝" };
 
