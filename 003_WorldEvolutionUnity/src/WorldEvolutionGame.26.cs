@@ -462,6 +462,49 @@ namespace WorldEvolution.Unity
             public float zoomBand = 1;
         }
 
+        private sealed class CountryNameScreen
+        {
+            public CountryData country;
+            public CountryNameLayout layout;
+            public Rect rect;
+        }
+
+        /// <summary>Ink size and centre offset of a country name measured at a 100-point font.</summary>
+        private sealed class CountryNameMetrics
+        {
+            public Vector2 size;
+            public Vector2 offset;
+        }
+
+        private struct CountryLabelDistance
+        {
+            public int cell;
+            public float distance;
+        }
+
+        private sealed class MapCityMarker
+        {
+            public CityData city;
+            public ProvinceData province;
+            public Vector2 point;
+            public bool capital;
+            public bool visible;
+            public float opacity;
+        }
+
+        private sealed class MapNameDraw
+        {
+            public Rect rect;
+            public string text;
+            public GUIStyle style;
+            public Font font;
+            public int fontSize;
+            public FontStyle fontStyle;
+            public Color ink;
+            public float opacity;
+            public bool country;
+        }
+
         private sealed class CountryLabelDistanceComparer : IComparer<CountryLabelDistance>
         {
             internal static readonly CountryLabelDistanceComparer Instance = new();
