@@ -309,6 +309,20 @@ namespace WorldEvolution.Unity
         /// </summary>
         private void ResetAtlasEventBulletinOnFocus(bool focused){_atlasEventBulletinHasFocus=focused;if(focused)return;_atlasEventBulletinHovered=false;_atlasEventBulletinPressedEvent=null;_atlasEventBulletinPressedWorldId=null;}
         /// <summary>
+        /// Feeds the live world's new events to the bulletin each frame. Followed sects and people
+        /// raise an event's priority. The shown entry keeps its reading time while the bulletin
+        /// cannot be seen, is hovered, or the window has lost focus.
+        /// </summary>
+        private void UpdateAtlasEventBulletin()
+        {
+            double now = Time.realtimeSinceStartup;
+            _atlasEventBulletin.Synchronize(_wallpaperMode ? null : World,
+                id => _atlasFollowedCountries.Contains(id), id => _cultFollowedPeople.Contains(id), now);
+            bool frozen = !AtlasEventBulletinContextVisible || _atlasEventBulletinHovered || !_atlasEventBulletinHasFocus
+                || (_atlasEventBulletin.Current != null && AtlasEventBulletinOccluded);
+            _atlasEventBulletin.Update(now, frozen);
+        }
+        /// <summary>
         /// Styles are rebuilt when the font changes, not just on first use. The date style copies
         /// the text style and then sets a smaller size.
         /// </summary>
