@@ -245,6 +245,52 @@ namespace WorldEvolution.Unity
         }
 
         /// <summary>
+        /// Draws the Atlas map full-screen under its own GUI scale of _atlasMapPresentationScale
+        /// screen pixels per unit, so the rendered viewport matches the screen; _atlasMapToUi
+        /// takes map points back to UI units for the overlay hit tests. Pointer input goes to the
+        /// map editor first, then to army, battle and treasure markers, then to panning, zooming
+        /// and cell selection. Places appear once the map entry reaches them and units once it
+        /// has finished.
+        /// </summary>
+        private void DrawAtlasMapPresentation(WorldData world)
+        {
+            float scale = _atlasMapPresentationScale;
+            _atlasMapToUi = scale * _atlasWidth / Screen.width;
+            Rect mapRect = new Rect(0f, 0f, Screen.width / scale, Screen.height / scale);
+            Matrix4x4 oldMatrix = GUI.matrix;
+            GUI.matrix = Matrix4x4.Scale(new Vector3(scale, scale, 1f));
+            try
+            {
+                if (!HandleAtlasMapEditingInput(mapRect, world) && !HandleAtlasArmyInput(mapRect, world))
+                    HandleMapInput(mapRect, world, new Rect());
+                if (_atlasScrollPresentation && EnsureMapScrollArtwork()) DrawScrollMapTexture(mapRect);
+                else DrawMapTexture(mapRect);
+                DrawAtlasMapAuthoredOverlay(mapRect, world);
+                BeginMapNameLayer();
+                if (AtlasMapShowPlaces)
+                {
+                    // Names exist only on the territory layer.
+                    if (_mapLayer == 0 && _atlasShowNames) DrawCountryLabels(mapRect, world);
+                    if (_atlasShowCities) DrawCityMarkers(mapRect, world);
+                }
+                bool blockingHoverVisible = AtlasMapShowUnits && MapMilitaryOverlay.Draw(world, mapRect,
+                    cell => MapCellToScreen(cell, mapRect, world), MapZoom, _selectedId, _selectedProvinceId,
+                    _tab == 2 && _historyFrame != null, _white, _mapLabelBounds, !AtlasMapEditing,
+                    army => ArmyScreenPosition(army, mapRect, world), _atlasSelectedArmyId, true,
+                    _atlasShowMilitary, _monthPlayback, _atlasShowCities);
+                DrawMapNameLayer(mapRect);
+                DrawAtlasSelectionMotion(mapRect, world);
+                DrawAtlasMapEditingOverlay(mapRect, world);
+                DrawAtlasMapEntryMotion(mapRect, world);
+                if (!blockingHoverVisible && !AtlasMapEditing && AtlasMapShowPlaces) DrawMapHoverTooltip(mapRect, world, new Rect());
+            }
+            finally
+            {
+                GUI.matrix = oldMatrix;
+            }
+        }
+
+        /// <summary>
         /// Click handling for treasure, battle and army markers. A marker is chosen on MouseDown
         /// and acted on at MouseUp, and only if the pointer stayed within 6 px, the world key is
         /// unchanged and the same marker is still under the pointer. Returns true when the event
