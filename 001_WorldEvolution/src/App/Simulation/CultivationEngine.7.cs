@@ -242,8 +242,8 @@ public static partial class CultivationEngine
                     .Where(c => !double.IsInfinity(c.Cost))
                     .OrderByDescending(c => 400 / (c.Cost + 150) + c.Person.Realm * 5 +
                         (c.Person.Career.Any(text => text.Contains("秘境") || text.Contains("遗藏")) ? 8 : 0) +
-                        (w.ActiveWars.Any(wr => wr.AttackerCountryId == c.Person.CountryId ||
-                            wr.DefenderCountryId == c.Person.CountryId) ? -18 : 0))
+                        (w.Wars.Any(wr => wr.AttackerId == c.Person.CountryId ||
+                            wr.DefenderId == c.Person.CountryId) ? -18 : 0))
                     .ThenBy(c => c.Person.Id)
                     .ToArray();
                 foreach (var candidate in candidates)
@@ -346,7 +346,7 @@ public static partial class CultivationEngine
             if (!realm.OpeningAnnounced)
             {
                 realm.OpeningAnnounced = true;
-                AddEvent(w, events, WorldEventType.SectPath,
+                AddEvent(w, events, WorldEventType.SecretRealm,
                     w.Provinces.First(p => p.Id == realm.ProvinceId).CountryId, null,
                     realm.Name + "正式开启，抵达的修士开始分批探索。",
                     realm.ProvinceId, null, "Opening", null, realm.Id, realm.Scale);
@@ -412,7 +412,7 @@ public static partial class CultivationEngine
         }
         var text = $"{actor.Name}在{realm.Name}{(major ? "悟得一段传承" : "取得修炼机缘")}，修为增加{gain}{(harmHealth > 0 ? "，负伤退出。" : "，结束探索。")}";
         actor.Career.Add($"{w.Year}年{w.Month}月：{text}");
-        AddEvent(w, events, WorldEventType.SectPath, actor.CountryId, null, text,
+        AddEvent(w, events, WorldEventType.SecretRealm, actor.CountryId, null, text,
             realm.ProvinceId, actor.Id, "Reward", null, realm.Id, realm.Scale);
         TryDiscoverSectTechnique(w, realm, actor, events);
         ReturnFromOpportunity(w, realm, actor);
@@ -434,7 +434,7 @@ public static partial class CultivationEngine
         }
         realm.SelectedIds.Clear();
         realm.Explorers.Clear();
-        AddEvent(w, events, WorldEventType.SectPath,
+        AddEvent(w, events, WorldEventType.SecretRealm,
             w.Provinces.First(p => p.Id == realm.ProvinceId).CountryId, null,
             realm.Name + "结束：" + realm.Result, realm.ProvinceId, null,
             "Closure", null, realm.Id, realm.Scale);
@@ -484,6 +484,8 @@ public static partial class CultivationEngine
             }
             var country = w.GetCountry(person.CountryId);
             var province = provinces[person.CurrentProvinceId];
+            foreach (var wound in person.Wounds.Where(wound => wound.SeverityMilestone < MedicalCatalog.RecoveredMilestone))
+                wound.SeverityMilestone++;
             if (person.Health < 100)
             {
                 // Healing is 5 points a month when the sect treasury is positive, otherwise 2.
@@ -516,6 +518,7 @@ public static partial class CultivationEngine
                 else
                 {
                     person.Health -= 25 + random.Next(21);
+                    person.Wounds.Add(new CultivatorWound());
                     AddEvent(w, events, WorldEventType.Cultivation, person.CountryId, null, person.Name + "突破失败，受伤闭关。", person.CurrentProvinceId, person.Id);
                     // A failed breakthrough costs 25–45 health and can kill.
                     if (person.Health <= 0) { Die(w, person, "突破反噬", events); continue; }
