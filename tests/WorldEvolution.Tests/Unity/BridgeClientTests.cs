@@ -4,6 +4,7 @@ using WorldEvolution.App.AI;
 using WorldEvolution.App.Simulation;
 using WorldEvolution.Bridge;
 using Unity = unity::WorldEvolution.Unity;
+using Xunit;
 
 namespace WorldEvolution.Tests.Unity;
 

@@ -2,6 +2,7 @@ extern alias unity;
 using System.Diagnostics;
 using UnityEngine;
 using Unity = unity::WorldEvolution.Unity;
+using Xunit;
 
 namespace WorldEvolution.Tests.Unity;
 

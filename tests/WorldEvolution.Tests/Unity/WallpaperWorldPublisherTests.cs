@@ -1,6 +1,7 @@
 extern alias unity;
 using UnityEngine;
 using Unity = unity::WorldEvolution.Unity;
+using Xunit;
 
 namespace WorldEvolution.Tests.Unity;
 
