@@ -3,7 +3,7 @@ using System.Text.Json;
 using WorldEvolution.App.AI;
 using WorldEvolution.App.Simulation;
 using WorldEvolution.Bridge;
-using Unity = unity::WorldEvolution.Unity;
+using Game = unity::WorldEvolution.Unity;
 using Xunit;
 
 namespace WorldEvolution.Tests.Unity;
@@ -24,7 +24,7 @@ public class BridgeClientTests
     {
         var world = CultivationEngine.CreateNew(7, "", 10, "random", "small");
         var stream = new WorldSnapshotStream();
-        var client = new Unity.BridgeClient();
+        var client = new Game.BridgeClient();
         var first = client.ReadLine(Push(stream, world)).snapshot.world;
         var cell = Array.FindIndex(world.Cells, owner => owner > 0);
         var owner = world.Countries.First(country => country.Id != world.Cells[cell]).Id;
@@ -45,7 +45,7 @@ public class BridgeClientTests
     [Fact]
     public void CommandLeavesUnsetFieldsOut()
     {
-        var line = JsonDocument.Parse(Unity.BridgeClient.CommandLine("3", new Unity.BridgeCommand { cmd = "historyAt", elapsedMonth = 0 })).RootElement;
+        var line = JsonDocument.Parse(Game.BridgeClient.CommandLine("3", new Game.BridgeCommand { cmd = "historyAt", elapsedMonth = 0 })).RootElement;
 
         Assert.Equal("3", line.GetProperty("id").GetString());
         Assert.Equal(0, line.GetProperty("elapsedMonth").GetInt32());

@@ -1,7 +1,7 @@
 extern alias unity;
 using System.Diagnostics;
 using UnityEngine;
-using Unity = unity::WorldEvolution.Unity;
+using Game = unity::WorldEvolution.Unity;
 using Xunit;
 
 namespace WorldEvolution.Tests.Unity;
@@ -10,21 +10,21 @@ namespace WorldEvolution.Tests.Unity;
 public class DesktopHostTests
 {
     static Process StartHost() => Process.Start(new ProcessStartInfo("dotnet",
-        [Path.Combine(AppContext.BaseDirectory, "DesktopHost.dll"), "--wallpaper-pipe", Unity.DesktopHostClient.ResolvePipeName()])
+        [Path.Combine(AppContext.BaseDirectory, "DesktopHost.dll"), "--wallpaper-pipe", Game.DesktopHostClient.ResolvePipeName()])
     { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true })!;
 
     [Fact]
     public void StatusMessageReadsIntoHostStatus()
     {
         using var host = StartHost();
-        using var client = new Unity.DesktopHostClient(false);
+        using var client = new Game.DesktopHostClient(false);
         try
         {
             client.Start();
             string json = null;
             Assert.True(SpinWait.SpinUntil(() => client.TryRead(out json), 20000));
 
-            var status = JsonUtility.FromJson<Unity.HostStatus>(json);
+            var status = JsonUtility.FromJson<Game.HostStatus>(json);
 
             Assert.False(status.visible);
             Assert.True(status.monitors[0].primary);
