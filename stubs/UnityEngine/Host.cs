@@ -73,7 +73,7 @@ namespace UnityEngine.Hosting
         public static void RunGUI(Action onGUI, Event e)
         {
             bool layout = e.rawType == EventType.Layout, repaint = e.rawType == EventType.Repaint;
-            int target = InputTarget(e);
+            int? target = InputTarget(e);
             _drawing = new List<DrawnControl>();
             _names = new Dictionary<string, int>();
             Queued.Clear();
@@ -85,7 +85,7 @@ namespace UnityEngine.Hosting
             Event.current = e;
             try
             {
-                e._suppressed = target != MainTarget;
+                e._suppressed = target != null && target != MainTarget;
                 onGUI();
                 GUILayoutUtility.EndAllRoots();
                 GUIClip.Reset();
@@ -97,7 +97,7 @@ namespace UnityEngine.Hosting
                     GUIClip.Reset();
                     GUI.Record("window", window.Rect, window.Title);
                     windows.Add((window.Id, GUIClip.ScreenRect(window.Rect), window.Modal));
-                    e._suppressed = target != window.Id;
+                    e._suppressed = target != null && target != window.Id;
                     GUIClip.Push(window.Rect, Vector2.zero);
                     GUILayoutUtility.BeginRoot(new Rect(0, 0, window.Rect.width, window.Rect.height));
                     window.Function(window.Id);
@@ -119,15 +119,15 @@ namespace UnityEngine.Hosting
         }
 
         // Which window an input event belongs to: a modal window takes all input; else the topmost window under the mouse;
-        // a drag or release while a control holds the mouse goes to everyone.
-        static int InputTarget(Event e)
+        // a drag or release while a control holds the mouse, and every other event, goes to everyone (null).
+        static int? InputTarget(Event e)
         {
             bool mouse = e.rawType == EventType.MouseDown || e.rawType == EventType.MouseUp || e.rawType == EventType.MouseDrag
                 || e.rawType == EventType.MouseMove || e.rawType == EventType.ScrollWheel;
             bool key = e.rawType == EventType.KeyDown || e.rawType == EventType.KeyUp;
-            if (!mouse && !key) return MainTarget;
+            if (!mouse && !key) return null;
             for (int i = _lastWindows.Count - 1; i >= 0; i--) if (_lastWindows[i].modal) return _lastWindows[i].id;
-            if (key || GUIUtility.hotControl != 0 && (e.rawType == EventType.MouseUp || e.rawType == EventType.MouseDrag)) return MainTarget;
+            if (key || GUIUtility.hotControl != 0 && (e.rawType == EventType.MouseUp || e.rawType == EventType.MouseDrag)) return null;
             for (int i = _lastWindows.Count - 1; i >= 0; i--) if (_lastWindows[i].screenRect.Contains(e.screenMousePosition)) return _lastWindows[i].id;
             return MainTarget;
         }
