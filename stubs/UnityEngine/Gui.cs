@@ -709,7 +709,8 @@ namespace UnityEngine
             }
         }
 
-        static readonly List<Group> Roots = new List<Group>();
+        static readonly Dictionary<int, List<Group>> RootsByScope = new Dictionary<int, List<Group>>();
+        static List<Group> Roots = new List<Group>();
         static readonly Stack<Group> Open = new Stack<Group>();
         static readonly Stack<int> RootDepths = new Stack<int>();
         static int _rootCursor;
@@ -721,11 +722,19 @@ namespace UnityEngine
         /// <summary>Called by the host before each OnGUI call: a Layout event starts a fresh record, other events replay it.</summary>
         internal static void BeginPass(bool layout)
         {
-            if (layout) Roots.Clear();
+            if (layout) RootsByScope.Clear();
             Open.Clear();
             RootDepths.Clear();
             _rootCursor = 0;
             _lastRect = new Rect(0, 0, 1, 1);
+        }
+
+        /// <summary>Main content and each window keep their own roots, so windows opened or closed in an event pass
+        /// do not shift the others.</summary>
+        internal static void BeginScope(int scope)
+        {
+            if (!RootsByScope.TryGetValue(scope, out Roots)) RootsByScope[scope] = Roots = new List<Group>();
+            _rootCursor = 0;
         }
 
         internal static void BeginRoot(Rect area)

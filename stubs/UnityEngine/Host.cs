@@ -36,6 +36,7 @@ namespace UnityEngine.Hosting
         static List<(int id, Rect screenRect, bool modal)> _lastWindows = new List<(int, Rect, bool)>();
         static readonly List<int> FrontRequests = new List<int>();
         const int MainTarget = int.MinValue;
+        static readonly HashSet<int> LayoutWindows = new HashSet<int>();
 
         /// <summary>Where the mouse is, in screen points; every event carries it (hover reads it in Repaint).</summary>
         public static Vector2 MousePosition { get; set; }
@@ -74,6 +75,7 @@ namespace UnityEngine.Hosting
         {
             bool layout = e.rawType == EventType.Layout, repaint = e.rawType == EventType.Repaint;
             int? target = InputTarget(e);
+            if (layout) LayoutWindows.Clear();
             _drawing = new List<DrawnControl>();
             _names = new Dictionary<string, int>();
             Queued.Clear();
@@ -82,6 +84,7 @@ namespace UnityEngine.Hosting
             GUI.ResetState();
             GUI.tooltip = "";
             GUILayoutUtility.BeginPass(layout);
+            GUILayoutUtility.BeginScope(MainTarget);
             Event.current = e;
             try
             {
@@ -92,6 +95,10 @@ namespace UnityEngine.Hosting
                 var windows = new List<(int, Rect, bool)>();
                 foreach (Window window in Ordered())
                 {
+                    // As in Unity, a window that the frame's Layout event did not see (opened by this event) waits for the next frame.
+                    if (layout) LayoutWindows.Add(window.Id);
+                    else if (!LayoutWindows.Contains(window.Id)) continue;
+                    GUILayoutUtility.BeginScope(window.Id);
                     GUI.matrix = window.Matrix; GUI.color = window.Color; GUI.contentColor = window.ContentColor;
                     GUI.backgroundColor = window.BackgroundColor; GUI.enabled = window.Enabled; GUI.skin = window.Skin;
                     GUIClip.Reset();
