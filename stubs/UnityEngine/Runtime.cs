@@ -233,6 +233,11 @@ namespace UnityEngine
                 string file = Find(path, ".ttf", ".otf");
                 if (file != null) loaded = Font.FromFile(file);
             }
+            else if (typeof(T) == typeof(Shader))
+            {
+                // A shader source file stands for the compiled shader; nothing runs it (Material.SetPass reports no pass).
+                if (Find(path, ".shader") != null) loaded = new Shader();
+            }
             else if (typeof(T) == typeof(AudioClip))
             {
                 string file = Find(path, ".wav", ".ogg", ".mp3");

@@ -1,0 +1,1 @@
+Shader "WorldEvolution/CultivationAtlas" { SubShader { Pass { } } }
