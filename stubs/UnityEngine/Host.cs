@@ -36,6 +36,7 @@ namespace UnityEngine.Hosting
         static List<(int id, Rect screenRect, bool modal)> _lastWindows = new List<(int, Rect, bool)>();
         static readonly List<int> FrontRequests = new List<int>();
         const int MainTarget = int.MinValue;
+        static readonly HashSet<int> LayoutWindows = new HashSet<int>();
 
         /// <summary>Where the mouse is, in screen points; every event carries it (hover reads it in Repaint).</summary>
         public static Vector2 MousePosition { get; set; }
@@ -73,7 +74,8 @@ namespace UnityEngine.Hosting
         public static void RunGUI(Action onGUI, Event e)
         {
             bool layout = e.rawType == EventType.Layout, repaint = e.rawType == EventType.Repaint;
-            int target = InputTarget(e);
+            int? target = InputTarget(e);
+            if (layout) LayoutWindows.Clear();
             _drawing = new List<DrawnControl>();
             _names = new Dictionary<string, int>();
             Queued.Clear();
@@ -82,22 +84,27 @@ namespace UnityEngine.Hosting
             GUI.ResetState();
             GUI.tooltip = "";
             GUILayoutUtility.BeginPass(layout);
+            GUILayoutUtility.BeginScope(MainTarget);
             Event.current = e;
             try
             {
-                e._suppressed = target != MainTarget;
+                e._suppressed = target != null && target != MainTarget;
                 onGUI();
                 GUILayoutUtility.EndAllRoots();
                 GUIClip.Reset();
                 var windows = new List<(int, Rect, bool)>();
                 foreach (Window window in Ordered())
                 {
+                    // As in Unity, a window that the frame's Layout event did not see (opened by this event) waits for the next frame.
+                    if (layout) LayoutWindows.Add(window.Id);
+                    else if (!LayoutWindows.Contains(window.Id)) continue;
+                    GUILayoutUtility.BeginScope(window.Id);
                     GUI.matrix = window.Matrix; GUI.color = window.Color; GUI.contentColor = window.ContentColor;
                     GUI.backgroundColor = window.BackgroundColor; GUI.enabled = window.Enabled; GUI.skin = window.Skin;
                     GUIClip.Reset();
                     GUI.Record("window", window.Rect, window.Title);
                     windows.Add((window.Id, GUIClip.ScreenRect(window.Rect), window.Modal));
-                    e._suppressed = target != window.Id;
+                    e._suppressed = target != null && target != window.Id;
                     GUIClip.Push(window.Rect, Vector2.zero);
                     GUILayoutUtility.BeginRoot(new Rect(0, 0, window.Rect.width, window.Rect.height));
                     window.Function(window.Id);
@@ -119,15 +126,15 @@ namespace UnityEngine.Hosting
         }
 
         // Which window an input event belongs to: a modal window takes all input; else the topmost window under the mouse;
-        // a drag or release while a control holds the mouse goes to everyone.
-        static int InputTarget(Event e)
+        // a drag or release while a control holds the mouse, and every other event, goes to everyone (null).
+        static int? InputTarget(Event e)
         {
             bool mouse = e.rawType == EventType.MouseDown || e.rawType == EventType.MouseUp || e.rawType == EventType.MouseDrag
                 || e.rawType == EventType.MouseMove || e.rawType == EventType.ScrollWheel;
             bool key = e.rawType == EventType.KeyDown || e.rawType == EventType.KeyUp;
-            if (!mouse && !key) return MainTarget;
+            if (!mouse && !key) return null;
             for (int i = _lastWindows.Count - 1; i >= 0; i--) if (_lastWindows[i].modal) return _lastWindows[i].id;
-            if (key || GUIUtility.hotControl != 0 && (e.rawType == EventType.MouseUp || e.rawType == EventType.MouseDrag)) return MainTarget;
+            if (key || GUIUtility.hotControl != 0 && (e.rawType == EventType.MouseUp || e.rawType == EventType.MouseDrag)) return null;
             for (int i = _lastWindows.Count - 1; i >= 0; i--) if (_lastWindows[i].screenRect.Contains(e.screenMousePosition)) return _lastWindows[i].id;
             return MainTarget;
         }
