@@ -301,13 +301,27 @@ namespace WorldEvolution.Unity
         /// The bulletin counts as hidden when any visible window or the log overlaps its bar. With
         /// no window list, the single non-map pane is checked instead.
         /// </summary>
-        private bool AtlasEventBulletinOccluded{get{Rect bar=AtlasEventBulletinRect;foreach(AtlasWindowState w in _atlasWindows)if(AtlasWindowVisible(w.pane)&&AtlasWindowRect(w.pane).Overlaps(bar))return true;if(_atlasWindows.Count==0&&_atlasPane!=AtlasPane.Map&&AtlasWindowVisible(_atlasPane)&&AtlasWindowRect(_atlasPane).Overlaps(bar))return true;return AtlasLogIsVisible&&AtlasLogRect.Overlaps(bar);}}
+        private bool AtlasEventBulletinOccluded{get{Rect bar=AtlasEventBulletinRect;foreach(AtlasWindowState w in _atlasWindows)if(AtlasWindowVisible(w.pane)&&AtlasWindowRect(w.pane).Overlaps(bar))return true;if(_atlasWindows.Count==0&&_atlasPane!=AtlasPane.None&&AtlasWindowVisible(_atlasPane)&&AtlasWindowRect(_atlasPane).Overlaps(bar))return true;return AtlasLogIsVisible&&AtlasLogRect.Overlaps(bar);}}
         private bool AtlasEventBulletinVisible=>AtlasEventBulletinContextVisible&&_atlasEventBulletin.Current!=null&&!AtlasEventBulletinOccluded;
         /// <summary>
         /// Losing focus drops hover and any pending press, so a release after refocus cannot open
         /// an event.
         /// </summary>
         private void ResetAtlasEventBulletinOnFocus(bool focused){_atlasEventBulletinHasFocus=focused;if(focused)return;_atlasEventBulletinHovered=false;_atlasEventBulletinPressedEvent=null;_atlasEventBulletinPressedWorldId=null;}
+        /// <summary>
+        /// Feeds the live world's new events to the bulletin each frame. Followed sects and people
+        /// raise an event's priority. The shown entry keeps its reading time while the bulletin
+        /// cannot be seen, is hovered, or the window has lost focus.
+        /// </summary>
+        private void UpdateAtlasEventBulletin()
+        {
+            double now = Time.realtimeSinceStartup;
+            _atlasEventBulletin.Synchronize(_wallpaperMode ? null : World,
+                id => _atlasFollowedCountries.Contains(id), id => _cultFollowedPeople.Contains(id), now);
+            bool frozen = !AtlasEventBulletinContextVisible || _atlasEventBulletinHovered || !_atlasEventBulletinHasFocus
+                || (_atlasEventBulletin.Current != null && AtlasEventBulletinOccluded);
+            _atlasEventBulletin.Update(now, frozen);
+        }
         /// <summary>
         /// Styles are rebuilt when the font changes, not just on first use. The date style copies
         /// the text style and then sets a smaller size.

@@ -374,6 +374,10 @@ namespace WorldEvolution.Unity
         /// </summary>
         private static readonly int[] AtlasSectTabSections = { 0, 1, 5, 2, 3 };
         private static readonly string[] AtlasSettingsTabs = { "桌面", "显示", "声音", "联系我们" };
+        private const int AtlasSettingsDesktopSection = 0;
+        private const int AtlasSettingsDisplaySection = 1;
+        private const int AtlasSettingsAudioSection = 2;
+        private const int AtlasSettingsContactSection = 3;
         private static readonly string[] AtlasDatePositions = { "左上", "右上", "左下", "右下", "隐藏" };
         private static readonly string[] AtlasWorldTabs = { "概览", "宗门", "修士", "灵境", "灵宝" };
 
@@ -456,6 +460,49 @@ namespace WorldEvolution.Unity
             public Vector2 center;
             public Rect overviewBounds;
             public float zoomBand = 1;
+        }
+
+        private sealed class CountryNameScreen
+        {
+            public CountryData country;
+            public CountryNameLayout layout;
+            public Rect rect;
+        }
+
+        /// <summary>Ink size and centre offset of a country name measured at a 100-point font.</summary>
+        private sealed class CountryNameMetrics
+        {
+            public Vector2 size;
+            public Vector2 offset;
+        }
+
+        private struct CountryLabelDistance
+        {
+            public int cell;
+            public float distance;
+        }
+
+        private sealed class MapCityMarker
+        {
+            public CityData city;
+            public ProvinceData province;
+            public Vector2 point;
+            public bool capital;
+            public bool visible;
+            public float opacity;
+        }
+
+        private sealed class MapNameDraw
+        {
+            public Rect rect;
+            public string text;
+            public GUIStyle style;
+            public Font font;
+            public int fontSize;
+            public FontStyle fontStyle;
+            public Color ink;
+            public float opacity;
+            public bool country;
         }
 
         private sealed class CountryLabelDistanceComparer : IComparer<CountryLabelDistance>
