@@ -607,12 +607,15 @@ namespace UnityEngine
     /// root (area, window or the screen) the rects are solved; later events of the frame hand out those rects in the same order.</summary>
     public static class GUILayoutUtility
     {
+        // Sizes are solved one axis at a time (0 = x, 1 = y): widths first, then heights, so wrapped text is measured at its width.
         internal class Entry
         {
-            public float minWidth, minHeight, fixedWidth = -1, fixedHeight = -1;
-            public bool stretchWidth, stretchHeight;
+            public readonly float[] min = new float[2], fixedSize = { -1, -1 };
+            public readonly bool[] stretch = new bool[2];
             public RectOffset margin = new RectOffset();
             public Rect rect = new Rect(0, 0, 1, 1);
+            public GUIContent wrapped;
+            public GUIStyle wrappedStyle;
 
             public void Apply(GUILayoutOption[] options)
             {
@@ -620,18 +623,27 @@ namespace UnityEngine
                 foreach (GUILayoutOption option in options)
                     switch (option.kind)
                     {
-                        case GUILayoutOption.Kind.Width: fixedWidth = option.value; stretchWidth = false; break;
-                        case GUILayoutOption.Kind.Height: fixedHeight = option.value; stretchHeight = false; break;
-                        case GUILayoutOption.Kind.MinWidth: minWidth = MathF.Max(minWidth, option.value); break;
-                        case GUILayoutOption.Kind.MinHeight: minHeight = MathF.Max(minHeight, option.value); break;
-                        case GUILayoutOption.Kind.ExpandWidth: stretchWidth = option.value > 0; break;
-                        case GUILayoutOption.Kind.ExpandHeight: stretchHeight = option.value > 0; break;
+                        case GUILayoutOption.Kind.Width: fixedSize[0] = option.value; stretch[0] = false; break;
+                        case GUILayoutOption.Kind.Height: fixedSize[1] = option.value; stretch[1] = false; break;
+                        case GUILayoutOption.Kind.MinWidth: min[0] = MathF.Max(min[0], option.value); break;
+                        case GUILayoutOption.Kind.MinHeight: min[1] = MathF.Max(min[1], option.value); break;
+                        case GUILayoutOption.Kind.ExpandWidth: stretch[0] = option.value > 0; break;
+                        case GUILayoutOption.Kind.ExpandHeight: stretch[1] = option.value > 0; break;
                     }
             }
-            public float Width => fixedWidth >= 0 ? fixedWidth : minWidth;
-            public float Height => fixedHeight >= 0 ? fixedHeight : minHeight;
-            public virtual void Measure() { }
-            public virtual void Place(Rect area) { rect = area; }
+            public float Size(int axis) => fixedSize[axis] >= 0 ? fixedSize[axis] : min[axis];
+            public float Margin(int axis) => axis == 0 ? margin.horizontal : margin.vertical;
+            public float MarginBefore(int axis) => axis == 0 ? margin.left : margin.top;
+            public bool Stretches(int axis) => stretch[axis] && fixedSize[axis] < 0;
+            public virtual void Measure(int axis)
+            {
+                if (axis == 1 && wrapped != null) min[1] = MathF.Max(min[1], wrappedStyle.CalcHeight(wrapped, rect.width));
+            }
+            public virtual void Place(int axis, float position, float size)
+            {
+                if (axis == 0) { rect.x = position; rect.width = size; }
+                else { rect.y = position; rect.height = size; }
+            }
         }
 
         internal class Group : Entry
@@ -640,71 +652,66 @@ namespace UnityEngine
             public RectOffset padding = new RectOffset();
             public readonly List<Entry> entries = new List<Entry>();
             public int cursor;
-            public bool explicitWidth, explicitHeight;
+            public readonly bool[] explicitStretch = new bool[2];
 
-            public override void Measure()
+            int Along => vertical ? 1 : 0;
+            float Padding(int axis) => axis == 0 ? padding.horizontal : padding.vertical;
+            float PaddingBefore(int axis) => axis == 0 ? padding.left : padding.top;
+
+            public override void Measure(int axis)
             {
-                foreach (Entry entry in entries) entry.Measure();
+                foreach (Entry entry in entries) entry.Measure(axis);
                 if (scroll)
                 {
                     // A scroll view asks little of its parent and stretches; its content is measured on its own.
-                    if (!explicitWidth) stretchWidth = true;
-                    if (!explicitHeight) stretchHeight = true;
+                    if (!explicitStretch[axis]) stretch[axis] = true;
                     return;
                 }
-                float along = 0, across = 0;
-                bool anyStretchWidth = false, anyStretchHeight = false;
-                for (int i = 0; i < entries.Count; i++)
+                float total = 0;
+                bool anyStretch = false;
+                foreach (Entry entry in entries)
                 {
-                    Entry entry = entries[i];
-                    float width = entry.Width + entry.margin.horizontal, height = entry.Height + entry.margin.vertical;
-                    if (vertical) { along += height; across = MathF.Max(across, width); }
-                    else { along += width; across = MathF.Max(across, height); }
-                    anyStretchWidth |= entry.stretchWidth;
-                    anyStretchHeight |= entry.stretchHeight;
+                    float size = entry.Size(axis) + entry.Margin(axis);
+                    total = axis == Along ? total + size : MathF.Max(total, size);
+                    anyStretch |= entry.stretch[axis];
                 }
-                float contentWidth = (vertical ? across : along) + padding.horizontal, contentHeight = (vertical ? along : across) + padding.vertical;
-                minWidth = MathF.Max(minWidth, contentWidth);
-                minHeight = MathF.Max(minHeight, contentHeight);
-                if (!explicitWidth) stretchWidth = anyStretchWidth;
-                if (!explicitHeight) stretchHeight = anyStretchHeight;
+                min[axis] = MathF.Max(min[axis], total + Padding(axis));
+                if (!explicitStretch[axis]) stretch[axis] = anyStretch;
             }
 
-            public override void Place(Rect area)
+            public override void Place(int axis, float position, float size)
             {
-                rect = area;
+                base.Place(axis, position, size);
                 if (scroll)
                 {
-                    Group content = (Group)entries[0];
-                    content.Place(new Rect(0, 0, MathF.Max(area.width, content.Width), MathF.Max(area.height, content.Height)));
+                    Entry content = entries[0];
+                    content.Place(axis, 0, MathF.Max(size, content.Size(axis)));
                     return;
                 }
-                Rect inner = new Rect(area.x + padding.left, area.y + padding.top, MathF.Max(0, area.width - padding.horizontal), MathF.Max(0, area.height - padding.vertical));
+                float start = position + PaddingBefore(axis), inner = MathF.Max(0, size - Padding(axis));
+                if (axis != Along)
+                {
+                    foreach (Entry entry in entries)
+                    {
+                        float room = inner - entry.Margin(axis);
+                        float length = entry.fixedSize[axis] >= 0 ? entry.fixedSize[axis] : entry.stretch[axis] ? room : MathF.Min(entry.min[axis], room);
+                        entry.Place(axis, start + entry.MarginBefore(axis), MathF.Max(0, length));
+                    }
+                    return;
+                }
                 float used = 0;
                 int stretchers = 0;
                 foreach (Entry entry in entries)
                 {
-                    used += vertical ? entry.Height + entry.margin.vertical : entry.Width + entry.margin.horizontal;
-                    if (vertical ? entry.stretchHeight && entry.fixedHeight < 0 : entry.stretchWidth && entry.fixedWidth < 0) stretchers++;
+                    used += entry.Size(axis) + entry.Margin(axis);
+                    if (entry.Stretches(axis)) stretchers++;
                 }
-                float extra = stretchers > 0 ? MathF.Max(0, (vertical ? inner.height : inner.width) - used) / stretchers : 0;
-                float position = vertical ? inner.y : inner.x;
+                float extra = stretchers > 0 ? MathF.Max(0, inner - used) / stretchers : 0;
                 foreach (Entry entry in entries)
                 {
-                    if (vertical)
-                    {
-                        float height = entry.Height + (entry.stretchHeight && entry.fixedHeight < 0 ? extra : 0);
-                        float width = entry.fixedWidth >= 0 ? entry.fixedWidth : entry.stretchWidth ? inner.width - entry.margin.horizontal : MathF.Min(entry.minWidth, inner.width - entry.margin.horizontal);
-                        entry.Place(new Rect(inner.x + entry.margin.left, position + entry.margin.top, MathF.Max(0, width), height));
-                        position += height + entry.margin.vertical;
-                    }
-                    else
-                    {
-                        float width = entry.Width + (entry.stretchWidth && entry.fixedWidth < 0 ? extra : 0);
-                        float height = entry.fixedHeight >= 0 ? entry.fixedHeight : entry.stretchHeight ? inner.height - entry.margin.vertical : MathF.Min(entry.minHeight, inner.height - entry.margin.vertical);
-                        entry.Place(new Rect(position + entry.margin.left, inner.y + entry.margin.top, width, MathF.Max(0, height)));
-                        position += width + entry.margin.horizontal;
-                    }
+                    float length = entry.Size(axis) + (entry.Stretches(axis) ? extra : 0);
+                    entry.Place(axis, start + entry.MarginBefore(axis), length);
+                    start += length + entry.Margin(axis);
                 }
             }
         }
@@ -758,9 +765,11 @@ namespace UnityEngine
             Group root = Open.Pop();
             if (Event.current != null && Event.current.rawType == EventType.Layout)
             {
-                root.Measure();
                 Rect area = root.rect;
-                root.Place(area);
+                root.Measure(0);
+                root.Place(0, area.x, area.width);
+                root.Measure(1);
+                root.Place(1, area.y, area.height);
             }
         }
 
@@ -801,7 +810,9 @@ namespace UnityEngine
 
         internal static Rect GetRect(float width, float height, GUIStyle style, GUILayoutOption[] options) => Take(() =>
         {
-            var entry = new Entry { minWidth = width, minHeight = height, margin = style.margin, stretchWidth = false, stretchHeight = false };
+            var entry = new Entry { margin = style.margin };
+            entry.min[0] = width;
+            entry.min[1] = height;
             entry.Apply(options);
             return entry;
         });
@@ -809,9 +820,16 @@ namespace UnityEngine
         public static Rect GetRect(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => Take(() =>
         {
             Vector2 size = style.CalcSize(content);
-            var entry = new Entry { minWidth = size.x, minHeight = size.y, margin = style.margin, stretchWidth = style.stretchWidth && style.fixedWidth <= 0, stretchHeight = style.stretchHeight && style.fixedHeight <= 0 };
-            if (style.fixedWidth > 0) entry.fixedWidth = style.fixedWidth;
-            if (style.fixedHeight > 0) entry.fixedHeight = style.fixedHeight;
+            var entry = new Entry { margin = style.margin };
+            // Wrapped text asks for no width of its own; its height follows the width it is given.
+            bool wraps = style.wordWrap && content?.image == null;
+            entry.min[0] = wraps ? style.padding.horizontal : size.x;
+            entry.min[1] = wraps ? 0 : size.y;
+            if (wraps) { entry.wrapped = content; entry.wrappedStyle = style; }
+            entry.stretch[0] = style.stretchWidth && style.fixedWidth <= 0;
+            entry.stretch[1] = style.stretchHeight && style.fixedHeight <= 0;
+            if (style.fixedWidth > 0) entry.fixedSize[0] = style.fixedWidth;
+            if (style.fixedHeight > 0) entry.fixedSize[1] = style.fixedHeight;
             entry.Apply(options);
             return entry;
         });
@@ -821,13 +839,33 @@ namespace UnityEngine
         internal static void Space(float pixels)
         {
             bool vertical = Current.vertical;
-            Take(() => vertical ? new Entry { fixedHeight = pixels, minHeight = pixels } : new Entry { fixedWidth = pixels, minWidth = pixels });
+            Take(() =>
+            {
+                var entry = new Entry();
+                entry.fixedSize[vertical ? 1 : 0] = pixels;
+                return entry;
+            });
         }
 
         internal static void Flexible()
         {
             bool vertical = Current.vertical;
-            Take(() => new Entry { stretchWidth = !vertical, stretchHeight = vertical });
+            Take(() =>
+            {
+                var entry = new Entry();
+                entry.stretch[vertical ? 1 : 0] = true;
+                return entry;
+            });
+        }
+
+        static void Options(Group group, GUILayoutOption[] options)
+        {
+            group.Apply(options);
+            foreach (GUILayoutOption option in options ?? new GUILayoutOption[0])
+            {
+                group.explicitStretch[0] |= option.kind == GUILayoutOption.Kind.Width || option.kind == GUILayoutOption.Kind.ExpandWidth;
+                group.explicitStretch[1] |= option.kind == GUILayoutOption.Kind.Height || option.kind == GUILayoutOption.Kind.ExpandHeight;
+            }
         }
 
         internal static void BeginGroup(bool vertical, GUIStyle style, GUILayoutOption[] options)
@@ -835,13 +873,7 @@ namespace UnityEngine
             Group group = Next(() =>
             {
                 var created = new Group { vertical = vertical, padding = style.padding, margin = style.margin };
-                created.Apply(options);
-                if (options != null)
-                    foreach (GUILayoutOption option in options)
-                    {
-                        created.explicitWidth |= option.kind == GUILayoutOption.Kind.Width || option.kind == GUILayoutOption.Kind.ExpandWidth;
-                        created.explicitHeight |= option.kind == GUILayoutOption.Kind.Height || option.kind == GUILayoutOption.Kind.ExpandHeight;
-                    }
+                Options(created, options);
                 return created;
             });
             group.cursor = 0;
@@ -853,13 +885,8 @@ namespace UnityEngine
         {
             Group scroll = Next(() =>
             {
-                var created = new Group { scroll = true, stretchWidth = true, stretchHeight = true };
-                created.Apply(options);
-                foreach (GUILayoutOption option in options ?? new GUILayoutOption[0])
-                {
-                    created.explicitWidth |= option.kind == GUILayoutOption.Kind.Width || option.kind == GUILayoutOption.Kind.ExpandWidth;
-                    created.explicitHeight |= option.kind == GUILayoutOption.Kind.Height || option.kind == GUILayoutOption.Kind.ExpandHeight;
-                }
+                var created = new Group { scroll = true };
+                Options(created, options);
                 created.entries.Add(new Group { vertical = true });
                 return created;
             });
