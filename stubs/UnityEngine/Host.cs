@@ -26,7 +26,6 @@ namespace UnityEngine.Hosting
         {
             public int Id; public Rect Rect; public GUI.WindowFunction Function; public GUIContent Title; public bool Modal;
             public Matrix4x4 Matrix; public Color Color, ContentColor, BackgroundColor; public bool Enabled; public GUISkin Skin;
-            public Rect ScreenRect;
         }
 
         static List<DrawnControl> _drawing = new List<DrawnControl>();

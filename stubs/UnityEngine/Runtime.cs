@@ -267,7 +267,7 @@ namespace UnityEngine
             for (Type type = info.Type; type != null && type != typeof(object); type = type.BaseType)
                 foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (field.IsNotSerialized || field.IsInitOnly) continue;
+                    if (field.IsDefined(typeof(NonSerializedAttribute)) || field.IsInitOnly) continue;
                     if (!field.IsPublic && field.GetCustomAttribute<SerializeField>() == null) continue;
                     JsonPropertyInfo property = info.CreateJsonPropertyInfo(field.FieldType, field.Name);
                     property.Get = field.GetValue;
