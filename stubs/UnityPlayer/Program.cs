@@ -10,12 +10,12 @@ namespace UnityPlayer
     internal static class Program
     {
         const double FrameSeconds = 1.0 / 30;
-        static volatile bool _inputClosed;
+        static volatile bool _inputClosed, _interrupted;
 
         static int Main(string[] args)
         {
             var player = new Player(Console.Out);
-            Console.CancelKeyPress += (_, e) => { e.Cancel = true; player.Enqueue("quit"); };
+            Console.CancelKeyPress += (_, e) => { e.Cancel = true; _interrupted = true; };
             new Thread(() =>
             {
                 string line;
@@ -29,7 +29,7 @@ namespace UnityPlayer
             {
                 double frameStart = clock.Elapsed.TotalSeconds;
                 player.Frame();
-                if (_inputClosed && player.Idle) Application.Quit();
+                if (_interrupted || _inputClosed && player.Idle) Application.Quit();
                 double rest = FrameSeconds - (clock.Elapsed.TotalSeconds - frameStart);
                 if (rest > 0) Thread.Sleep(TimeSpan.FromSeconds(rest));
             }
