@@ -185,39 +185,13 @@ namespace UnityEngine
 
     public static class ColorUtility
     {
+        /// <summary>#RGB, #RGBA, #RRGGBB or #RRGGBBAA, as the callers' colour fields hold them.</summary>
         public static bool TryParseHtmlString(string htmlString, out Color color)
         {
             color = new Color(1, 1, 1, 1);
             if (string.IsNullOrEmpty(htmlString)) return false;
             string text = htmlString.Trim();
-            if (!text.StartsWith("#"))
-            {
-                switch (text.ToLowerInvariant())
-                {
-                    case "red": color = new Color(1, 0, 0, 1); return true;
-                    case "cyan": color = new Color(0, 1, 1, 1); return true;
-                    case "blue": color = new Color(0, 0, 1, 1); return true;
-                    case "darkblue": color = new Color(0, 0, 160 / 255f, 1); return true;
-                    case "lightblue": color = new Color(173 / 255f, 216 / 255f, 230 / 255f, 1); return true;
-                    case "purple": color = new Color(128 / 255f, 0, 128 / 255f, 1); return true;
-                    case "yellow": color = new Color(1, 1, 0, 1); return true;
-                    case "lime": color = new Color(0, 1, 0, 1); return true;
-                    case "fuchsia": case "magenta": color = new Color(1, 0, 1, 1); return true;
-                    case "white": color = new Color(1, 1, 1, 1); return true;
-                    case "silver": color = new Color(192 / 255f, 192 / 255f, 192 / 255f, 1); return true;
-                    case "grey": case "gray": color = new Color(128 / 255f, 128 / 255f, 128 / 255f, 1); return true;
-                    case "black": color = new Color(0, 0, 0, 1); return true;
-                    case "orange": color = new Color(1, 165 / 255f, 0, 1); return true;
-                    case "brown": color = new Color(165 / 255f, 42 / 255f, 42 / 255f, 1); return true;
-                    case "maroon": color = new Color(128 / 255f, 0, 0, 1); return true;
-                    case "green": color = new Color(0, 128 / 255f, 0, 1); return true;
-                    case "olive": color = new Color(128 / 255f, 128 / 255f, 0, 1); return true;
-                    case "navy": color = new Color(0, 0, 128 / 255f, 1); return true;
-                    case "teal": color = new Color(0, 128 / 255f, 128 / 255f, 1); return true;
-                    case "aqua": color = new Color(0, 1, 1, 1); return true;
-                    default: return false;
-                }
-            }
+            if (!text.StartsWith("#")) return false;
             string hex = text.Substring(1);
             foreach (char c in hex) if (!Uri.IsHexDigit(c)) return false;
             if (hex.Length == 3 || hex.Length == 4)
