@@ -267,6 +267,7 @@ namespace UnityEngine
     public class TextEditor
     {
         public int cursorIndex;
+        internal bool allSelected;
     }
 
     // The GUI coordinate stack: matrix, then groups/clips/scroll views/windows, each an offset and a visible rect.
@@ -465,19 +466,29 @@ namespace UnityEngine
             if (e == null) return text;
             if (e.type == EventType.MouseDown && position.Contains(e.mousePosition))
             {
-                if (enabled) { GUIUtility.keyboardControl = id; ((TextEditor)GUIUtility.GetStateObject(typeof(TextEditor), id)).cursorIndex = text.Length; }
+                if (enabled)
+                {
+                    GUIUtility.keyboardControl = id;
+                    var clicked = (TextEditor)GUIUtility.GetStateObject(typeof(TextEditor), id);
+                    clicked.cursorIndex = text.Length;
+                    clicked.allSelected = false;
+                }
                 e.Use();
                 return text;
             }
             if (e.type != EventType.KeyDown || GUIUtility.keyboardControl != id || !enabled) return text;
-            string edited = text;
-            if (e._typedText != null) edited = text + e._typedText;
-            else if (e.keyCode == KeyCode.Backspace) edited = text.Length > 0 ? text.Substring(0, text.Length - 1) : text;
-            else if ((e.keyCode == KeyCode.Return || e.keyCode == KeyCode.KeypadEnter) && multiline) edited = text + "\n";
-            else if (e.character != '\0' && !char.IsControl(e.character)) edited = text + e.character;
+            var editor = (TextEditor)GUIUtility.GetStateObject(typeof(TextEditor), id);
+            // Ctrl+A selects the whole text; the next edit replaces it.
+            if ((e.control || e.command) && e.keyCode == KeyCode.A) { editor.allSelected = true; e.Use(); return text; }
+            string kept = editor.allSelected ? "" : text, edited;
+            if (e._typedText != null) edited = kept + e._typedText;
+            else if (e.keyCode == KeyCode.Backspace || e.keyCode == KeyCode.Delete && editor.allSelected) edited = editor.allSelected || text.Length == 0 ? kept : text.Substring(0, text.Length - 1);
+            else if ((e.keyCode == KeyCode.Return || e.keyCode == KeyCode.KeypadEnter) && multiline) edited = kept + "\n";
+            else if (e.character != '\0' && !char.IsControl(e.character)) edited = kept + e.character;
             else return text;
             if (maxLength > 0 && edited.Length > maxLength) edited = edited.Substring(0, maxLength);
-            ((TextEditor)GUIUtility.GetStateObject(typeof(TextEditor), id)).cursorIndex = edited.Length;
+            editor.allSelected = false;
+            editor.cursorIndex = edited.Length;
             e.Use();
             return edited;
         }
@@ -634,6 +645,7 @@ namespace UnityEngine
             public float Size(int axis) => fixedSize[axis] >= 0 ? fixedSize[axis] : min[axis];
             public float Margin(int axis) => axis == 0 ? margin.horizontal : margin.vertical;
             public float MarginBefore(int axis) => axis == 0 ? margin.left : margin.top;
+            public float MarginAfter(int axis) => axis == 0 ? margin.right : margin.bottom;
             public bool Stretches(int axis) => stretch[axis] && fixedSize[axis] < 0;
             public virtual void Measure(int axis)
             {
@@ -669,10 +681,11 @@ namespace UnityEngine
                 }
                 float total = 0;
                 bool anyStretch = false;
-                foreach (Entry entry in entries)
+                for (int i = 0; i < entries.Count; i++)
                 {
-                    float size = entry.Size(axis) + entry.Margin(axis);
-                    total = axis == Along ? total + size : MathF.Max(total, size);
+                    Entry entry = entries[i];
+                    if (axis == Along) total += Gap(axis, i) + entry.Size(axis) + (i == entries.Count - 1 ? entry.MarginAfter(axis) : 0);
+                    else total = MathF.Max(total, entry.Size(axis) + entry.Margin(axis));
                     anyStretch |= entry.stretch[axis];
                 }
                 min[axis] = MathF.Max(min[axis], total + Padding(axis));
@@ -701,19 +714,25 @@ namespace UnityEngine
                 }
                 float used = 0;
                 int stretchers = 0;
-                foreach (Entry entry in entries)
+                for (int i = 0; i < entries.Count; i++)
                 {
-                    used += entry.Size(axis) + entry.Margin(axis);
-                    if (entry.Stretches(axis)) stretchers++;
+                    used += Gap(axis, i) + entries[i].Size(axis) + (i == entries.Count - 1 ? entries[i].MarginAfter(axis) : 0);
+                    if (entries[i].Stretches(axis)) stretchers++;
                 }
                 float extra = stretchers > 0 ? MathF.Max(0, inner - used) / stretchers : 0;
-                foreach (Entry entry in entries)
+                for (int i = 0; i < entries.Count; i++)
                 {
+                    Entry entry = entries[i];
                     float length = entry.Size(axis) + (entry.Stretches(axis) ? extra : 0);
-                    entry.Place(axis, start + entry.MarginBefore(axis), length);
-                    start += length + entry.Margin(axis);
+                    start += Gap(axis, i);
+                    entry.Place(axis, start, length);
+                    start += length;
                 }
             }
+
+            // Neighbouring margins along the group overlap: the gap before an entry is the larger of the two.
+            float Gap(int axis, int index) =>
+                index == 0 ? entries[0].MarginBefore(axis) : MathF.Max(entries[index - 1].MarginAfter(axis), entries[index].MarginBefore(axis));
         }
 
         static readonly Dictionary<int, List<Group>> RootsByScope = new Dictionary<int, List<Group>>();
