@@ -189,17 +189,19 @@ namespace UnityEngine.Hosting
         }
         internal static int IdOf(string name) => _names.TryGetValue(name, out int id) || _lastNames.TryGetValue(name, out id) ? id : 0;
 
-        /// <summary>The control of the last frame with this text: an exact match first (interactive kinds before others,
-        /// then the last drawn, which is on top), else the first whose text contains it; null when none.</summary>
+        /// <summary>The control of the last frame with this text: an exact match first, else one whose text contains it;
+        /// among those an enabled interactive control before others, and the last drawn (on top) on a tie; null when none.</summary>
         public static DrawnControl Find(string text)
         {
             DrawnControl best = null;
-            foreach (DrawnControl control in _lastFrame)
-                if (control.Text.Trim() == text && (best == null || control.Interactive || !best.Interactive)) best = control;
-            if (best != null) return best;
-            foreach (DrawnControl control in _lastFrame)
-                if (control.Text.Contains(text) && (best == null || control.Interactive && !best.Interactive)) best = control;
-            return best;
+            int Rank(DrawnControl control) => (control.Interactive ? 2 : 0) + (control.Enabled ? 1 : 0);
+            foreach (bool exact in new[] { true, false })
+            {
+                foreach (DrawnControl control in _lastFrame)
+                    if ((exact ? control.Text.Trim() == text : control.Text.Contains(text)) && (best == null || Rank(control) >= Rank(best))) best = control;
+                if (best != null) return best;
+            }
+            return null;
         }
     }
 
