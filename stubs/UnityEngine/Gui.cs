@@ -61,12 +61,11 @@ namespace UnityEngine
                     return new Vector2(-100000f, -100000f);
                 return GUIClip.ToLocal(_screenMouse);
             }
-            set => _screenMouse = GUIClip.ToScreen(value);
         }
         public Vector2 delta
         {
             get => rawType == EventType.ScrollWheel ? _screenDelta : GUIClip.ToLocal(_screenDelta) - GUIClip.ToLocal(Vector2.zero);
-            set => _screenDelta = value;
+            internal set => _screenDelta = value;
         }
         internal Vector2 screenMousePosition { get => _screenMouse; set => _screenMouse = value; }
 
@@ -79,7 +78,6 @@ namespace UnityEngine
         public string text { get; set; } = "";
         public Texture image { get; set; }
         public string tooltip { get; set; } = "";
-        public GUIContent() { }
         public GUIContent(string text) { this.text = text ?? ""; }
         public GUIContent(string text, string tooltip) { this.text = text ?? ""; this.tooltip = tooltip ?? ""; }
         public GUIContent(Texture image) { this.image = image; }
