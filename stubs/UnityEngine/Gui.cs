@@ -104,7 +104,7 @@ namespace UnityEngine
         public bool richText = true;
         public bool wordWrap;
         public bool stretchWidth = true;
-        public bool stretchHeight;
+        internal bool stretchHeight;
         public float fixedWidth;
         public float fixedHeight;
         public RectOffset border = new RectOffset(), margin = new RectOffset(), padding = new RectOffset(), overflow = new RectOffset();
