@@ -61,12 +61,11 @@ namespace UnityEngine
                     return new Vector2(-100000f, -100000f);
                 return GUIClip.ToLocal(_screenMouse);
             }
-            set => _screenMouse = GUIClip.ToScreen(value);
         }
         public Vector2 delta
         {
             get => rawType == EventType.ScrollWheel ? _screenDelta : GUIClip.ToLocal(_screenDelta) - GUIClip.ToLocal(Vector2.zero);
-            set => _screenDelta = value;
+            internal set => _screenDelta = value;
         }
         internal Vector2 screenMousePosition { get => _screenMouse; set => _screenMouse = value; }
 
@@ -79,7 +78,6 @@ namespace UnityEngine
         public string text { get; set; } = "";
         public Texture image { get; set; }
         public string tooltip { get; set; } = "";
-        public GUIContent() { }
         public GUIContent(string text) { this.text = text ?? ""; }
         public GUIContent(string text, string tooltip) { this.text = text ?? ""; this.tooltip = tooltip ?? ""; }
         public GUIContent(Texture image) { this.image = image; }
@@ -106,7 +104,7 @@ namespace UnityEngine
         public bool richText = true;
         public bool wordWrap;
         public bool stretchWidth = true;
-        public bool stretchHeight;
+        internal bool stretchHeight;
         public float fixedWidth;
         public float fixedHeight;
         public RectOffset border = new RectOffset(), margin = new RectOffset(), padding = new RectOffset(), overflow = new RectOffset();
@@ -267,6 +265,7 @@ namespace UnityEngine
     public class TextEditor
     {
         public int cursorIndex;
+        internal bool allSelected;
     }
 
     // The GUI coordinate stack: matrix, then groups/clips/scroll views/windows, each an offset and a visible rect.
@@ -465,19 +464,29 @@ namespace UnityEngine
             if (e == null) return text;
             if (e.type == EventType.MouseDown && position.Contains(e.mousePosition))
             {
-                if (enabled) { GUIUtility.keyboardControl = id; ((TextEditor)GUIUtility.GetStateObject(typeof(TextEditor), id)).cursorIndex = text.Length; }
+                if (enabled)
+                {
+                    GUIUtility.keyboardControl = id;
+                    var clicked = (TextEditor)GUIUtility.GetStateObject(typeof(TextEditor), id);
+                    clicked.cursorIndex = text.Length;
+                    clicked.allSelected = false;
+                }
                 e.Use();
                 return text;
             }
             if (e.type != EventType.KeyDown || GUIUtility.keyboardControl != id || !enabled) return text;
-            string edited = text;
-            if (e._typedText != null) edited = text + e._typedText;
-            else if (e.keyCode == KeyCode.Backspace) edited = text.Length > 0 ? text.Substring(0, text.Length - 1) : text;
-            else if ((e.keyCode == KeyCode.Return || e.keyCode == KeyCode.KeypadEnter) && multiline) edited = text + "\n";
-            else if (e.character != '\0' && !char.IsControl(e.character)) edited = text + e.character;
+            var editor = (TextEditor)GUIUtility.GetStateObject(typeof(TextEditor), id);
+            // Ctrl+A selects the whole text; the next edit replaces it.
+            if ((e.control || e.command) && e.keyCode == KeyCode.A) { editor.allSelected = true; e.Use(); return text; }
+            string kept = editor.allSelected ? "" : text, edited;
+            if (e._typedText != null) edited = kept + e._typedText;
+            else if (e.keyCode == KeyCode.Backspace || e.keyCode == KeyCode.Delete && editor.allSelected) edited = editor.allSelected || text.Length == 0 ? kept : text.Substring(0, text.Length - 1);
+            else if ((e.keyCode == KeyCode.Return || e.keyCode == KeyCode.KeypadEnter) && multiline) edited = kept + "\n";
+            else if (e.character != '\0' && !char.IsControl(e.character)) edited = kept + e.character;
             else return text;
             if (maxLength > 0 && edited.Length > maxLength) edited = edited.Substring(0, maxLength);
-            ((TextEditor)GUIUtility.GetStateObject(typeof(TextEditor), id)).cursorIndex = edited.Length;
+            editor.allSelected = false;
+            editor.cursorIndex = edited.Length;
             e.Use();
             return edited;
         }
@@ -607,12 +616,15 @@ namespace UnityEngine
     /// root (area, window or the screen) the rects are solved; later events of the frame hand out those rects in the same order.</summary>
     public static class GUILayoutUtility
     {
+        // Sizes are solved one axis at a time (0 = x, 1 = y): widths first, then heights, so wrapped text is measured at its width.
         internal class Entry
         {
-            public float minWidth, minHeight, fixedWidth = -1, fixedHeight = -1;
-            public bool stretchWidth, stretchHeight;
+            public readonly float[] min = new float[2], fixedSize = { -1, -1 };
+            public readonly bool[] stretch = new bool[2];
             public RectOffset margin = new RectOffset();
             public Rect rect = new Rect(0, 0, 1, 1);
+            public GUIContent wrapped;
+            public GUIStyle wrappedStyle;
 
             public void Apply(GUILayoutOption[] options)
             {
@@ -620,18 +632,28 @@ namespace UnityEngine
                 foreach (GUILayoutOption option in options)
                     switch (option.kind)
                     {
-                        case GUILayoutOption.Kind.Width: fixedWidth = option.value; stretchWidth = false; break;
-                        case GUILayoutOption.Kind.Height: fixedHeight = option.value; stretchHeight = false; break;
-                        case GUILayoutOption.Kind.MinWidth: minWidth = MathF.Max(minWidth, option.value); break;
-                        case GUILayoutOption.Kind.MinHeight: minHeight = MathF.Max(minHeight, option.value); break;
-                        case GUILayoutOption.Kind.ExpandWidth: stretchWidth = option.value > 0; break;
-                        case GUILayoutOption.Kind.ExpandHeight: stretchHeight = option.value > 0; break;
+                        case GUILayoutOption.Kind.Width: fixedSize[0] = option.value; stretch[0] = false; break;
+                        case GUILayoutOption.Kind.Height: fixedSize[1] = option.value; stretch[1] = false; break;
+                        case GUILayoutOption.Kind.MinWidth: min[0] = MathF.Max(min[0], option.value); break;
+                        case GUILayoutOption.Kind.MinHeight: min[1] = MathF.Max(min[1], option.value); break;
+                        case GUILayoutOption.Kind.ExpandWidth: stretch[0] = option.value > 0; break;
+                        case GUILayoutOption.Kind.ExpandHeight: stretch[1] = option.value > 0; break;
                     }
             }
-            public float Width => fixedWidth >= 0 ? fixedWidth : minWidth;
-            public float Height => fixedHeight >= 0 ? fixedHeight : minHeight;
-            public virtual void Measure() { }
-            public virtual void Place(Rect area) { rect = area; }
+            public float Size(int axis) => fixedSize[axis] >= 0 ? fixedSize[axis] : min[axis];
+            public float Margin(int axis) => axis == 0 ? margin.horizontal : margin.vertical;
+            public float MarginBefore(int axis) => axis == 0 ? margin.left : margin.top;
+            public float MarginAfter(int axis) => axis == 0 ? margin.right : margin.bottom;
+            public bool Stretches(int axis) => stretch[axis] && fixedSize[axis] < 0;
+            public virtual void Measure(int axis)
+            {
+                if (axis == 1 && wrapped != null) min[1] = MathF.Max(min[1], wrappedStyle.CalcHeight(wrapped, rect.width));
+            }
+            public virtual void Place(int axis, float position, float size)
+            {
+                if (axis == 0) { rect.x = position; rect.width = size; }
+                else { rect.y = position; rect.height = size; }
+            }
         }
 
         internal class Group : Entry
@@ -640,73 +662,75 @@ namespace UnityEngine
             public RectOffset padding = new RectOffset();
             public readonly List<Entry> entries = new List<Entry>();
             public int cursor;
-            public bool explicitWidth, explicitHeight;
+            public readonly bool[] explicitStretch = new bool[2];
 
-            public override void Measure()
+            int Along => vertical ? 1 : 0;
+            float Padding(int axis) => axis == 0 ? padding.horizontal : padding.vertical;
+            float PaddingBefore(int axis) => axis == 0 ? padding.left : padding.top;
+
+            public override void Measure(int axis)
             {
-                foreach (Entry entry in entries) entry.Measure();
+                foreach (Entry entry in entries) entry.Measure(axis);
                 if (scroll)
                 {
                     // A scroll view asks little of its parent and stretches; its content is measured on its own.
-                    if (!explicitWidth) stretchWidth = true;
-                    if (!explicitHeight) stretchHeight = true;
+                    if (!explicitStretch[axis]) stretch[axis] = true;
                     return;
                 }
-                float along = 0, across = 0;
-                bool anyStretchWidth = false, anyStretchHeight = false;
+                float total = 0;
+                bool anyStretch = false;
                 for (int i = 0; i < entries.Count; i++)
                 {
                     Entry entry = entries[i];
-                    float width = entry.Width + entry.margin.horizontal, height = entry.Height + entry.margin.vertical;
-                    if (vertical) { along += height; across = MathF.Max(across, width); }
-                    else { along += width; across = MathF.Max(across, height); }
-                    anyStretchWidth |= entry.stretchWidth;
-                    anyStretchHeight |= entry.stretchHeight;
+                    if (axis == Along) total += Gap(axis, i) + entry.Size(axis) + (i == entries.Count - 1 ? entry.MarginAfter(axis) : 0);
+                    else total = MathF.Max(total, entry.Size(axis) + entry.Margin(axis));
+                    anyStretch |= entry.stretch[axis];
                 }
-                float contentWidth = (vertical ? across : along) + padding.horizontal, contentHeight = (vertical ? along : across) + padding.vertical;
-                minWidth = MathF.Max(minWidth, contentWidth);
-                minHeight = MathF.Max(minHeight, contentHeight);
-                if (!explicitWidth) stretchWidth = anyStretchWidth;
-                if (!explicitHeight) stretchHeight = anyStretchHeight;
+                min[axis] = MathF.Max(min[axis], total + Padding(axis));
+                if (!explicitStretch[axis]) stretch[axis] = anyStretch;
             }
 
-            public override void Place(Rect area)
+            public override void Place(int axis, float position, float size)
             {
-                rect = area;
+                base.Place(axis, position, size);
                 if (scroll)
                 {
-                    Group content = (Group)entries[0];
-                    content.Place(new Rect(0, 0, MathF.Max(area.width, content.Width), MathF.Max(area.height, content.Height)));
+                    Entry content = entries[0];
+                    content.Place(axis, 0, MathF.Max(size, content.Size(axis)));
                     return;
                 }
-                Rect inner = new Rect(area.x + padding.left, area.y + padding.top, MathF.Max(0, area.width - padding.horizontal), MathF.Max(0, area.height - padding.vertical));
+                float start = position + PaddingBefore(axis), inner = MathF.Max(0, size - Padding(axis));
+                if (axis != Along)
+                {
+                    foreach (Entry entry in entries)
+                    {
+                        float room = inner - entry.Margin(axis);
+                        float length = entry.fixedSize[axis] >= 0 ? entry.fixedSize[axis] : entry.stretch[axis] ? room : MathF.Min(entry.min[axis], room);
+                        entry.Place(axis, start + entry.MarginBefore(axis), MathF.Max(0, length));
+                    }
+                    return;
+                }
                 float used = 0;
                 int stretchers = 0;
-                foreach (Entry entry in entries)
+                for (int i = 0; i < entries.Count; i++)
                 {
-                    used += vertical ? entry.Height + entry.margin.vertical : entry.Width + entry.margin.horizontal;
-                    if (vertical ? entry.stretchHeight && entry.fixedHeight < 0 : entry.stretchWidth && entry.fixedWidth < 0) stretchers++;
+                    used += Gap(axis, i) + entries[i].Size(axis) + (i == entries.Count - 1 ? entries[i].MarginAfter(axis) : 0);
+                    if (entries[i].Stretches(axis)) stretchers++;
                 }
-                float extra = stretchers > 0 ? MathF.Max(0, (vertical ? inner.height : inner.width) - used) / stretchers : 0;
-                float position = vertical ? inner.y : inner.x;
-                foreach (Entry entry in entries)
+                float extra = stretchers > 0 ? MathF.Max(0, inner - used) / stretchers : 0;
+                for (int i = 0; i < entries.Count; i++)
                 {
-                    if (vertical)
-                    {
-                        float height = entry.Height + (entry.stretchHeight && entry.fixedHeight < 0 ? extra : 0);
-                        float width = entry.fixedWidth >= 0 ? entry.fixedWidth : entry.stretchWidth ? inner.width - entry.margin.horizontal : MathF.Min(entry.minWidth, inner.width - entry.margin.horizontal);
-                        entry.Place(new Rect(inner.x + entry.margin.left, position + entry.margin.top, MathF.Max(0, width), height));
-                        position += height + entry.margin.vertical;
-                    }
-                    else
-                    {
-                        float width = entry.Width + (entry.stretchWidth && entry.fixedWidth < 0 ? extra : 0);
-                        float height = entry.fixedHeight >= 0 ? entry.fixedHeight : entry.stretchHeight ? inner.height - entry.margin.vertical : MathF.Min(entry.minHeight, inner.height - entry.margin.vertical);
-                        entry.Place(new Rect(position + entry.margin.left, inner.y + entry.margin.top, width, MathF.Max(0, height)));
-                        position += width + entry.margin.horizontal;
-                    }
+                    Entry entry = entries[i];
+                    float length = entry.Size(axis) + (entry.Stretches(axis) ? extra : 0);
+                    start += Gap(axis, i);
+                    entry.Place(axis, start, length);
+                    start += length;
                 }
             }
+
+            // Neighbouring margins along the group overlap: the gap before an entry is the larger of the two.
+            float Gap(int axis, int index) =>
+                index == 0 ? entries[0].MarginBefore(axis) : MathF.Max(entries[index - 1].MarginAfter(axis), entries[index].MarginBefore(axis));
         }
 
         static readonly Dictionary<int, List<Group>> RootsByScope = new Dictionary<int, List<Group>>();
@@ -758,9 +782,11 @@ namespace UnityEngine
             Group root = Open.Pop();
             if (Event.current != null && Event.current.rawType == EventType.Layout)
             {
-                root.Measure();
                 Rect area = root.rect;
-                root.Place(area);
+                root.Measure(0);
+                root.Place(0, area.x, area.width);
+                root.Measure(1);
+                root.Place(1, area.y, area.height);
             }
         }
 
@@ -801,7 +827,9 @@ namespace UnityEngine
 
         internal static Rect GetRect(float width, float height, GUIStyle style, GUILayoutOption[] options) => Take(() =>
         {
-            var entry = new Entry { minWidth = width, minHeight = height, margin = style.margin, stretchWidth = false, stretchHeight = false };
+            var entry = new Entry { margin = style.margin };
+            entry.min[0] = width;
+            entry.min[1] = height;
             entry.Apply(options);
             return entry;
         });
@@ -809,9 +837,16 @@ namespace UnityEngine
         public static Rect GetRect(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => Take(() =>
         {
             Vector2 size = style.CalcSize(content);
-            var entry = new Entry { minWidth = size.x, minHeight = size.y, margin = style.margin, stretchWidth = style.stretchWidth && style.fixedWidth <= 0, stretchHeight = style.stretchHeight && style.fixedHeight <= 0 };
-            if (style.fixedWidth > 0) entry.fixedWidth = style.fixedWidth;
-            if (style.fixedHeight > 0) entry.fixedHeight = style.fixedHeight;
+            var entry = new Entry { margin = style.margin };
+            // Wrapped text asks for no width of its own; its height follows the width it is given.
+            bool wraps = style.wordWrap && content?.image == null;
+            entry.min[0] = wraps ? style.padding.horizontal : size.x;
+            entry.min[1] = wraps ? 0 : size.y;
+            if (wraps) { entry.wrapped = content; entry.wrappedStyle = style; }
+            entry.stretch[0] = style.stretchWidth && style.fixedWidth <= 0;
+            entry.stretch[1] = style.stretchHeight && style.fixedHeight <= 0;
+            if (style.fixedWidth > 0) entry.fixedSize[0] = style.fixedWidth;
+            if (style.fixedHeight > 0) entry.fixedSize[1] = style.fixedHeight;
             entry.Apply(options);
             return entry;
         });
@@ -821,13 +856,33 @@ namespace UnityEngine
         internal static void Space(float pixels)
         {
             bool vertical = Current.vertical;
-            Take(() => vertical ? new Entry { fixedHeight = pixels, minHeight = pixels } : new Entry { fixedWidth = pixels, minWidth = pixels });
+            Take(() =>
+            {
+                var entry = new Entry();
+                entry.fixedSize[vertical ? 1 : 0] = pixels;
+                return entry;
+            });
         }
 
         internal static void Flexible()
         {
             bool vertical = Current.vertical;
-            Take(() => new Entry { stretchWidth = !vertical, stretchHeight = vertical });
+            Take(() =>
+            {
+                var entry = new Entry();
+                entry.stretch[vertical ? 1 : 0] = true;
+                return entry;
+            });
+        }
+
+        static void Options(Group group, GUILayoutOption[] options)
+        {
+            group.Apply(options);
+            foreach (GUILayoutOption option in options ?? new GUILayoutOption[0])
+            {
+                group.explicitStretch[0] |= option.kind == GUILayoutOption.Kind.Width || option.kind == GUILayoutOption.Kind.ExpandWidth;
+                group.explicitStretch[1] |= option.kind == GUILayoutOption.Kind.Height || option.kind == GUILayoutOption.Kind.ExpandHeight;
+            }
         }
 
         internal static void BeginGroup(bool vertical, GUIStyle style, GUILayoutOption[] options)
@@ -835,13 +890,7 @@ namespace UnityEngine
             Group group = Next(() =>
             {
                 var created = new Group { vertical = vertical, padding = style.padding, margin = style.margin };
-                created.Apply(options);
-                if (options != null)
-                    foreach (GUILayoutOption option in options)
-                    {
-                        created.explicitWidth |= option.kind == GUILayoutOption.Kind.Width || option.kind == GUILayoutOption.Kind.ExpandWidth;
-                        created.explicitHeight |= option.kind == GUILayoutOption.Kind.Height || option.kind == GUILayoutOption.Kind.ExpandHeight;
-                    }
+                Options(created, options);
                 return created;
             });
             group.cursor = 0;
@@ -853,13 +902,8 @@ namespace UnityEngine
         {
             Group scroll = Next(() =>
             {
-                var created = new Group { scroll = true, stretchWidth = true, stretchHeight = true };
-                created.Apply(options);
-                foreach (GUILayoutOption option in options ?? new GUILayoutOption[0])
-                {
-                    created.explicitWidth |= option.kind == GUILayoutOption.Kind.Width || option.kind == GUILayoutOption.Kind.ExpandWidth;
-                    created.explicitHeight |= option.kind == GUILayoutOption.Kind.Height || option.kind == GUILayoutOption.Kind.ExpandHeight;
-                }
+                var created = new Group { scroll = true };
+                Options(created, options);
                 created.entries.Add(new Group { vertical = true });
                 return created;
             });
