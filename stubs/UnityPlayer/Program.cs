@@ -22,7 +22,7 @@ namespace UnityPlayer
         const double FrameSeconds = 1.0 / 30;
 
         const string Help = "input lines: click LABEL | mouse X Y [left|right|middle] | move X Y | drag X1 Y1 X2 Y2 [left|right|middle] | scroll X Y DY"
-            + " | key [ctrl+|shift+|alt+]KEYCODE | focus N|NAME | type TEXT | wait SECONDS | screen | app-focus on|off | quit";
+            + " | key [ctrl+|shift+|alt+]KEYCODE | focus N|NAME | type TEXT | file [PATH] | wait SECONDS | screen | app-focus on|off | quit";
 
         static readonly ConcurrentQueue<string> Lines = new ConcurrentQueue<string>();
         static volatile bool _inputClosed;
@@ -33,6 +33,8 @@ namespace UnityPlayer
         static int Main(string[] args)
         {
             PlayerHost.SetScreen(ScreenWidth, ScreenHeight);
+            // The stand-in for the OS file dialog (zenity) lies beside the player and is found first.
+            Environment.SetEnvironmentVariable("PATH", AppContext.BaseDirectory + System.IO.Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             Console.CancelKeyPress += (_, e) => { e.Cancel = true; Lines.Enqueue("quit"); };
             new Thread(ReadInput) { IsBackground = true, Name = "stdin" }.Start();
 
@@ -166,6 +168,8 @@ namespace UnityPlayer
                     if (!ImguiHost.Controls.Any(c => (c.Kind == "textfield" || c.Kind == "textarea") && c.On)) Console.WriteLine("[player] no text field has focus; use 'focus N' or click it");
                     else Steps.Enqueue(new List<Event> { ImguiHost.Text(rest) });
                     return;
+                // The file that the next file dialogs choose (none: they are cancelled); the zenity stand-in reads it.
+                case "file": Environment.SetEnvironmentVariable("UNITY_PLAYER_FILE", rest.Length == 0 ? null : rest); return;
                 case "wait": _waitUntil = now + Number(rest); return;
                 case "screen": PrintScreen(); return;
                 case "app-focus":
