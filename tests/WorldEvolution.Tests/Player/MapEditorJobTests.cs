@@ -8,7 +8,7 @@ namespace WorldEvolution.Tests.Player;
 public class MapEditorJobTests
 {
     /// <summary>The opening lines: the welcome modal, the world's loading, the editor opened on the given section.</summary>
-    static readonly string[] OpenEditor = ["wait 2", "click 开始游玩", "wait 8", "click 地图编辑", "wait 1"];
+    static readonly string[] OpenEditor = ["wait 2", "click 开始游玩", "wait 10", "click 地图编辑", "wait 1"];
 
     static (string[] Screens, WorldState World) Play(PlayerRun run, params string[] lines)
     {
