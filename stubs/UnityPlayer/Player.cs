@@ -20,7 +20,7 @@ namespace UnityPlayer
         public const int ScreenWidth = 1600, ScreenHeight = 900;
 
         public const string Help = "input lines: click LABEL | mouse X Y [left|right|middle] | move X Y | drag X1 Y1 X2 Y2 [left|right|middle] | scroll X Y DY"
-            + " | key [ctrl+|shift+|alt+]KEYCODE | focus N|NAME | type TEXT | wait SECONDS | screen | app-focus on|off | quit";
+            + " | key [ctrl+|shift+|alt+]KEYCODE | focus N|NAME | type TEXT | file [PATH] | wait SECONDS | screen | app-focus on|off | quit";
 
         readonly ConcurrentQueue<string> _lines = new ConcurrentQueue<string>();
         readonly Queue<List<Event>> _steps = new Queue<List<Event>>();
@@ -38,6 +38,8 @@ namespace UnityPlayer
         {
             _output = output;
             PlayerHost.SetScreen(ScreenWidth, ScreenHeight);
+            // The stand-in for the OS file dialog (zenity) lies beside the player and is found first.
+            Environment.SetEnvironmentVariable("PATH", AppContext.BaseDirectory + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         }
 
         public bool QuitRequested => PlayerHost.QuitRequested;
@@ -161,6 +163,8 @@ namespace UnityPlayer
                     if (!ImguiHost.Controls.Any(c => (c.Kind == "textfield" || c.Kind == "textarea") && c.On)) _output.WriteLine("[player] no text field has focus; use 'focus N' or click it");
                     else _steps.Enqueue(new List<Event> { ImguiHost.Text(rest) });
                     return;
+                // The file that the next file dialogs choose (none: they are cancelled); the zenity stand-in reads it.
+                case "file": Environment.SetEnvironmentVariable("UNITY_PLAYER_FILE", rest.Length == 0 ? null : rest); return;
                 case "wait": _waitUntil = Time.realtimeSinceStartup + Number(rest); return;
                 case "screen": PrintScreen(); return;
                 case "app-focus":
