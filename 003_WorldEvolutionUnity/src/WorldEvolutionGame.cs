@@ -120,10 +120,10 @@ namespace WorldEvolution.Unity
         private bool _stylesReady;
         private bool _wallpaperMode;
         /// <summary>
-        /// Starts dirty with revision -1 so the first frame rebuilds the background before any
-        /// revision has been seen.
+        /// Starts clean with revision -1, so the first snapshot loads the background draft before
+        /// any revision has been seen.
         /// </summary>
-        private bool _backgroundDirty = true;
+        private bool _backgroundDirty;
         private int _backgroundRevision = -1;
         private int _tab;
         private int _mapLayer;

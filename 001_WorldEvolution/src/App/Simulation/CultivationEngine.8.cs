@@ -53,7 +53,7 @@ public static partial class CultivationEngine
         {
             var state = SectPolitics(w, c);
             var ranked = WorldQueryIndex.CountryArmies(w, c.Id).OrderByDescending(a => a.Realm).ThenByDescending(a => a.Strength).ThenBy(a => a.Id).ToArray();
-            foreach (var office in new[] { "宗主", "长老" }) if (!ranked.Any(a => a.Office == office)) { var x = ranked.FirstOrDefault(a => PoliticsPersonAvailable(w, a)); if (x != null) Appoint(w, x, office, 0, events); }
+            foreach (var office in new[] { "宗主", "长老" }) if (!ranked.Any(a => a.Office == office)) { var x = ranked.FirstOrDefault(a => a.Office != "宗主" && PoliticsPersonAvailable(w, a)); if (x != null) Appoint(w, x, office, 0, events); }
             // The main gate province gets no 镇守. The candidate cost is the id distance plus 2
             // while on a journey plus 100 for the 宗主, so the leader is picked only as a last
             // resort.
