@@ -119,6 +119,10 @@ namespace WorldEvolution.Unity
         private GUIStyle _cityLabelStyle;
         private bool _stylesReady;
         private bool _wallpaperMode;
+        /// <summary>
+        /// Starts clean with revision -1, so the first snapshot loads the background draft before
+        /// any revision has been seen.
+        /// </summary>
         private bool _backgroundDirty;
         private int _backgroundRevision = -1;
         private int _tab;
