@@ -363,11 +363,14 @@ namespace WorldEvolution.Unity {
                     AtlasTextLayout.Label(entry, _bodyStyle);
             GUILayout.Space(10f);
             if (AtlasTextLayout.Button("编辑灵宝", _buttonStyle, GUILayout.Height(AtlasPrimaryControlHeight))) {
-                BeginCultivationIntervention(AtlasPane.Treasure, 1, 0, treasure.provinceId, 0);
-                // The treasure draft starts only if the intervention actually switched to the
-                // cultivation pane.
-                if (_atlasPane == AtlasPane.Cultivation)
-                    BeginCultivationTreasureDraft(treasure, treasure.provinceId);
+                // Queued whole: drawn inside a window, the intervention would only be queued and the check below run too early.
+                _atlasWindowActions.Enqueue(delegate {
+                    BeginCultivationIntervention(AtlasPane.Treasure, 1, 0, treasure.provinceId, 0);
+                    // The treasure draft starts only if the intervention actually switched to the
+                    // cultivation pane.
+                    if (_atlasPane == AtlasPane.Cultivation)
+                        BeginCultivationTreasureDraft(treasure, treasure.provinceId);
+                });
             }
         }
         private void PublishWallpaperWorld(WorldData world) {
