@@ -871,10 +871,10 @@ namespace UnityEngine
             Open.Push(content);
         }
 
-        /// <summary>Closes the group; like Unity, GetLastRect then gives the group's own rect.</summary>
+        /// <summary>As in Unity, GetLastRect after EndHorizontal/EndVertical gives the whole group's rect.</summary>
         internal static void EndGroup()
         {
-            if (Open.Count > (RootDepths.Count == 0 ? 0 : RootDepths.Peek() + 1) && Open.Pop() is Group closed && !Layout) _lastRect = closed.rect;
+            if (Open.Count > (RootDepths.Count == 0 ? 0 : RootDepths.Peek() + 1) && Open.Pop() is Group group && !Layout) _lastRect = group.rect;
         }
 
         /// <summary>Ends every root still open (the screen's implicit one, or areas left open).</summary>

@@ -33,7 +33,7 @@ public class InterventionJobTests
         using var run = PlayerRun.WithWorld();
         var output = run.Play(Lines("click 世界概览", "click 灵境", "mouse 1260 235", "wait 1",
             "click 天道干预", "wait 1", "mouse 966 416", "click 将灵气调至", "wait 2", "screen",
-            "click 天道干预", "wait 1", "click 调整防御", "mouse 780 430", ClearField, "type 100001", "click 将防御调至", "wait 1", "screen",
+            "click 天道干预", "wait 1", "click 调整防御", "focus 2", ClearField, "type 100001", "click 将防御调至", "wait 1", "screen",
             ClearField, "type 4321", "click 将防御调至", "wait 2", "click 天道干预", "wait 1", "click 开启秘境", "wait 2", "screen"));
         Assert.Contains("变为98", output);
         Assert.Contains("防御须为 0 至 100000。", output);
