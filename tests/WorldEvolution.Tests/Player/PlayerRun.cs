@@ -1,6 +1,9 @@
 using System.Diagnostics;
 using WorldEvolution.App.Simulation;
 
+// Player runs wait fixed seconds for the game and the service; one at a time keeps those waits long enough.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace WorldEvolution.Tests.Player;
 
 /// <summary>The game as a person runs it: the Unity player stand-in with its own frame loop, fed input lines, against the real service.</summary>
