@@ -120,10 +120,10 @@ namespace WorldEvolution.Unity
         private bool _stylesReady;
         private bool _wallpaperMode;
         /// <summary>
-        /// Starts dirty with revision -1 so the first frame rebuilds the background before any
-        /// revision has been seen.
+        /// Starts clean so the first world snapshot loads the background draft; revision -1
+        /// before any revision has been seen.
         /// </summary>
-        private bool _backgroundDirty = true;
+        private bool _backgroundDirty;
         private int _backgroundRevision = -1;
         private int _tab;
         private int _mapLayer;
