@@ -120,8 +120,8 @@ namespace WorldEvolution.Unity
         private bool _stylesReady;
         private bool _wallpaperMode;
         /// <summary>
-        /// Starts clean so the first world snapshot loads the background draft; revision -1
-        /// before any revision has been seen.
+        /// Starts clean with revision -1, so the first snapshot loads the background draft before
+        /// any revision has been seen.
         /// </summary>
         private bool _backgroundDirty;
         private int _backgroundRevision = -1;
