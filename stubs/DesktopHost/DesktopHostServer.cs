@@ -178,6 +178,8 @@ internal sealed class DesktopHostServer(string pipeName, string player, string? 
             if (dll) start.ArgumentList.Add(player);
             foreach (var argument in new[] { "--wallpaper", "--wallpaper-pipe", pipeName }) start.ArgumentList.Add(argument);
             if (dataDirectory is not null) { start.ArgumentList.Add("--data-dir"); start.ArgumentList.Add(dataDirectory); }
+            // This host stands for a Windows program, so its wallpaper player is a Windows player.
+            start.Environment["UNITY_PLATFORM"] = "WindowsPlayer";
             try
             {
                 _wallpaperProcess = Process.Start(start);

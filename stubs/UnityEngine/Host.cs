@@ -216,5 +216,7 @@ namespace UnityEngine.Hosting
         public static void BeginFrame() => Time.BeginFrame();
         public static void SetFocused(bool focused) => Application.isFocused = focused;
         public static bool QuitRequested => Application.QuitRequested;
+        /// <summary>Raises Application.quitting and saves PlayerPrefs, as the player does when it closes after Quit.</summary>
+        public static void Close() => Application.Close();
     }
 }

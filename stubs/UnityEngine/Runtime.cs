@@ -1,7 +1,8 @@
 // Stands for Unity's runtime services (UnityEngine.Application, Screen, DisplayInfo, Time, PlayerPrefs, Resources, TextAsset,
 // Font, AudioClip, AudioSource, JsonUtility, QualitySettings, SystemInfo): only the members part 003 calls.
 // Files: Resources and StreamingAssets are 003_WorldEvolutionUnity/Resources and /StreamingAssets (found from the
-// UNITY_PROJECT_DIR variable, else by walking up from the program's folder); PlayerPrefs live in one JSON file.
+// UNITY_PROJECT_DIR variable, else by walking up from the program's folder); PlayerPrefs live in one JSON file;
+// Application.platform is the UNITY_PLATFORM variable when set.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -24,19 +25,21 @@ namespace UnityEngine
         public static bool isFocused { get; internal set; } = true;
         public static bool runInBackground { get; set; }
         public static int targetFrameRate { get; set; } = -1;
+        /// <summary>The UNITY_PLATFORM variable (a RuntimePlatform name) when set, else the player of this OS.</summary>
         public static RuntimePlatform platform =>
-            OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
+            Enum.TryParse(Environment.GetEnvironmentVariable("UNITY_PLATFORM"), out RuntimePlatform configured) ? configured
+            : OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
         public static string streamingAssetsPath => Path.Combine(UnityProject.Directory, "StreamingAssets");
 
-        /// <summary>Set once Quit was called; the player stand-in then ends its loop.</summary>
+        /// <summary>Set once Quit was called; the player stand-in then ends its loop after the frame and calls Close.</summary>
         internal static bool QuitRequested { get; private set; }
 
         public static void OpenURL(string url) => Console.WriteLine("[OpenURL] " + url);
 
-        public static void Quit()
+        public static void Quit() => QuitRequested = true;
+
+        internal static void Close()
         {
-            if (QuitRequested) return;
-            QuitRequested = true;
             quitting?.Invoke();
             PlayerPrefs.Save();
         }

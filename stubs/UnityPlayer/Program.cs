@@ -74,6 +74,7 @@ namespace UnityPlayer
                 double rest = FrameSeconds - (clock.Elapsed.TotalSeconds - frameStart);
                 if (rest > 0) Thread.Sleep(TimeSpan.FromSeconds(rest));
             }
+            PlayerHost.Close();
             Safely(onDestroy);
             Console.WriteLine("[player] quit");
             return 0;
