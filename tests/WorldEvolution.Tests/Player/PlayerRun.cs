@@ -8,6 +8,9 @@ sealed class PlayerRun : IDisposable
 {
     static readonly Lazy<byte[]> SmallWorld = new(() => WorldStorage.CaptureSnapshot(CultivationEngine.CreateNew(7, "", 10, "random", "small")));
     public string DataDirectory { get; } = Directory.CreateTempSubdirectory("we-player-").FullName;
+    /// <summary>More arguments and environment variables for the player.</summary>
+    public List<string> Arguments { get; } = [];
+    public Dictionary<string, string> Variables { get; } = [];
 
     /// <summary>A data directory that already holds a small world, which the service loads paused at its start.</summary>
     public static PlayerRun WithWorld()
@@ -21,8 +24,9 @@ sealed class PlayerRun : IDisposable
     public string Play(params string[] lines)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-        foreach (var argument in new[] { Path.Combine(AppContext.BaseDirectory, "UnityPlayer.dll"), "--data-dir", DataDirectory }) start.ArgumentList.Add(argument);
+        foreach (var argument in new[] { Path.Combine(AppContext.BaseDirectory, "UnityPlayer.dll"), "--data-dir", DataDirectory }.Concat(Arguments)) start.ArgumentList.Add(argument);
         start.Environment["UNITY_PLAYERPREFS"] = Path.Combine(DataDirectory, "PlayerPrefs.json");
+        foreach (var (name, value) in Variables) start.Environment[name] = value;
         using var player = Process.Start(start)!;
         var error = player.StandardError.ReadToEndAsync();
         var output = player.StandardOutput.ReadToEndAsync();
