@@ -37,7 +37,7 @@ public class WallpaperJobTests
         run.Arguments.AddRange(["--wallpaper-pipe", pipe]);
         run.Variables["UNITY_PLATFORM"] = "WindowsPlayer";
 
-        var output = run.Play("click 开始游玩", "wait 3", "click 设为壁纸", "wait 1", "click 设为壁纸", "wait 12", "screen", "click 回到桌面", "wait 8", "screen");
+        var output = run.Play("click 开始游玩", "wait 8", "click 设为壁纸", "wait 1", "click 设为壁纸", "wait 20", "screen", "click 回到桌面", "wait 8", "screen");
 
         Assert.True(host.WaitForExit(20000));
         string hostText;

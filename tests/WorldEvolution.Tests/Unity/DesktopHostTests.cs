@@ -9,14 +9,14 @@ namespace WorldEvolution.Tests.Unity;
 /// <summary>The game's end of the desktop host pipe against the host stand-in.</summary>
 public class DesktopHostTests
 {
-    static Process StartHost() => Process.Start(new ProcessStartInfo("dotnet",
-        [Path.Combine(AppContext.BaseDirectory, "DesktopHost.dll"), "--wallpaper-pipe", Game.DesktopHostClient.ResolvePipeName()])
+    static Process StartHost(string pipe) => Process.Start(new ProcessStartInfo("dotnet",
+        [Path.Combine(AppContext.BaseDirectory, "DesktopHost.dll"), "--wallpaper-pipe", pipe])
     { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true })!;
 
     [Fact]
     public void StatusMessageReadsIntoHostStatus()
     {
-        using var host = StartHost();
+        using var host = StartHost(Game.DesktopHostClient.ResolvePipeName());
         using var client = new Game.DesktopHostClient(false);
         try
         {
@@ -37,11 +37,13 @@ public class DesktopHostTests
     [Fact]
     public void SecondHostIsRefused()
     {
-        using var host = StartHost();
+        // A pipe of its own, so that the players of other tests do not reach these hosts.
+        var pipe = "WorldEvolutionDesktopHost.v2." + Guid.NewGuid().ToString("N");
+        using var host = StartHost(pipe);
         try
         {
             Assert.StartsWith("桌面宿主已启动", host.StandardOutput.ReadLine());
-            using var second = StartHost();
+            using var second = StartHost(pipe);
             Assert.True(second.WaitForExit(20000));
             Assert.Equal(1, second.ExitCode);
         }
