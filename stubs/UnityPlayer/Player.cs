@@ -88,7 +88,11 @@ namespace UnityPlayer
         }
 
         /// <summary>OnDestroy, as the player calls it when it closes.</summary>
-        public void Stop() => Safely(_onDestroy);
+        public void Stop()
+        {
+            PlayerHost.Close();
+            Safely(_onDestroy);
+        }
 
         void NextCommands()
         {
