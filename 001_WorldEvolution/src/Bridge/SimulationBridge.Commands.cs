@@ -191,8 +191,7 @@ internal sealed partial class SimulationBridge
     string ImproveRelations(JsonElement command)
     {
         var (world, first, second) = Pair(command);
-        first.Relations[second.Id] = Math.Clamp(first.Relations.GetValueOrDefault(second.Id) + 25, -100, 100);
-        second.Relations[first.Id] = Math.Clamp(second.Relations.GetValueOrDefault(first.Id) + 25, -100, 100);
+        SimulationEngine.ShiftRelations(first, second, 25);
         var text = $"天道促成{first.Name}与{second.Name}修好，双方关系各提高 25。";
         world.Events.Add(Event(world, WorldEventType.Diplomacy, first.Id, second.Id, text));
         return text;

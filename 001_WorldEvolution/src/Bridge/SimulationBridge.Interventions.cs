@@ -13,7 +13,7 @@ internal sealed partial class SimulationBridge
         var world = RequireWorld();
         if (!world.IsCultivation) throw new BridgeCommandException("请先创建修仙世界。");
         List<WorldEvent> events = [];
-        FieldArmyState Person() => RequiredInt(command, "personId") is var id && world.Armies.FirstOrDefault(a => a.Id == id) is { } person ? person : throw new BridgeCommandException("修士不存在。");
+        FieldArmyState Person() => WorldQueryIndex.Army(world, RequiredInt(command, "personId")) ?? throw new BridgeCommandException("修士不存在。");
         ProvinceState Province() => RequiredInt(command, "provinceId") is var id && world.Provinces.FirstOrDefault(p => p.Id == id) is { } province ? province : throw new BridgeCommandException("地区不存在。");
         int? Holder() => OptionalInt(command, "holderId") is { } id and not 0 ? id : null;
         string Text(string field) => OptionalString(command, field, "");

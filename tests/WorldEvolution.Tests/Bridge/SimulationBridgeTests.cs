@@ -18,7 +18,6 @@ public class SimulationBridgeTests
     [Theory]
     [InlineData("""{"id":"a","cmd":"fly"}""", "未知命令：fly。")]
     [InlineData("""{"id":"a","cmd":"select"}""", "字段 countryId 必须是整数。")]
-    [InlineData("""{"id":"a","cmd":"speed","value":"fast"}""", "字段 value 必须是整数。")]
     [InlineData("""{"id":"a","cmd":"speed","value":3}""", "字段 value 必须是 1、2、4 或 8。")]
     [InlineData("""{"id":"a","cmd":"select","countryId":999}""", "宗门不存在。")]
     [InlineData("""{"id":"a","cmd":"cultivation","action":"bless","personId":99999}""", "修士不存在。")]

@@ -457,7 +457,7 @@ public static class SimulationEngine
 
     // 处理国家关系基础逻辑。
     private static int GetRelation(CountryState country, int targetId) => country.Relations.GetValueOrDefault(targetId, 0);
-    private static void ShiftRelations(CountryState first, CountryState second, int amount)
+    internal static void ShiftRelations(CountryState first, CountryState second, int amount)
     {
         first.Relations[second.Id] = Math.Clamp(GetRelation(first, second.Id) + amount, -100, 100);
         second.Relations[first.Id] = Math.Clamp(GetRelation(second, first.Id) + amount, -100, 100);
