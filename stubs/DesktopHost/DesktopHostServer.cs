@@ -173,10 +173,8 @@ internal sealed class DesktopHostServer(string pipeName, string player, string? 
         lock (_gate)
         {
             if (_wallpaperProcess is { HasExited: false }) return;
-            var dll = player.EndsWith(".dll", StringComparison.OrdinalIgnoreCase);
-            var start = new ProcessStartInfo(dll ? DotnetHost() : player) { UseShellExecute = false, RedirectStandardInput = true };
-            if (dll) start.ArgumentList.Add(player);
-            foreach (var argument in new[] { "--wallpaper", "--wallpaper-pipe", pipeName }) start.ArgumentList.Add(argument);
+            var start = new ProcessStartInfo(DotnetHost()) { UseShellExecute = false, RedirectStandardInput = true };
+            foreach (var argument in new[] { player, "--wallpaper", "--wallpaper-pipe", pipeName }) start.ArgumentList.Add(argument);
             if (dataDirectory is not null) { start.ArgumentList.Add("--data-dir"); start.ArgumentList.Add(dataDirectory); }
             // This host stands for a Windows program, so its wallpaper player is a Windows player.
             start.Environment["UNITY_PLATFORM"] = "WindowsPlayer";

@@ -16,8 +16,8 @@ namespace UnityEngine.Hosting
         /// <summary>A toggle's state, or a text field's keyboard focus.</summary>
         public bool On { get; internal set; }
         public string Name { get; internal set; }
-        public int ControlId { get; internal set; }
-        public bool Interactive => Kind == "button" || Kind == "toggle" || Kind == "slider" || Kind == "textfield" || Kind == "textarea";
+        internal int ControlId { get; set; }
+        internal bool Interactive => Kind == "button" || Kind == "toggle" || Kind == "slider" || Kind == "textfield" || Kind == "textarea";
     }
 
     public static class ImguiHost
@@ -38,7 +38,7 @@ namespace UnityEngine.Hosting
         static readonly HashSet<int> LayoutWindows = new HashSet<int>();
 
         /// <summary>Where the mouse is, in screen points; every event carries it (hover reads it in Repaint).</summary>
-        public static Vector2 MousePosition { get; set; }
+        static Vector2 MousePosition { get; set; }
 
         /// <summary>The controls of the last Repaint, in draw order.</summary>
         public static IReadOnlyList<DrawnControl> Controls => _lastFrame;

@@ -14,8 +14,8 @@ using System.Text.Json.Serialization.Metadata;
 namespace UnityEngine
 {
     public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, LinuxPlayer = 13 }
-    public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, MaximizedWindow = 2, Windowed = 3 }
-    public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
+    public enum FullScreenMode { FullScreenWindow = 1, Windowed = 3 }
+    public enum ColorSpace { Linear = 1 }
 
     public static class Application
     {

@@ -5,7 +5,7 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
+    public enum FontStyles { Normal = 0 }
     public enum TextAlignmentOptions { TopLeft = 257, MidlineLeft = 4097, Midline = 4610, MidlineRight = 4100 }
     public enum TextOverflowModes { Overflow = 0 }
 

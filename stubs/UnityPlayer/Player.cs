@@ -113,7 +113,7 @@ namespace UnityPlayer
 
         void Command(string line)
         {
-            if (line.Length == 0 || line.StartsWith("#")) return;
+            if (line.Length == 0) return;
             int space = line.IndexOf(' ');
             string verb = space < 0 ? line : line.Substring(0, space), rest = space < 0 ? "" : line.Substring(space + 1).Trim();
             string[] parts = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -179,7 +179,6 @@ namespace UnityPlayer
                     return;
                 }
                 case "quit": Application.Quit(); return;
-                case "help": _output.WriteLine("[player] " + Help); return;
                 default: _output.WriteLine("[player] unknown input '" + verb + "'; " + Help); return;
             }
         }
