@@ -385,9 +385,6 @@ namespace UnityEngine
         public static void Box(Rect position, Texture image, GUIStyle style) => Box(position, new GUIContent(image), style);
         public static void Box(Rect position, GUIContent content, GUIStyle style) => Record("box", position, content);
 
-        public static bool Button(Rect position, string text) => Button(position, new GUIContent(text), skin.button);
-        public static bool Button(Rect position, GUIContent content) => Button(position, content, skin.button);
-        public static bool Button(Rect position, string text, GUIStyle style) => Button(position, new GUIContent(text), style);
         public static bool Button(Rect position, GUIContent content, GUIStyle style)
         {
             int id = GUIUtility.GetControlID(0, FocusType.Passive);
