@@ -12,7 +12,7 @@ namespace WorldEvolution.Unity
     /// </summary>
     internal static class AtlasChroniclePolicy
     {
-        internal const int MajorImportance = 2;
+        private const int MajorImportance = 2;
 
         /// <summary>Major events up to the month, with one entry per opportunity.</summary>
         internal static WorldEventData[] MajorEvents(WorldData world, int throughMonth)

@@ -82,7 +82,6 @@ namespace WorldEvolution.Unity
         internal void Start(string dataDirectory)
         {
             var service = Path.Combine(AppContext.BaseDirectory, ServiceAssembly);
-            if (!File.Exists(service)) throw new FileNotFoundException("未找到模拟服务：" + service, service);
             var arguments = Environment.GetCommandLineArgs();
             for (var i = 0; dataDirectory == null && i + 1 < arguments.Length; i++)
                 if (arguments[i] == "--data-dir") dataDirectory = arguments[i + 1];
@@ -103,7 +102,7 @@ namespace WorldEvolution.Unity
                 start.ArgumentList.Add("--data-dir");
                 start.ArgumentList.Add(Path.GetFullPath(dataDirectory));
             }
-            _process = Process.Start(start) ?? throw new IOException("模拟服务无法启动。");
+            _process = Process.Start(start);
             _reader = new Thread(ReadOutput) { IsBackground = true, Name = "WorldEvolution bridge" };
             _reader.Start();
         }
@@ -111,7 +110,6 @@ namespace WorldEvolution.Unity
         /// <summary>Writes the command as one line and returns the id its reply will carry.</summary>
         internal string Send(BridgeCommand command)
         {
-            if (!Running) throw new IOException("模拟服务未运行。");
             var id = Interlocked.Increment(ref _nextId).ToString();
             lock (_writeLock)
             {

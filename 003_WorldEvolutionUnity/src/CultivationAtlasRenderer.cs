@@ -339,7 +339,7 @@ namespace WorldEvolution.Unity
         /// <summary>
         /// Negative indices are not guarded here; callers pass indices within the cell range.
         /// </summary>
-        private static int Value(int[] values, int index, int fallback) =>
+        internal static int Value(int[] values, int index, int fallback) =>
             values == null || index >= values.Length ? fallback : values[index];
 
         private void BuildClassicGeography(WorldData world)

@@ -94,7 +94,6 @@ namespace WorldEvolution.Unity
         {
             lock (_writeLock)
             {
-                if (!_connected) throw new IOException("桌面宿主尚未连接。");
                 try
                 {
                     _writer.WriteLine(message.ToJsonString());

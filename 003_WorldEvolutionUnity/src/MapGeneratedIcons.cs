@@ -33,7 +33,6 @@ namespace WorldEvolution.Unity
         {
             Texture2D atlas = Atlas;
             if (atlas == null || rect.width <= 0f || rect.height <= 0f) return false;
-            if (Event.current == null || Event.current.type != EventType.Repaint) return true;
             float cell = 1f / IconCount;
             Color oldColor = GUI.color;
             try
@@ -54,7 +53,6 @@ namespace WorldEvolution.Unity
         /// </summary>
         internal static void FactionMark(Rect rect, Color color, float opacity = 1f)
         {
-            if (Event.current == null || Event.current.type != EventType.Repaint || rect.width <= 0f) return;
             float size = Mathf.Max(4f, rect.width * 0.3f);
             var seal = new Rect(rect.xMax - size, rect.yMax - size, size, size);
             float rim = Mathf.Max(1f, size * 0.15f);

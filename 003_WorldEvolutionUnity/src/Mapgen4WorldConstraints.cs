@@ -26,8 +26,7 @@ namespace WorldEvolution.Unity
                     int cell = y * width + x;
                     bool land = world.cells[cell] >= 0;
                     // Without stored elevations land counts as 60 and sea as 25, as the atlas does.
-                    double elevation = world.elevation != null && cell < world.elevation.Length
-                        ? world.elevation[cell] : land ? 60 : 25;
+                    double elevation = CultivationAtlasRenderer.Value(world.elevation, cell, land ? 60 : 25);
                     // The constraint grid is read with u × (width − 1), so cell x sits at
                     // x / (width − 1) of the original.
                     double relief = Bilinear(original, originalSize, (double)x / (width - 1), (double)y / (height - 1));

@@ -316,7 +316,7 @@ namespace WorldEvolution.Unity
         private void UpdateAtlasEventBulletin()
         {
             double now = Time.realtimeSinceStartup;
-            _atlasEventBulletin.Synchronize(_wallpaperMode ? null : World,
+            _atlasEventBulletin.Synchronize(World,
                 id => _atlasFollowedCountries.Contains(id), id => _cultFollowedPeople.Contains(id), now);
             bool frozen = !AtlasEventBulletinContextVisible || _atlasEventBulletinHovered || !_atlasEventBulletinHasFocus
                 || (_atlasEventBulletin.Current != null && AtlasEventBulletinOccluded);

@@ -15,7 +15,7 @@ namespace WorldEvolution.Unity
             var world = World;
             if (world == null) return;
             var province = world.provinces == null
-                ? null : world.provinces.FirstOrDefault(p => world.cities != null && world.cities.Any(c => c.id == country.capitalCityId && c.provinceId == p.id));
+                ? null : world.provinces.FirstOrDefault(p => p.cityId == country.capitalCityId);
             if (province != null && province.countryId == country.id) {
                 GUILayout.Space(5);
                 AtlasTextLayout.Label("所选地区：" + province.name + " · " + province.resource, _bodyStyle);
