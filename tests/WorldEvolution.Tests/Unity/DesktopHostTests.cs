@@ -33,4 +33,20 @@ public class DesktopHostTests
         }
         finally { if (!host.HasExited) host.Kill(); }
     }
+
+    [Fact]
+    public void SecondHostIsRefused()
+    {
+        // A pipe of its own, so that the players of other tests do not reach these hosts.
+        var pipe = "WorldEvolutionDesktopHost.v2." + Guid.NewGuid().ToString("N");
+        using var host = StartHost(pipe);
+        try
+        {
+            Assert.StartsWith("桌面宿主已启动", host.StandardOutput.ReadLine());
+            using var second = StartHost(pipe);
+            Assert.True(second.WaitForExit(20000));
+            Assert.Equal(1, second.ExitCode);
+        }
+        finally { host.Kill(); }
+    }
 }
