@@ -365,7 +365,7 @@ namespace WorldEvolution.Unity
             // Point tools other than the ones above require a land cell. A negative cell value
             // counts as water.
             if (world.cells[cell] < 0) { _mapEditFeedback = "请在陆地上放置。"; return; }
-            var command = new BridgeCommand { action = _mapEditTool, cells = new[] { cell }, countryId = _mapEditCountryId, provinceId = _mapEditProvinceId, name = _mapEditName, amount = _mapEditSpirit };
+            var command = new BridgeCommand { action = _mapEditTool, cells = new[] { cell }, countryId = _mapEditCountryId, provinceId = _mapEditProvinceId, name = _mapEditTool == "secret" ? "" : _mapEditName, amount = _mapEditSpirit };
             SubmitAtlasMapEdit(command);
         }
 

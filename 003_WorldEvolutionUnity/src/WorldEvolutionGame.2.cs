@@ -339,8 +339,6 @@ public sealed partial class WorldEvolutionGame : MonoBehaviour
 
     // ----- Background music and settings audio -----
 
-    // These preferences are deliberately separate from the UI-effect preferences. Wallpaper Host toggling music or effects
-    // must never be able to mute the app, and the host's effect menu does not expose a music level.
     private const string AtlasWallpaperOfferedPreference = "WorldEvolution.WallpaperOffered";
     private const string AtlasWelcomeOfferedPreference = "WorldEvolution.WelcomeOffered";
     // 只检查简体官网根路径；项目页和其他语言版本可由发布者设置 _latestReleaseCheckUrl。

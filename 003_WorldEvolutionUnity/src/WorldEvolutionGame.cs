@@ -60,6 +60,8 @@ namespace WorldEvolution.Unity
         private string _atlasSeenMessage;
         private float _atlasFeedbackUntil;
         private string _wallpaperUiPath;
+        // These preferences are deliberately separate from the UI-effect preferences. Wallpaper Host toggling music or effects
+        // must never be able to mute the app, and the host's effect menu does not expose a music level.
         private const string AtlasMusicVolumePreference = "WorldEvolution.Audio.MusicVolume.v1";
         /// <summary>
         /// Default music volume when no preference is stored; UI sounds default louder, at 0.75.

@@ -50,8 +50,6 @@ internal sealed partial class SimulationBridge
         _ai = new WorldAiCoordinator(new AiGateway(_credentials, new AiUsageLedger(dataDirectory)), _worldGate);
     }
 
-    internal WorldState? World => _world;
-
     /// <summary>Loads the saved world and its journal where present, then pushes the first snapshot (with no world if none).</summary>
     public async Task StartAsync(CancellationToken ct = default)
     {
@@ -98,7 +96,7 @@ internal sealed partial class SimulationBridge
         JsonElement? id = null;
         try
         {
-            using var document = JsonDocument.Parse(line);
+            using var document = Parse(line);
             var command = document.RootElement;
             if (command.ValueKind != JsonValueKind.Object) throw new BridgeCommandException("命令必须是 JSON 对象。");
             if (command.TryGetProperty("id", out var given)) id = given.Clone();
@@ -166,10 +164,16 @@ internal sealed partial class SimulationBridge
     static byte[] Capture(WorldState world) => JsonSerializer.SerializeToUtf8Bytes(world, SnapshotJson);
     static WorldState Restore(byte[] snapshot) => JsonSerializer.Deserialize<WorldState>(snapshot, SnapshotJson)!;
 
+    static JsonDocument Parse(string line)
+    {
+        try { return JsonDocument.Parse(line); }
+        catch (JsonException) { throw new BridgeCommandException("命令不是有效的 JSON。"); }
+    }
+
     /// <summary>The text a player sees: a parameter name that .NET appends to argument errors is left out.</summary>
     static string Reason(Exception exception) => exception switch
     {
-        JsonException => "命令不是有效的 JSON。",
+        JsonException => "存档地图或国家数据损坏。",
         FileNotFoundException missing => $"找不到文件：{missing.FileName}。",
         ArgumentException { ParamName: { } name } argument => argument.Message.Replace($" (Parameter '{name}')", ""),
         _ => exception.Message

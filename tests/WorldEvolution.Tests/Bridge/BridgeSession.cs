@@ -19,13 +19,21 @@ sealed class BridgeSession : IDisposable
     }
 
     public SimulationBridge Bridge { get; }
-    public WorldState World => Bridge.World!;
+    /// <summary>The world as the service last saved it.</summary>
+    public Task<WorldState> SavedAsync() => WorldStorage.LoadAsync(Path.Combine(DataDirectory, "world.json"));
     public string[] Lines => _output.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries);
     public JsonElement Last => JsonDocument.Parse(Lines[^1]).RootElement;
 
-    public static async Task<BridgeSession> StartAsync(bool withWorld = true)
+    /// <summary>Starts the service; a given setup changes the saved world before the service loads it.</summary>
+    public static async Task<BridgeSession> StartAsync(bool withWorld = true, Action<WorldState>? setup = null)
     {
         var session = new BridgeSession(withWorld);
+        if (setup is not null)
+        {
+            var world = await session.SavedAsync();
+            setup(world);
+            await WorldStorage.SaveAsync(world, Path.Combine(session.DataDirectory, "world.json"));
+        }
         await session.Bridge.StartAsync();
         return session;
     }

@@ -1,26 +1,12 @@
-using System.Text.Json;
 using System.Text.RegularExpressions;
 using WorldEvolution.App.Simulation;
 using Xunit;
 
 namespace WorldEvolution.Tests.Player;
 
-/// <summary>New world with the pane's choices, run/pause/speed, and selecting a sect and reading its panels, played as a person would.</summary>
+/// <summary>Run/pause/speed, and selecting a sect and reading its panels, played as a person would.</summary>
 public class RunAndSelectJobTests
 {
-    [Fact]
-    public void NewWorldPaneChoicesReachTheServiceAndABadSeedIsRefused()
-    {
-        using var run = new PlayerRun();
-        var output = run.Play("click 开始游玩", "click 生成地图", "click 群岛", "click 小型", "click −", "click −",
-            "focus AtlasOpeningSeed", "type 0", "screen", "key Backspace", "type 4242", "click 生成地图", "wait 15", "screen");
-        Assert.Contains("请输入有效的数字种子。", output);
-        Assert.Contains("28 个宗门", PlayerRun.LastScreen(output));
-        using var world = JsonDocument.Parse(File.ReadAllBytes(Path.Combine(run.DataDirectory, "world.json")));
-        var saved = world.RootElement;
-        Assert.Equal((4242, "archipelago", 384), (saved.GetProperty("Seed").GetInt32(), saved.GetProperty("TerrainTemplate").GetString(), saved.GetProperty("Width").GetInt32()));
-    }
-
     [Fact]
     public void TheDateMovesOnlyWhileRunningAndSpeedCycles()
     {

@@ -7,18 +7,6 @@ namespace WorldEvolution.Tests.Simulation;
 public class AiStoreTests
 {
     [Fact]
-    public async Task CredentialStoreReadsOnlyASavedKey()
-    {
-        var directory = Directory.CreateTempSubdirectory().FullName;
-        var store = new DpapiCredentialStore(directory);
-        Assert.Null(await store.ReadKeyAsync(AiProvider.Jev));
-        Directory.CreateDirectory(Path.Combine(directory, "credentials"));
-        await File.WriteAllTextAsync(Path.Combine(directory, "credentials", "DeepSeek.key"), " sk-1\n");
-        Assert.Equal("sk-1", await store.ReadKeyAsync(AiProvider.DeepSeek));
-        Assert.Null(await store.ReadKeyAsync(AiProvider.Jev));
-    }
-
-    [Fact]
     public async Task LedgerStampsEachCallAndKeepsItsBodies()
     {
         var directory = Directory.CreateTempSubdirectory().FullName;

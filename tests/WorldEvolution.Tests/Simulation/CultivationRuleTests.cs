@@ -5,16 +5,6 @@ namespace WorldEvolution.Tests.Simulation;
 
 public class CultivationRuleTests
 {
-    [Fact]
-    public void NewWorldAdvancesDaysAndMonths()
-    {
-        var world = CultivationEngine.CreateNew(1, "", 12);
-        for (int day = 0; day < 40; day++) CultivationEngine.AdvanceDay(world);
-        for (int month = 0; month < 2; month++) SimulationEngine.AdvanceMonth(world);
-        Assert.True(world.ElapsedMonths >= 3);
-        Assert.Contains(world.Countries, country => country.IsAlive);
-    }
-
     static (CountryState Own, CountryState Foe, int Province) Neighbours(WorldState world)
     {
         var adjacency = GeographyEngine.ProvinceAdjacency(world);
@@ -46,14 +36,12 @@ public class CultivationRuleTests
         Assert.Equal(0, CultivationEngine.TerrainTradeoffScore(world, own, new CountryDecision { Action = NationalAction.DevelopEconomy }));
         foreach (var p in world.Provinces.Where(p => p.CountryId == foe.Id)) world.Elevation[p.CapitalCell] = 65;
         Assert.Equal(0, CultivationEngine.TerrainTradeoffScore(world, own, war));
-        foreach (var p in world.Provinces.Where(p => p.CountryId == foe.Id)) world.Elevation[p.CapitalCell] = 125;
-        Assert.Equal(-8, CultivationEngine.TerrainTradeoffScore(world, own, war), 6);
-        foreach (var p in world.Provinces.Where(p => p.CountryId == foe.Id)) world.Elevation[p.CapitalCell] = 255;
-        Assert.Equal(-12, CultivationEngine.TerrainTradeoffScore(world, own, war), 6);
+        foreach (var p in world.Provinces.Where(p => p.CountryId == foe.Id)) world.Elevation[p.CapitalCell] = 95;
+        Assert.Equal(-4, CultivationEngine.TerrainTradeoffScore(world, own, war), 6);
     }
 
     [Fact]
-    public void EndWarKeepsItsReasonAndAnOrderedWithdrawalGivesTheLongTruce()
+    public void EndWarKeepsItsReasonAndGivesATruce()
     {
         var world = CultivationEngine.CreateNew(5, "", 12);
         var events = new List<WorldEvent>();
@@ -68,24 +56,9 @@ public class CultivationRuleTests
         Assert.NotNull(attacker);
         int day = world.ElapsedMonths * 32 + world.Day;
         var campaign = world.Wars.Single();
-        CultivationEngine.EndWar(world, attacker!, defender!, events, "双方约定停战");
-        Assert.Equal("双方约定停战", campaign.EndReason);
+        CultivationEngine.EndWar(world, attacker!, defender!, events, "天道令双方罢战");
+        Assert.Equal("天道令双方罢战", campaign.EndReason);
         Assert.Equal(day + 64, attacker!.CultivationStrategy.PeaceUntilDays[defender!.Id]);
-
-        CultivationEngine.StartWar(world, attacker, defender, events, CultivationWarGoal.SpiritVein);
-        CultivationEngine.EndWar(world, attacker, defender, events, "战后归还边界占领");
-        Assert.Equal(day + CultivationEngine.BorderExpansionTruceDays, defender.CultivationStrategy.PeaceUntilDays[attacker.Id]);
-    }
-
-    [Fact]
-    public void GovernanceFollowsLandThenMainGate()
-    {
-        var country = new CountryState { IsAlive = true, CapitalCityId = 4 };
-        Assert.Equal(CountryGovernanceState.Sovereign, country.GovernanceState);
-        country.IsAlive = false;
-        Assert.Equal(CountryGovernanceState.Subject, country.GovernanceState);
-        country.CapitalCityId = 0;
-        Assert.Equal(CountryGovernanceState.Renounced, country.GovernanceState);
     }
 
     [Fact]

@@ -25,7 +25,7 @@ internal static class GeographyValidation
             // A negative Cells value counts as water and must have landform 0, biome 0 and no
             // snow. A non-negative value counts as land and needs nonzero landform and biome.
             for (int i = 0; i < count; i++)
-                if (world.Landforms[i] is < 0 or > 3 || world.EcoBiomes[i] is < 0 or > 12
+                if (world.Landforms[i] is < 0 or > 3 || world.EcoBiomes[i] is < 0 or > 13
                     || world.Cells[i] < 0 && (world.Landforms[i] != 0 || world.EcoBiomes[i] != 0 || world.SnowCover[i])
                     || world.Cells[i] >= 0 && (world.Landforms[i] == 0 || world.EcoBiomes[i] == 0))
                     throw new InvalidDataException($"地图第{i}格的地貌或生态数据无效。");
