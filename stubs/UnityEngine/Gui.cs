@@ -606,9 +606,10 @@ namespace UnityEngine
     public static class GUILayoutUtility
     {
         // Sizes are solved one axis at a time (0 = x, 1 = y): widths first, then heights, so wrapped text is measured at its width.
+        // An entry asks for min..max (max: wrapped text's width on one line); room goes to entries below their max, then to stretchers.
         internal class Entry
         {
-            public readonly float[] min = new float[2], fixedSize = { -1, -1 };
+            public readonly float[] min = new float[2], max = new float[2], fixedSize = { -1, -1 };
             public readonly bool[] stretch = new bool[2];
             public RectOffset margin = new RectOffset();
             public Rect rect = new Rect(0, 0, 1, 1);
@@ -630,6 +631,7 @@ namespace UnityEngine
                     }
             }
             public float Size(int axis) => fixedSize[axis] >= 0 ? fixedSize[axis] : min[axis];
+            public float Largest(int axis) => fixedSize[axis] >= 0 ? fixedSize[axis] : MathF.Max(min[axis], max[axis]);
             public float Margin(int axis) => axis == 0 ? margin.horizontal : margin.vertical;
             public float MarginBefore(int axis) => axis == 0 ? margin.left : margin.top;
             public float MarginAfter(int axis) => axis == 0 ? margin.right : margin.bottom;
@@ -666,16 +668,18 @@ namespace UnityEngine
                     if (!explicitStretch[axis]) stretch[axis] = true;
                     return;
                 }
-                float total = 0;
+                float total = 0, largest = 0;
                 bool anyStretch = false;
                 for (int i = 0; i < entries.Count; i++)
                 {
                     Entry entry = entries[i];
                     if (axis == Along) total += Gap(axis, i) + entry.Size(axis) + (i == entries.Count - 1 ? entry.MarginAfter(axis) : 0);
                     else total = MathF.Max(total, entry.Size(axis) + entry.Margin(axis));
+                    largest = axis == Along ? largest + entry.Largest(axis) - entry.Size(axis) : MathF.Max(largest, entry.Largest(axis) + entry.Margin(axis));
                     anyStretch |= entry.stretch[axis];
                 }
                 min[axis] = MathF.Max(min[axis], total + Padding(axis));
+                max[axis] = axis == Along ? total + largest + Padding(axis) : largest + Padding(axis);
                 if (!explicitStretch[axis]) stretch[axis] = anyStretch;
             }
 
@@ -694,23 +698,25 @@ namespace UnityEngine
                     foreach (Entry entry in entries)
                     {
                         float room = inner - entry.Margin(axis);
-                        float length = entry.fixedSize[axis] >= 0 ? entry.fixedSize[axis] : entry.stretch[axis] ? room : MathF.Min(entry.min[axis], room);
+                        float length = entry.fixedSize[axis] >= 0 ? entry.fixedSize[axis] : entry.stretch[axis] ? room : MathF.Min(entry.Largest(axis), room);
                         entry.Place(axis, start + entry.MarginBefore(axis), MathF.Max(0, length));
                     }
                     return;
                 }
-                float used = 0;
+                float used = 0, wanted = 0;
                 int stretchers = 0;
                 for (int i = 0; i < entries.Count; i++)
                 {
                     used += Gap(axis, i) + entries[i].Size(axis) + (i == entries.Count - 1 ? entries[i].MarginAfter(axis) : 0);
+                    wanted += entries[i].Largest(axis) - entries[i].Size(axis);
                     if (entries[i].Stretches(axis)) stretchers++;
                 }
-                float extra = stretchers > 0 ? MathF.Max(0, inner - used) / stretchers : 0;
+                float spare = MathF.Max(0, inner - used), grow = wanted > 0 ? MathF.Min(1, spare / wanted) : 0;
+                float extra = stretchers > 0 ? MathF.Max(0, spare - wanted) / stretchers : 0;
                 for (int i = 0; i < entries.Count; i++)
                 {
                     Entry entry = entries[i];
-                    float length = entry.Size(axis) + (entry.Stretches(axis) ? extra : 0);
+                    float length = entry.Size(axis) + (entry.Largest(axis) - entry.Size(axis)) * grow + (entry.Stretches(axis) ? extra : 0);
                     start += Gap(axis, i);
                     entry.Place(axis, start, length);
                     start += length;
@@ -827,10 +833,11 @@ namespace UnityEngine
         {
             Vector2 size = style.CalcSize(content);
             var entry = new Entry { margin = style.margin };
-            // Wrapped text asks for no width of its own; its height follows the width it is given.
+            // Wrapped text needs no width of its own but asks for its width on one line; its height follows the width it is given.
             bool wraps = style.wordWrap && content?.image == null;
             entry.min[0] = wraps ? style.padding.horizontal : size.x;
             entry.min[1] = wraps ? 0 : size.y;
+            entry.max[0] = size.x;
             if (wraps) { entry.wrapped = content; entry.wrappedStyle = style; }
             entry.stretch[0] = style.stretchWidth && style.fixedWidth <= 0;
             entry.stretch[1] = style.stretchHeight && style.fixedHeight <= 0;
