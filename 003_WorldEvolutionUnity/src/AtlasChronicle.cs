@@ -86,12 +86,12 @@ namespace WorldEvolution.Unity
 
         private static bool IsOpportunityRecord(WorldEventData item)
         {
-            // A treasure's manifestation is not a realm's: realm records are SecretRealm, SectPath
-            // (opening, reward, closure) or Cultivation (a technique found there) events.
+            // A treasure's manifestation is not a realm's: realm records are SecretRealm (opening,
+            // reward, closure) or Cultivation (a technique found there) events.
             switch (item.subtype)
             {
                 case "Manifestation": return item.type == "SecretRealm";
-                case "Opening": case "Reward": case "Closure": return item.type == "SectPath" || item.type == "SecretRealm";
+                case "Opening": case "Reward": case "Closure": return item.type == "SecretRealm";
                 case "TechniqueDiscovered": return item.type == "Cultivation";
                 default: return false;
             }
@@ -146,7 +146,7 @@ namespace WorldEvolution.Unity
         /// </summary>
         internal static WorldEventData[] Related(WorldEventData[] events, WorldEventData selected, int limit)
         {
-            if (events == null || selected == null || limit <= 0) return new WorldEventData[0];
+            if (events == null) return new WorldEventData[0];
             return events
                 .Where(item => item != null && !ReferenceEquals(item, selected))
                 .Select(item => new { item, score = Tie(selected, item) })

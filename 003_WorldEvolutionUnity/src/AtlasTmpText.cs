@@ -42,7 +42,7 @@ namespace WorldEvolution.Unity
         internal static void Draw(Rect rect, string text, GUIStyle style, bool hover, bool pressed, bool on)
         {
             TMP_FontAsset font = FontFor(style.font);
-            if (font == null || string.IsNullOrEmpty(text) || Event.current.type != EventType.Repaint) return;
+            if (font == null || string.IsNullOrEmpty(text)) return;
             TextMeshPro label = Next();
             // The text is laid out in GUI units inside the padded content rect and scaled to
             // pixels by the GUI matrix when drawn.

@@ -662,7 +662,7 @@ namespace WorldEvolution.Unity
         }
 
         // Bilinearly sampled in constraint-grid space.
-        private static double ConstraintAt(float[] values, int width, int height, double x, double y)
+        internal static double ConstraintAt(float[] values, int width, int height, double x, double y)
         {
             // The clamp keeps x0+1 and y0+1 inside the grid, which needs width and height ≥ 2. For
             // width 128, x 0.5 maps to 63.5, giving x0 63 and sx 0.5.

@@ -29,7 +29,7 @@ namespace WorldEvolution.Unity
                     double elevation = CultivationAtlasRenderer.Value(world.elevation, cell, land ? 60 : 25);
                     // The constraint grid is read with u × (width − 1), so cell x sits at
                     // x / (width − 1) of the original.
-                    double relief = Bilinear(original, originalSize, (double)x / (width - 1), (double)y / (height - 1));
+                    double relief = Mapgen4Geometry.ConstraintAt(original, originalSize, originalSize, (double)x / (width - 1), (double)y / (height - 1));
                     double value = land
                         ? WorldShare * Clamp01((elevation - SeaLevel) / SeaLevel) + (1 - WorldShare) * Math.Max(0, relief)
                         : WorldShare * Clamp01((SeaLevel - elevation) / SeaLevel) + (1 - WorldShare) * Math.Max(0, -relief);
@@ -39,17 +39,6 @@ namespace WorldEvolution.Unity
                 }
             }
             return constraints;
-        }
-
-        private static double Bilinear(float[] values, int size, double u, double v)
-        {
-            double x = Math.Max(0, Math.Min(size - 2, u * (size - 1)));
-            double y = Math.Max(0, Math.Min(size - 2, v * (size - 1)));
-            int x0 = (int)Math.Floor(x), y0 = (int)Math.Floor(y), index = y0 * size + x0;
-            double sx = x - x0, sy = y - y0;
-            double lower = values[index] * (1 - sx) + values[index + 1] * sx;
-            double upper = values[index + size] * (1 - sx) + values[index + size + 1] * sx;
-            return lower * (1 - sy) + upper * sy;
         }
 
         private static double Clamp01(double value)

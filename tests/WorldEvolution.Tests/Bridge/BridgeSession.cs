@@ -8,7 +8,7 @@ namespace WorldEvolution.Tests.Bridge;
 /// <summary>The service as Program starts it, over its own data directory, fed one JSON line at a time.</summary>
 sealed class BridgeSession : IDisposable
 {
-    static readonly Lazy<byte[]> SmallWorld = new(() => WorldStorage.CaptureSnapshot(CultivationEngine.CreateNew(7, "", 10, "random", "small")));
+    internal static readonly Lazy<byte[]> SmallWorld = new(() => WorldStorage.CaptureSnapshot(CultivationEngine.CreateNew(7, "", 10, "random", "small")));
     public string DataDirectory { get; } = Directory.CreateTempSubdirectory("we-bridge-").FullName;
     readonly StringWriter _output = new();
 

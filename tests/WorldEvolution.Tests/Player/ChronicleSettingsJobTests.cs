@@ -6,13 +6,12 @@ namespace WorldEvolution.Tests.Player;
 /// <summary>The chronicle with its month history replay, settings and quit, run from the player's start the way a person would.</summary>
 public class ChronicleSettingsJobTests
 {
-    static string[] Screens(string output) => output.Split("== screen")[1..];
 
     [Fact]
     public void ChronicleOpensAnEventWithRelatedEventsAndReplaysAnEarlierMonth()
     {
         using var run = PlayerRun.WithWorld();
-        var screens = Screens(run.Play("wait 2", "click 开始游玩", "wait 10", "click 1倍速", "wait 1", "click 2倍速", "wait 1", "click 4倍速", "wait 1",
+        var screens = PlayerRun.Screens(run.Play("wait 2", "click 开始游玩", "wait 10", "click 1倍速", "wait 1", "click 2倍速", "wait 1", "click 4倍速", "wait 1",
             "click 继续游戏", "wait 12", "key Space", "wait 1", "click 世界纪事", "wait 0.5", "click 月份回看", "wait 3", "click 上月", "wait 3", "screen",
             "click 返回现在", "wait 2", "screen", "click 筛选", "click 本宗", "wait 0.5", "screen",
             "click 战事", "click 查看纪事", "wait 1", "mouse 700 220", "wait 1", "screen"));
@@ -31,9 +30,9 @@ public class ChronicleSettingsJobTests
     public void SettingsAreKeptAcrossRestarts()
     {
         using var run = PlayerRun.WithWorld();
-        var first = Screens(run.Play("wait 2", "click 开始游玩", "click 菜单选项", "click 设置", "click 声音", "wait 0.5", "mouse 1017 216",
+        var first = PlayerRun.Screens(run.Play("wait 2", "click 开始游玩", "click 菜单选项", "click 设置", "click 声音", "wait 0.5", "mouse 1017 216",
             "click 显示", "click +", "wait 0.5", "screen", "click 无边框全屏", "wait 0.5", "screen"));
-        var second = Screens(run.Play("wait 2", "click 菜单选项", "click 设置", "click 显示", "wait 0.5", "screen", "click 声音", "wait 0.5", "screen"));
+        var second = PlayerRun.Screens(run.Play("wait 2", "click 菜单选项", "click 设置", "click 显示", "wait 0.5", "screen", "click 声音", "wait 0.5", "screen"));
         static string Title(string screen) => screen.Split('\n').First(line => line.StartsWith("label     设置  @"));
         Assert.Contains("105%", second[0]);
         Assert.NotEqual(Title(first[0]), Title(first[1]));

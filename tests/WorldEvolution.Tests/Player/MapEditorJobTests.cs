@@ -13,7 +13,7 @@ public class MapEditorJobTests
     static (string[] Screens, WorldState World) Play(PlayerRun run, params string[] lines)
     {
         var output = run.Play([.. OpenEditor, .. lines]);
-        var screens = output.Split("== screen").Skip(1).ToArray();
+        var screens = PlayerRun.Screens(output);
         return (screens, WorldStorage.LoadAsync(Path.Combine(run.DataDirectory, "world.json")).GetAwaiter().GetResult());
     }
 

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using WorldEvolution.App.Simulation;
 
 // Player runs wait fixed seconds for the game and the service; one at a time keeps those waits long enough.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -9,7 +8,6 @@ namespace WorldEvolution.Tests.Player;
 /// <summary>The game as a person runs it: the Unity player stand-in with its own frame loop, fed input lines, against the real service.</summary>
 sealed class PlayerRun : IDisposable
 {
-    static readonly Lazy<byte[]> SmallWorld = new(() => WorldStorage.CaptureSnapshot(CultivationEngine.CreateNew(7, "", 10, "random", "small")));
     public string DataDirectory { get; } = Directory.CreateTempSubdirectory("we-player-").FullName;
     /// <summary>More arguments and environment variables for the player.</summary>
     public List<string> Arguments { get; } = [];
@@ -19,7 +17,7 @@ sealed class PlayerRun : IDisposable
     public static PlayerRun WithWorld()
     {
         var run = new PlayerRun();
-        File.WriteAllBytes(Path.Combine(run.DataDirectory, "world.json"), SmallWorld.Value);
+        File.WriteAllBytes(Path.Combine(run.DataDirectory, "world.json"), Bridge.BridgeSession.SmallWorld.Value);
         return run;
     }
 
@@ -38,6 +36,9 @@ sealed class PlayerRun : IDisposable
         if (!player.WaitForExit(TimeSpan.FromMinutes(3))) player.Kill(true);
         return output.Result;
     }
+
+    /// <summary>The `screen` listings of an output, in order.</summary>
+    public static string[] Screens(string output) => output.Split("== screen")[1..];
 
     /// <summary>The texts of the last `screen` listing in an output, one control a line.</summary>
     public static string LastScreen(string output) => output[(output.LastIndexOf("== screen", StringComparison.Ordinal) is var at and >= 0 ? at : 0)..];

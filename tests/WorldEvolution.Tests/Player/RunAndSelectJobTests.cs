@@ -40,7 +40,7 @@ public class RunAndSelectJobTests
             "click 世界概览", "wait 0.5", "screen", "click 宗门", "focus AtlasWorldSearch", "type " + world.GetCountry(leader.CountryId)!.Name, "wait 0.5", "click ›", "wait 1", "screen",
             "click " + leader.Name, "wait 0.5", "click " + Province(leader.TravelToProvinceId ?? leader.CurrentProvinceId) + " ›", "wait 0.5",
             "click 灵宝", "wait 0.5", "click " + treasure.Name, "wait 0.5", "click 统计信息", "wait 0.5", "screen");
-        var screens = output.Split("== screen").Skip(1).ToArray();
+        var screens = PlayerRun.Screens(output);
         Assert.All(["近期战报", "战报", "进攻方", "防守方"], text => Assert.Contains(text, screens[0]));
         Assert.Contains($"{world.LivingCountries.Count()} 个宗门 · {world.Armies.Count} 位修士", screens[1]);
         Assert.Contains(leader.Name, screens[2]);

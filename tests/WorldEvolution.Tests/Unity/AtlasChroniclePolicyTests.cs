@@ -48,9 +48,9 @@ public class AtlasChroniclePolicyTests
         var world = new WorldData { events = new[]
         {
             omen,
-            Event("a", 5, "SectPath", "Reward", opportunity: 7),
-            Event("b", 6, "SectPath", "Reward", opportunity: 7),
-            Event("c", 8, "SectPath", "Closure", opportunity: 7),
+            Event("a", 5, "SecretRealm", "Reward", opportunity: 7),
+            Event("b", 6, "SecretRealm", "Reward", opportunity: 7),
+            Event("c", 8, "SecretRealm", "Closure", opportunity: 7),
         } };
 
         Assert.Equal(3, AtlasChroniclePolicy.OpportunityRecords(world, omen, 6).Length);

@@ -10,23 +10,14 @@ public sealed class AiUsageLedger(string dataDirectory)
 {
     private readonly string _recordsPath = Path.Combine(dataDirectory, "ai-usage.jsonl");
     private readonly string _detailsDirectory = Path.Combine(dataDirectory, "ai-calls");
-    private readonly SemaphoreSlim _gate = new(1, 1);
 
     public async Task RecordCallAsync(AiUsageRecord record, string requestBody, string? responseBody,
         CancellationToken cancellationToken = default)
     {
         var stamped = record with { CallId = Guid.NewGuid().ToString("N") };
-        await _gate.WaitAsync(cancellationToken);
-        try
-        {
-            Directory.CreateDirectory(_detailsDirectory);
-            await File.WriteAllTextAsync(Path.Combine(_detailsDirectory, stamped.CallId + ".json"),
-                JsonSerializer.Serialize(new AiCallDetail(stamped.CallId, requestBody, responseBody ?? "")), cancellationToken);
-            await File.AppendAllTextAsync(_recordsPath, JsonSerializer.Serialize(stamped) + Environment.NewLine, cancellationToken);
-        }
-        finally
-        {
-            _gate.Release();
-        }
+        Directory.CreateDirectory(_detailsDirectory);
+        await File.WriteAllTextAsync(Path.Combine(_detailsDirectory, stamped.CallId + ".json"),
+            JsonSerializer.Serialize(new AiCallDetail(stamped.CallId, requestBody, responseBody ?? "")), cancellationToken);
+        await File.AppendAllTextAsync(_recordsPath, JsonSerializer.Serialize(stamped) + Environment.NewLine, cancellationToken);
     }
 }
