@@ -217,7 +217,7 @@ internal sealed class DesktopHostServer(string pipeName, string player, string? 
                 monitors.Add(new JsonObject { ["deviceName"] = monitor.DeviceName, ["width"] = monitor.Width, ["height"] = monitor.Height, ["primary"] = monitor.Primary });
             return new JsonObject
             {
-                ["type"] = "status", ["protocolVersion"] = DesktopHostEndpoint.ProtocolVersion,
+                ["type"] = "status",
                 ["visible"] = _visible, ["interactive"] = _interactive, ["wallpaperReady"] = _visible && _wallpaper is not null,
                 ["wallpaperOccluded"] = false, ["wallpaperOccludingApp"] = "", ["monitorDeviceName"] = _monitorDeviceName,
                 ["error"] = _error, ["monitors"] = monitors

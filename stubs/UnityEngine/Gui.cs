@@ -96,7 +96,6 @@ namespace UnityEngine
         public bool richText = true;
         public bool wordWrap;
         public bool stretchWidth = true;
-        internal bool stretchHeight;
         public float fixedWidth;
         public float fixedHeight;
         public RectOffset border = new RectOffset(), margin = new RectOffset(), padding = new RectOffset(), overflow = new RectOffset();
@@ -109,7 +108,7 @@ namespace UnityEngine
             if (other == null) return;
             name = other.name; font = other.font; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
             clipping = other.clipping; richText = other.richText; wordWrap = other.wordWrap; stretchWidth = other.stretchWidth;
-            stretchHeight = other.stretchHeight; fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight;
+            fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight;
             border = other.border.Copy(); margin = other.margin.Copy(); padding = other.padding.Copy(); overflow = other.overflow.Copy();
             normal = other.normal.Copy(); hover = other.hover.Copy(); active = other.active.Copy(); focused = other.focused.Copy();
             onNormal = other.onNormal.Copy(); onHover = other.onHover.Copy(); onActive = other.onActive.Copy(); onFocused = other.onFocused.Copy();
@@ -285,9 +284,7 @@ namespace UnityEngine
         /// <summary>The part of a local rect left visible by the clips, in screen points; null when nothing shows.</summary>
         internal static Rect? VisibleScreenRect(Rect local)
         {
-            Rect absolute = new Rect(local.position + Offset, local.size), visible = Visible;
-            Rect clipped = Rect.MinMaxRect(MathF.Max(absolute.xMin, visible.xMin), MathF.Max(absolute.yMin, visible.yMin),
-                MathF.Min(absolute.xMax, visible.xMax), MathF.Min(absolute.yMax, visible.yMax));
+            Rect clipped = Intersect(new Rect(local.position + Offset, local.size), Visible);
             if (clipped.width <= 0 || clipped.height <= 0) return null;
             return ScreenRect(new Rect(clipped.position - Offset, clipped.size));
         }
@@ -295,13 +292,14 @@ namespace UnityEngine
         internal static void Push(Rect rect, Vector2 scroll)
         {
             Rect absolute = new Rect(rect.position + Offset, rect.size);
-            Rect visible = Visible;
-            Rect clipped = Rect.MinMaxRect(MathF.Max(absolute.xMin, visible.xMin), MathF.Max(absolute.yMin, visible.yMin),
-                MathF.Min(absolute.xMax, visible.xMax), MathF.Min(absolute.yMax, visible.yMax));
+            Rect clipped = Intersect(absolute, Visible);
             if (clipped.width < 0) clipped.width = 0;
             if (clipped.height < 0) clipped.height = 0;
             Frames.Add(new Frame { Offset = absolute.position - scroll, Visible = clipped });
         }
+
+        static Rect Intersect(Rect a, Rect b) =>
+            Rect.MinMaxRect(MathF.Max(a.xMin, b.xMin), MathF.Max(a.yMin, b.yMin), MathF.Min(a.xMax, b.xMax), MathF.Min(a.yMax, b.yMax));
 
         internal static void Pop() { if (Frames.Count > 0) Frames.RemoveAt(Frames.Count - 1); }
         internal static int Depth => Frames.Count;
@@ -840,7 +838,6 @@ namespace UnityEngine
             entry.max[0] = size.x;
             if (wraps) { entry.wrapped = content; entry.wrappedStyle = style; }
             entry.stretch[0] = style.stretchWidth && style.fixedWidth <= 0;
-            entry.stretch[1] = style.stretchHeight && style.fixedHeight <= 0;
             if (style.fixedWidth > 0) entry.fixedSize[0] = style.fixedWidth;
             if (style.fixedHeight > 0) entry.fixedSize[1] = style.fixedHeight;
             entry.Apply(options);

@@ -105,22 +105,6 @@ namespace UnityEngine
             foreach (var child in transform._children.ToArray()) DestroyImmediate(child.gameObject);
             transform.SetParent(null, false);
         }
-
-        internal override Object CloneObject(Transform parent)
-        {
-            var copy = new GameObject(name + "(Clone)");
-            copy._activeSelf = _activeSelf;
-            foreach (var component in _components)
-            {
-                if (component is Transform) continue;
-                var clone = (Component)component.CloneObject(null);
-                clone.name = copy.name;
-                copy.Attach(clone);
-            }
-            foreach (var child in transform._children) ((GameObject)child.gameObject.CloneObject(null)).transform.SetParent(copy.transform, false);
-            if (parent != null) copy.transform.SetParent(parent, false);
-            return copy;
-        }
     }
 
     public class Component : Object
@@ -150,9 +134,8 @@ namespace UnityEngine
         public Vector2 sizeDelta { get; set; } = new Vector2(100, 100);
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
-        internal Vector2 anchoredPosition { get; set; }
         /// <summary>The lower-left corner relative to the lower-left anchor.</summary>
-        public Vector2 offsetMin => anchoredPosition - Vector2.Scale(sizeDelta, pivot);
+        public Vector2 offsetMin => -Vector2.Scale(sizeDelta, pivot);
         /// <summary>The upper-right corner relative to the upper-right anchor.</summary>
         public Vector2 offsetMax => offsetMin + sizeDelta;
     }
@@ -167,12 +150,7 @@ namespace UnityEngine
 
     public class ScriptableObject : Object { }
 
-    public class Renderer : Component
-    {
-        public bool enabled { get; set; } = true;
-    }
-
-    public sealed class MeshRenderer : Renderer { }
+    public sealed class MeshRenderer : Component { public bool enabled { get; set; } = true; }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
@@ -180,22 +158,19 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class HeaderAttribute : Attribute
     {
-        public readonly string header;
-        public HeaderAttribute(string header) { this.header = header; }
+        public HeaderAttribute(string header) { }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class TooltipAttribute : Attribute
     {
-        public readonly string tooltip;
-        public TooltipAttribute(string tooltip) { this.tooltip = tooltip; }
+        public TooltipAttribute(string tooltip) { }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class MinAttribute : Attribute
     {
-        public readonly float min;
-        public MinAttribute(float min) { this.min = min; }
+        public MinAttribute(float min) { }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -204,7 +179,7 @@ namespace UnityEngine
         public string menuName { get; set; }
     }
 
-    public enum RuntimeInitializeLoadType { AfterSceneLoad = 0, BeforeSceneLoad = 1, AfterAssembliesLoaded = 2, BeforeSplashScreen = 3, SubsystemRegistration = 4 }
+    public enum RuntimeInitializeLoadType { SubsystemRegistration = 4 }
 
     // The player stand-in finds the static methods that carry this attribute and calls them before the first scene object is made.
     [AttributeUsage(AttributeTargets.Method)]

@@ -73,7 +73,7 @@ namespace UnityEngine
     {
         public static int width { get; internal set; } = 1600;
         public static int height { get; internal set; } = 900;
-        public static bool fullScreen { get => fullScreenMode != FullScreenMode.Windowed; set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
+        public static bool fullScreen => fullScreenMode != FullScreenMode.Windowed;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
         /// <summary>The monitor the window is on; the player stand-in's screen is one monitor of its own size.</summary>
         public static DisplayInfo mainWindowDisplayInfo { get; internal set; } = new DisplayInfo { width = 1600, height = 900, workArea = new RectInt(0, 0, 1600, 900) };
@@ -160,24 +160,19 @@ namespace UnityEngine
     public class TextAsset : Object
     {
         public string text { get; }
-        internal byte[] bytes { get; }
-        internal TextAsset(byte[] bytes) { this.bytes = bytes; text = System.Text.Encoding.UTF8.GetString(bytes); }
+        internal TextAsset(byte[] bytes) { text = System.Text.Encoding.UTF8.GetString(bytes); }
     }
 
     public class Font : Object
     {
-        internal string[] fontNames { get; private set; }
         internal int size { get; private set; }
-        /// <summary>No OS font is opened: the font carries its names and size, which text measuring uses.</summary>
+        /// <summary>No OS font is opened: the font carries its size, which text measuring uses.</summary>
         public static Font CreateDynamicFontFromOSFont(string[] fontNames, int size) =>
-            new Font { fontNames = fontNames, size = size, name = fontNames != null && fontNames.Length > 0 ? fontNames[0] : "Font" };
-        internal static Font FromFile(string path) => new Font { fontNames = new[] { Path.GetFileNameWithoutExtension(path) }, size = 16, name = Path.GetFileNameWithoutExtension(path) };
+            new Font { size = size, name = fontNames != null && fontNames.Length > 0 ? fontNames[0] : "Font" };
+        internal static Font FromFile(string path) => new Font { size = 16, name = Path.GetFileNameWithoutExtension(path) };
     }
 
-    public sealed class AudioClip : Object
-    {
-        internal string path { get; set; }
-    }
+    public sealed class AudioClip : Object { }
 
     /// <summary>Keeps the playing state; no sound is played.</summary>
     public sealed class AudioSource : Behaviour
@@ -244,7 +239,7 @@ namespace UnityEngine
             else if (typeof(T) == typeof(AudioClip))
             {
                 string file = Find(path, ".wav", ".ogg", ".mp3");
-                if (file != null) loaded = new AudioClip { path = file };
+                if (file != null) loaded = new AudioClip();
             }
             if (loaded != null) loaded.name = name;
             return loaded as T;

@@ -56,11 +56,8 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
-            format = textureFormat;
             Allocate(width, height);
         }
-
-        internal TextureFormat format { get; }
 
         static Texture2D Solid(Color color)
         {
@@ -188,52 +185,41 @@ namespace UnityEngine
         public bool isSupported => true;
     }
 
-    /// <summary>Keeps what is set on it; no shader runs, so SetPass reports the pass unusable.</summary>
+    /// <summary>Keeps nothing; no shader runs, so SetPass reports the pass unusable.</summary>
     public class Material : Object
     {
-        readonly Dictionary<object, object> _properties = new Dictionary<object, object>();
-        public Material(Shader shader) { this.shader = shader; }
-        public Shader shader { get; }
+        public Material(Shader shader) { }
         public bool SetPass(int pass) => false;
-        public void SetColor(string name, Color value) => _properties[name] = value;
-        public void SetFloat(string name, float value) => _properties[name] = value;
-        public void SetMatrix(string name, Matrix4x4 value) => _properties[name] = value;
-        public void SetTexture(string name, Texture value) => _properties[name] = value;
-        public void SetVector(string name, Vector4 value) => _properties[name] = value;
-        public void SetVector(int nameId, Vector4 value) => _properties[nameId] = value;
+        public void SetColor(string name, Color value) { }
+        public void SetFloat(string name, float value) { }
+        public void SetMatrix(string name, Matrix4x4 value) { }
+        public void SetTexture(string name, Texture value) { }
+        public void SetVector(string name, Vector4 value) { }
+        public void SetVector(int nameId, Vector4 value) { }
     }
 
     public sealed class Mesh : Object
     {
         readonly List<Vector3> _vertices = new List<Vector3>();
-        readonly List<Color> _colors = new List<Color>();
-        readonly List<Vector4>[] _uvs = new List<Vector4>[8];
-        readonly List<int> _triangles = new List<int>();
 
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
         public Bounds bounds { get; set; }
         public int vertexCount => _vertices.Count;
-        public Vector3[] vertices { get => _vertices.ToArray(); set { _vertices.Clear(); _vertices.AddRange(value); } }
-        public int[] triangles { get => _triangles.ToArray(); set { _triangles.Clear(); _triangles.AddRange(value); } }
-        public Vector2[] uv
-        {
-            get => _uvs[0] == null ? new Vector2[0] : _uvs[0].ConvertAll(v => new Vector2(v.x, v.y)).ToArray();
-            set => _uvs[0] = new List<Vector4>(Array.ConvertAll(value, v => new Vector4(v.x, v.y, 0, 0)));
-        }
+        public Vector3[] vertices { set { _vertices.Clear(); _vertices.AddRange(value); } }
+        public int[] triangles { set { } }
+        public Vector2[] uv { set { } }
 
-        public void Clear(bool keepVertexLayout) { _vertices.Clear(); _colors.Clear(); _triangles.Clear(); Array.Clear(_uvs, 0, _uvs.Length); }
+        public void Clear(bool keepVertexLayout) { _vertices.Clear(); }
         public void MarkDynamic() { }
         public void SetVertices(List<Vector3> inVertices) { _vertices.Clear(); _vertices.AddRange(inVertices); }
-        public void SetUVs(int channel, List<Vector2> uvs) => _uvs[channel] = uvs.ConvertAll(v => new Vector4(v.x, v.y, 0, 0));
-        public void SetUVs(int channel, List<Vector3> uvs) => _uvs[channel] = uvs.ConvertAll(v => new Vector4(v.x, v.y, v.z, 0));
-        public void SetUVs(int channel, List<Vector4> uvs) => _uvs[channel] = new List<Vector4>(uvs);
-        public void SetColors(List<Color> inColors) { _colors.Clear(); _colors.AddRange(inColors); }
-        public void SetColors(List<Color32> inColors) { _colors.Clear(); foreach (var c in inColors) _colors.Add(c); }
+        public void SetUVs(int channel, List<Vector2> uvs) { }
+        public void SetUVs(int channel, List<Vector3> uvs) { }
+        public void SetUVs(int channel, List<Vector4> uvs) { }
+        public void SetColors(List<Color> inColors) { }
+        public void SetColors(List<Color32> inColors) { }
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles, submesh, true);
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds)
         {
-            _triangles.Clear();
-            _triangles.AddRange(triangles);
             if (calculateBounds) RecalculateBounds();
         }
         public void RecalculateBounds()
@@ -266,13 +252,12 @@ namespace UnityEngine
 
     public static class GL
     {
-        static readonly Stack<Matrix4x4> Matrices = new Stack<Matrix4x4>();
         public static bool sRGBWrite { get; set; }
-        public static Matrix4x4 modelview { get; set; } = Matrix4x4.identity;
+        public static Matrix4x4 modelview { set { } }
         public static Matrix4x4 GetGPUProjectionMatrix(Matrix4x4 proj, bool renderIntoTexture) => proj;
         public static void LoadPixelMatrix(float left, float right, float bottom, float top) { }
-        public static void PushMatrix() => Matrices.Push(modelview);
-        public static void PopMatrix() { if (Matrices.Count > 0) modelview = Matrices.Pop(); }
+        public static void PushMatrix() { }
+        public static void PopMatrix() { }
     }
 }
 
@@ -282,9 +267,7 @@ namespace UnityEngine.Rendering
 
     public struct RenderTargetIdentifier
     {
-        readonly Texture _texture;
-        RenderTargetIdentifier(Texture texture) { _texture = texture; }
-        public static implicit operator RenderTargetIdentifier(RenderTexture texture) => new RenderTargetIdentifier(texture);
+        public static implicit operator RenderTargetIdentifier(RenderTexture texture) => default;
     }
 
     /// <summary>Records nothing and draws nothing.</summary>

@@ -25,7 +25,6 @@ namespace TMPro
 
     public abstract class TMP_Text : Graphic
     {
-        string _text = "";
         public TMP_FontAsset font { get; set; }
         public float fontSize { get; set; } = 36f;
         public FontStyles fontStyle { get; set; }
@@ -45,7 +44,7 @@ namespace TMPro
         public Material fontSharedMaterial => _material ??= new Material(null);
         public Mesh mesh { get; } = new Mesh();
         public void ComputeMarginSize() { }
-        public void SetText(string sourceText, bool syncTextInputBox) { _text = sourceText ?? ""; }
+        public void SetText(string sourceText, bool syncTextInputBox) { }
         /// <summary>Without a loadable font asset there are no glyphs: the text info is left without meshes.</summary>
         public void ForceMeshUpdate(bool ignoreActiveState, bool forceTextReparsing)
         {

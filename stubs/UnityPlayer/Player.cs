@@ -1,7 +1,7 @@
 // Stands for the Unity player executable (its frame loop): it creates the GameObject with WorldEvolutionGame, calls the
 // [RuntimeInitializeOnLoadMethod] statics and Awake, then each frame Update, OnGUI (a Layout and an event pass per input
 // event of the frame, then Layout and Repaint) and LateUpdate, until Application.Quit. Input lines stand for the mouse and
-// keyboard (see Help and the README). Program runs it at about 30 frames a second on standard input; tests can run it frame by frame.
+// keyboard (see Help and the README). Program runs it at about 30 frames a second on standard input.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -30,9 +30,6 @@ namespace UnityPlayer
         float _waitUntil;
         int _framesSinceStep;
 
-        /// <summary>The game's component, made by Start.</summary>
-        public WorldEvolutionGame Game { get; private set; }
-
         /// <summary>Where 'screen' and the player's notes are written.</summary>
         public Player(TextWriter output)
         {
@@ -45,24 +42,25 @@ namespace UnityPlayer
         public bool QuitRequested => PlayerHost.QuitRequested;
 
         /// <summary>No input line is waiting, every event was delivered and drawn, and no wait is running.</summary>
-        public bool Idle => _lines.IsEmpty && _steps.Count == 0 && _framesSinceStep >= 1 && Time.realtimeSinceStartup >= _waitUntil;
+        public bool Idle => _lines.IsEmpty && Ready;
+
+        /// <summary>Every event was delivered and drawn, and no wait is running: the next input line may be taken.</summary>
+        bool Ready => _steps.Count == 0 && _framesSinceStep >= 1 && Time.realtimeSinceStartup >= _waitUntil;
 
         /// <summary>Queues an input line; it is taken once the lines before it are done. Safe from any thread.</summary>
         public void Enqueue(string line) => _lines.Enqueue(line);
 
-        /// <summary>Runs the start-up statics, Awake, the after-scene-load statics and the first focus, as the player does before the first frame.</summary>
+        /// <summary>Runs the subsystem-registration statics, Awake and the first focus, as the player does before the first frame.</summary>
         public void Start()
         {
             Assembly scripts = typeof(WorldEvolutionGame).Assembly;
-            RunStatics(scripts, RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded,
-                RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad);
-            Game = new GameObject("WorldEvolution").AddComponent<WorldEvolutionGame>();
-            _awake = Callback(Game, "Awake"); _update = Callback(Game, "Update"); _onGui = Callback(Game, "OnGUI");
-            _lateUpdate = Callback(Game, "LateUpdate"); _onDestroy = Callback(Game, "OnDestroy");
-            _onFocus = Callback<bool>(Game, "OnApplicationFocus");
+            RunStatics(scripts, RuntimeInitializeLoadType.SubsystemRegistration);
+            WorldEvolutionGame game = new GameObject("WorldEvolution").AddComponent<WorldEvolutionGame>();
+            _awake = Callback(game, "Awake"); _update = Callback(game, "Update"); _onGui = Callback(game, "OnGUI");
+            _lateUpdate = Callback(game, "LateUpdate"); _onDestroy = Callback(game, "OnDestroy");
+            _onFocus = Callback<bool>(game, "OnApplicationFocus");
             PlayerHost.BeginFrame();
             Safely(_awake);
-            RunStatics(scripts, RuntimeInitializeLoadType.AfterSceneLoad);
             Safely(() => _onFocus?.Invoke(true));
         }
 
@@ -96,7 +94,7 @@ namespace UnityPlayer
 
         void NextCommands()
         {
-            while (_steps.Count == 0 && _framesSinceStep >= 1 && Time.realtimeSinceStartup >= _waitUntil && _lines.TryDequeue(out string line))
+            while (Ready && _lines.TryDequeue(out string line))
             {
                 try { Command(line.Trim()); }
                 catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException)
