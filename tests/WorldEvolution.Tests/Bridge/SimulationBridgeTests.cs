@@ -66,6 +66,20 @@ public class SimulationBridgeTests
     }
 
     [Fact]
+    public async Task ImportSampleLoadsASavedWorldPausedAndRefusesADamagedOne()
+    {
+        using var session = await BridgeSession.StartAsync(withWorld: false);
+        var path = Path.Combine(session.DataDirectory, "sample.json");
+        await File.WriteAllBytesAsync(path, BridgeSession.SmallWorld.Value);
+        var snapshot = await session.SendAsync(JsonSerializer.Serialize(new { id = "1", cmd = "importSample", path }));
+        Assert.Equal((await WorldStorage.LoadAsync(path)).WorldId, snapshot.GetProperty("sync").GetProperty("worldId").GetGuid());
+        Assert.True(snapshot.GetProperty("world").GetProperty("isPaused").GetBoolean());
+        await File.WriteAllBytesAsync(path, BridgeSession.SmallWorld.Value[..^100]);
+        var reply = await session.SendAsync(JsonSerializer.Serialize(new { id = "2", cmd = "importSample", path }), ok: false);
+        Assert.Equal("存档地图或国家数据损坏。", reply.GetProperty("error").GetString());
+    }
+
+    [Fact]
     public async Task CountryEditsAndMemoriesAreSaved()
     {
         using var session = await BridgeSession.StartAsync();
