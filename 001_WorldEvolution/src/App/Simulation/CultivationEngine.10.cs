@@ -152,7 +152,7 @@ public static partial class CultivationEngine
         {
             // A neighbour still under a peace term is skipped as a war target.
             if (state?.PeaceUntilDays.GetValueOrDefault(rival.Id) > day) continue;
-            var boundRuler = w.LivingCountries.Where(a => a.AlliedWith.Contains(rival.Id) && !a.AlliedWith.Contains(c.Id)
+            var boundRuler = w.LivingCountries.Where(a => a.AlliedWith.Contains(c.Id) && a.AtWarWith.Contains(rival.Id)
                 && w.Provinces.Any(p => p.CountryId == c.Id && OtherExpeditionApproach(w, p.Id, a.Id, c.Id))).OrderBy(a => a.Id).FirstOrDefault();
             bool ally = boundRuler is not null;
             bool wary = c.SectPath.GetValueOrDefault() == SectPath.Immortal && rival.SectPath == SectPath.Demonic;
@@ -166,8 +166,8 @@ public static partial class CultivationEngine
                 // weighed, so progress is not lost to switching goals.
                 if (state?.PreparedTargetId == rival.Id && state.PreparationWarGoal is { } priorGoal && goal != priorGoal) continue;
                 // Conquest needs an expansionist or demonic sect, relation at or below -25, a
-                // rival holding no provinces, and a sect older than SpiritVeinHoldDays.
-                if (goal == CultivationWarGoal.Conquest && ((!(expansionist || demonic) || relation > -25) || w.Provinces.Any(p => p.CountryId == rival.Id)
+                // rival holding provinces, and a sect older than SpiritVeinHoldDays.
+                if (goal == CultivationWarGoal.Conquest && ((!(expansionist || demonic) || relation > -25) || !w.Provinces.Any(p => p.CountryId == rival.Id)
                     || w.ElapsedMonths - c.FoundedAtMonth < SpiritVeinHoldDays)) continue;
                 if (goal == CultivationWarGoal.BorderExpansion && (ally || !CanConsiderBorderExpansion(w, c, rival))) continue;
                 if (!HasPotentialExpeditionPower(w, c, rival.Id, goal)) continue;
