@@ -217,9 +217,11 @@ public static partial class CultivationEngine
                 realm.LastAssignedAtDay = day;
                 var candidates = w.Armies
                     .Where(a =>
+                        !busy.Contains(a.Id) && !realm.CompletedIds.Contains(a.Id) &&
+                        a.OpportunityAvailableAtDay <= day &&
                         (a.CountryId == 0 || w.GetCountry(a.CountryId)?.AtWarWith.Count == 0) &&
                         (realm.Scale != 0 ||
-                         a.Realm >= (int)CultivationRealmStage.QiRefiningLate) &&
+                         a.Realm >= (int)CultivationRealmStage.QiRefiningLate && a.Realm <= 2) &&
                         (realm.Kind != "AncientBattlefield" ||
                          a.Realm >= (int)CultivationRealmStage.FoundationEstablishment) &&
                         (realm.Scale != 2 ||
