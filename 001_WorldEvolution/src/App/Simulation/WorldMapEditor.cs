@@ -530,7 +530,7 @@ public static class WorldMapEditor
         ValidateImageData(data);
         // The total budget counts the new data in place of the image it replaces. Replacing a 2 MB
         // image with a 3 MB one, under an 11 MB total, gives 12 MB and still fits.
-        if (world.MapImages.Sum(i => i.DataUri.Length) - (image?.DataUri.Length ?? 0) + data.Length
+        if (world.MapImages.Sum(i => i.DataUri.Length) - (action == "image_create" ? 0 : image?.DataUri.Length ?? 0) + data.Length
             > 12 * 1024 * 1024)
             throw new InvalidDataException("地图图片总量最多12MB。");
         if (action == "image_create")
