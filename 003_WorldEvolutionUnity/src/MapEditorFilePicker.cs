@@ -38,9 +38,9 @@ namespace WorldEvolution.Unity
 
         internal static string Select(string title)
         {
-            // On Windows the native dialog is used; every other player is treated as macOS or as
-            // Linux with zenity.
-            if (Application.platform == RuntimePlatform.WindowsPlayer)
+            // On Windows, player or editor, the native dialog is used; everything else is treated
+            // as macOS or as Linux with zenity.
+            if (Application.platform == RuntimePlatform.WindowsPlayer || Application.platform == RuntimePlatform.WindowsEditor)
             {
                 OpenFileName dialog = new OpenFileName
                 {
@@ -54,7 +54,7 @@ namespace WorldEvolution.Unity
                 // Cancel or failure returns an empty string, the same as the other platforms.
                 return !GetOpenFileName(ref dialog) ? "" : dialog.file.ToString();
             }
-            bool mac = Application.platform == RuntimePlatform.OSXPlayer;
+            bool mac = Application.platform == RuntimePlatform.OSXPlayer || Application.platform == RuntimePlatform.OSXEditor;
             using (Process process = Process.Start(new ProcessStartInfo
             {
                 FileName = mac ? "/usr/bin/osascript" : "zenity",

@@ -13,7 +13,7 @@ using System.Text.Json.Serialization.Metadata;
 
 namespace UnityEngine
 {
-    public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, LinuxPlayer = 13 }
+    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13 }
     public enum FullScreenMode { FullScreenWindow = 1, Windowed = 3 }
     public enum ColorSpace { Linear = 1 }
 
