@@ -1,4 +1,5 @@
 using WorldEvolution.App.Simulation;
+using WorldEvolution.Shared;
 using Xunit;
 
 namespace WorldEvolution.Tests.Simulation;
@@ -38,6 +39,21 @@ public class CultivationRuleTests
         Assert.Equal(0, CultivationEngine.TerrainTradeoffScore(world, own, war));
         foreach (var p in world.Provinces.Where(p => p.CountryId == foe.Id)) world.Elevation[p.CapitalCell] = 95;
         Assert.Equal(-4, CultivationEngine.TerrainTradeoffScore(world, own, war), 6);
+    }
+
+    [Fact]
+    public void ExpansionistSectWeighsConquestOfAHostileNeighbour()
+    {
+        var world = CultivationEngine.CreateNew(3, "", 12);
+        var (own, foe, _) = Neighbours(world);
+        world.ElapsedMonths = 24;
+        (own.SectDisposition, own.SectPath, own.Treasury, own.Stability, own.FoundedAtMonth) = (SectDisposition.Expansionist, SectPath.Demonic, 100000, 100, 0);
+        foreach (var other in world.Countries) own.Relations[other.Id] = other == foe ? -100 : 15;
+        own.CultivationStrategy.PreparedTargetId = foe.Id;
+        own.CultivationStrategy.PreparationWarGoal = CultivationWarGoal.Conquest;
+        foreach (var army in world.Armies) army.Strength = army.CountryId == own.Id ? 100000 : 10;
+        var decision = CultivationEngine.EvaluateSectStrategy(world, own);
+        Assert.Equal((CultivationWarGoal.Conquest, foe.Id), (decision.WarGoal, decision.TargetCountryId));
     }
 
     [Fact]
