@@ -1,6 +1,6 @@
 // Stands for Unity's runtime services (UnityEngine.Application, Screen, DisplayInfo, Time, PlayerPrefs, Resources, TextAsset,
 // Font, AudioClip, AudioSource, JsonUtility, QualitySettings, SystemInfo): only the members part 003 calls.
-// Files: Resources and StreamingAssets are 003_WorldEvolutionUnity/Resources and /StreamingAssets (found from the
+// Files: Resources and StreamingAssets are WorldEvolutionUnity/Resources and /StreamingAssets (found from the
 // UNITY_PROJECT_DIR variable, else by walking up from the program's folder); PlayerPrefs live in one JSON file;
 // Application.platform is the UNITY_PLATFORM variable when set.
 using System;
@@ -56,10 +56,10 @@ namespace UnityEngine
             if (!string.IsNullOrEmpty(configured)) return Path.GetFullPath(configured);
             for (var folder = new DirectoryInfo(AppContext.BaseDirectory); folder != null; folder = folder.Parent)
             {
-                string candidate = Path.Combine(folder.FullName, "003_WorldEvolutionUnity");
+                string candidate = Path.Combine(folder.FullName, "WorldEvolutionUnity");
                 if (System.IO.Directory.Exists(candidate)) return candidate;
             }
-            return Path.Combine(AppContext.BaseDirectory, "003_WorldEvolutionUnity");
+            return Path.Combine(AppContext.BaseDirectory, "WorldEvolutionUnity");
         }
     }
 
