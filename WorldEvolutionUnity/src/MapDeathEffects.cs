@@ -68,9 +68,9 @@ namespace WorldEvolution.Unity
                 if (fact == null || fact.type != "Death") continue;
                 string key = EventKey(fact);
                 if (!SeenEvents.Add(key)) continue;
-                // Event days omit the +1 month offset used for the world clock, so a same-day
-                // event sits 32 below the clock value; the window below only admits events near
-                // the last accepted day.
+                // Events are stamped with the month already counted from 1, as the clock's +1 is,
+                // so a death on the day just processed sits one below the clock value; the window
+                // below only admits events near the last accepted day.
                 long factDay = fact.elapsedMonth * 32L + fact.day;
                 // The key is recorded before this filter, so a stale or reload-time death is
                 // marked seen and never animated later.
