@@ -43,7 +43,7 @@ public class SectCatalogTests
             Assert.True(SectTechniqueCatalog.GrowthMultiplier(grade) > SectTechniqueCatalog.GrowthMultiplier(grade - 1));
         }
         Assert.Equal(5, Enumerable.Range(0, 5).Select(SectTechniqueCatalog.GradeName).Distinct().Count());
-        // Innovation starts at realm 2 (CultivationEngine.12) and may never pass the top grade.
+        // Innovation starts at realm 2 (CultivationEngine.Techniques) and may never pass the top grade.
         Assert.True(SectTechniqueCatalog.InnovationGradeLimit(2) >= 1);
         Assert.Equal(4, SectTechniqueCatalog.InnovationGradeLimit(CultivationRealmCatalog.MaxRealm));
     }
