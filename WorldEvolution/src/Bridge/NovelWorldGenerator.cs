@@ -23,14 +23,14 @@ public sealed class NovelWorldGenerator(AiGateway gateway) {
                 try{text=new UTF8Encoding(false,true).GetString(bytes).TrimStart('\uFEFF');
                     var bom=bytes.Length>=3&&bytes[0]==0xef&&bytes[1]==0xbb&&bytes[2]==0xbf;
                     int han(string s)=>s.Count(c=>c>=0x4e00&&c<=0x9fff);
-                    var expectedCount=han(text);
+                    var utf8HanCount=han(text);
                     // Strict UTF-8 can still succeed on legacy bytes. Without a UTF-8 mark, if
                     // under a tenth of the characters are CJK ideographs, GB18030 is tried, and
                     // its result is used only if clearly more Chinese: at least 8 ideographs, over
                     // 35% of its length and more than three times the UTF-8 count.
-                    if(!bom&&expectedCount<text.Length/10){
+                    if(!bom&&utf8HanCount<text.Length/10){
                         try{var legacy=gb18030.GetString(bytes);var legacyCount=han(legacy);
-                            if(legacyCount>=8&&legacyCount>legacy.Length*.35&&legacyCount>expectedCount*3)text=legacy;}
+                            if(legacyCount>=8&&legacyCount>legacy.Length*.35&&legacyCount>utf8HanCount*3)text=legacy;}
                         catch(DecoderFallbackException){}}}
                 catch(DecoderFallbackException){text=gb18030.GetString(bytes);}}}
         text=(text??"").Trim();if(text.Length<80)throw new InvalidDataException("请提供至少80字的小说内容或世界设定。");

@@ -105,8 +105,8 @@ public static partial class CultivationEngine
                 if (existing is not null) Transfer(world, existing, sect.Id, events);
                 else
                 {
-                    var cul = CreateCultivator(world, sect.Id, Capital(world, sect.Id), random);
-                    AddEvent(world, events, WorldEventType.Recruitment, sect.Id, null, sect.Name + "培养的新修士" + cul.Name + "开始历练。", cul.CurrentProvinceId, cul.Id);
+                    var cultivator = CreateCultivator(world, sect.Id, Capital(world, sect.Id), random);
+                    AddEvent(world, events, WorldEventType.Recruitment, sect.Id, null, sect.Name + "培养的新修士" + cultivator.Name + "开始历练。", cultivator.CurrentProvinceId, cultivator.Id);
                 }
                 // The 100 cost applies to both recruitment and absorption, and the condition above
                 // guarantees it is affordable.
@@ -125,7 +125,7 @@ public static partial class CultivationEngine
         TickTechniqueInnovation(world, events);
         // One rogue cultivator appears per year, in the year's last month.
         if (world.ElapsedMonths % 12 == 11 && world.Armies.Count < AutomaticCultivatorLimit)
-        { var land = world.Provinces[random.Next(world.Provinces.Count)]; var cul = CreateCultivator(world, 0, land.Id, random); AddEvent(world, events, WorldEventType.Recruitment, 0, null, $"散修{cul.Name}现身{land.Name}。", land.Id, cul.Id); }
+        { var land = world.Provinces[random.Next(world.Provinces.Count)]; var cultivator = CreateCultivator(world, 0, land.Id, random); AddEvent(world, events, WorldEventType.Recruitment, 0, null, $"散修{cultivator.Name}现身{land.Name}。", land.Id, cultivator.Id); }
         Recalculate(world);
         AssignOffices(world, events);
         // Covers this month's events already in the log plus today's events, which AdvanceDay

@@ -229,11 +229,11 @@ public static partial class CultivationEngine
 
     private static int OpportunityMonthStart(int elapsedMonths)
     {
-        int longCycle = elapsedMonths / SpiritVeinHoldDays;
-        // Uses the same leap-year count as OpportunityDay, with longCycle full cycles taken before
-        // the current one.
-        int day = longCycle * 365 + longCycle / 4 - longCycle / 100 + longCycle / 400 + 1;
-        for (int month = 1; month <= elapsedMonths % SpiritVeinHoldDays; month++) day += DaysInMonth(longCycle + 1, month);
+        int years = elapsedMonths / SpiritVeinHoldDays;
+        // Uses the same leap-year count as OpportunityDay, with the whole years before the current
+        // one taken first.
+        int day = years * 365 + years / 4 - years / 100 + years / 400 + 1;
+        for (int month = 1; month <= elapsedMonths % SpiritVeinHoldDays; month++) day += DaysInMonth(years + 1, month);
         return day;
     }
 

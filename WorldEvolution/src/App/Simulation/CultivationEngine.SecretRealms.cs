@@ -244,8 +244,8 @@ public static partial class CultivationEngine
                     .Where(c => !double.IsInfinity(c.Cost))
                     .OrderByDescending(c => 400 / (c.Cost + 150) + c.Person.Realm * 5 +
                         (c.Person.Career.Any(text => text.Contains("秘境") || text.Contains("遗藏")) ? 8 : 0) +
-                        (w.Wars.Any(wr => wr.AttackerId == c.Person.CountryId ||
-                            wr.DefenderId == c.Person.CountryId) ? -18 : 0))
+                        (w.Wars.Any(war => war.AttackerId == c.Person.CountryId ||
+                            war.DefenderId == c.Person.CountryId) ? -18 : 0))
                     .ThenBy(c => c.Person.Id)
                     .ToArray();
                 foreach (var candidate in candidates)

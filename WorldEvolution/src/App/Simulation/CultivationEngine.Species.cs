@@ -243,12 +243,12 @@ public static partial class CultivationEngine
         int e = 0;
         foreach (var sect in selected)
         {
-            string cid = SectNames[(sect.Id - 1) % SectNames.Length];
-            sect.Species = cid == "青丘山" ? "fox" : cid == "万妖谷" ? "tiger" : extra[e++ % extra.Length];
-            if (cid is "万妖谷" or "青丘山")
+            string openingName = SectNames[(sect.Id - 1) % SectNames.Length];
+            sect.Species = openingName == "青丘山" ? "fox" : openingName == "万妖谷" ? "tiger" : extra[e++ % extra.Length];
+            if (openingName is "万妖谷" or "青丘山")
             {
-                sect.Name = cid;
-                names.Add(cid);
+                sect.Name = openingName;
+                names.Add(openingName);
             }
             else
             {

@@ -123,7 +123,7 @@ public static partial class CultivationEngine
                     Die(w, victim.Item2, "在灵宝争夺中被" + x.Item2.Name + "杀死", events);
                     // Die is expected to append a Death event; the most recent one is taken as
                     // this victim's and tagged with the treasure context.
-                    var death = events.Last(iEv => iEv.Type == WorldEventType.Death);
+                    var death = events.Last(evt => evt.Type == WorldEventType.Death);
                     death.TreasureId = t.Id;
                     death.TreasureExpeditionId = e.Id;
                     death.RelatedCultivatorId = x.Item2.Id;

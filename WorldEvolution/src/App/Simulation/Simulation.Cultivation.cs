@@ -229,7 +229,7 @@ public static partial class CultivationEngine
             if (e.HolderId == a.Id) e.HolderId = null;
             // Only a death event already present in this tick's list gets the expedition details
             // attached. If none is there, nothing is annotated.
-            var death = events.LastOrDefault(f => f.Type == WorldEventType.Death && f.CultivatorId == a.Id);
+            var death = events.LastOrDefault(evt => evt.Type == WorldEventType.Death && evt.CultivatorId == a.Id);
             if (death != null) { death.TreasureId = e.TreasureId; death.TreasureExpeditionId = e.Id; death.RelatedCultivatorId = a.KilledByCultivatorId; death.BattleId = e.BattleId; death.CellIndex = PersonCell(w, a); }
         }
         a.TreasureExpeditionId = null; a.TreasureTargetId = null;

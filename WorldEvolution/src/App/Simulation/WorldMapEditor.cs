@@ -95,7 +95,7 @@ public static class WorldMapEditor
         world.Provinces.FirstOrDefault(p => p.Id == id) ?? throw new InvalidDataException("请选择一个现有地区。");
 
     private static CountryState Country(WorldState world, int id) =>
-        world.Countries.FirstOrDefault(p => p.Id == id && p.IsAlive) ?? throw new InvalidDataException("请选择一个现有宗门。");
+        world.Countries.FirstOrDefault(c => c.Id == id && c.IsAlive) ?? throw new InvalidDataException("请选择一个现有宗门。");
 
     private static int PickLandCell(WorldState world, MapEditOperation operation, int[] cells)
     {
