@@ -79,14 +79,14 @@ public static partial class CultivationEngine
             // Seed-dependent wobble of up to ±7.5% on the squared land radius. It roughens
             // coastlines while keeping each map reproducible for its seed.
             double coast = 1d + .075 * Math.Sin(x * 39 + seed % 37) * Math.Cos(y * 31 + seed % 23);
-            NovelRegion nearest = land.MinBy(r => tc(x, y, r))!;
-            bool inLand = land.Any(r => tc(x, y, r) < r.Radius * r.Radius * coast);
+            NovelRegion nearest = land.MinBy(r => DistanceSquared(x, y, r))!;
+            bool inLand = land.Any(r => DistanceSquared(x, y, r) < r.Radius * r.Radius * coast);
             // A cell within squared distance .001 of its nearest land center (about 0.0316 in
             // normalized units) stays land even when a sea region covers it.
-            bool ocean = tc(x, y, nearest) < .001;
+            bool ocean = DistanceSquared(x, y, nearest) < .001;
             // Cells outside every land disk, or inside a sea disk, become ocean. Their Cells and
             // ProvinceIds stay -1 and only elevation and moisture are set.
-            if (!inLand || (!ocean && seas.Any(r => tc(x, y, r) < r.Radius * r.Radius)))
+            if (!inLand || (!ocean && seas.Any(r => DistanceSquared(x, y, r) < r.Radius * r.Radius)))
             {
                 world.Elevation[i] = 25; world.Moisture[i] = 100; continue;
             }

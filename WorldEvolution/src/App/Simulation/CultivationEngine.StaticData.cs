@@ -47,7 +47,7 @@ public static partial class CultivationEngine {
     /// This is the squared distance, with no square root, so it suits comparing nearness but not
     /// reporting a real length. For example, from (3,4) to a region at (0,0) it gives 25.
     /// </summary>
-    internal static double tc(double x,double y,NovelRegion r)=>Math.Pow(x-r.X,2)+Math.Pow(y-r.Y,2);
+    internal static double DistanceSquared(double x,double y,NovelRegion r)=>Math.Pow(x-r.X,2)+Math.Pow(y-r.Y,2);
     private sealed record SectInterest(ProvinceState Province, string Kind, string Reason);
     /// <summary>
     /// Keyed weakly on the world, so each cache is dropped together with its WorldState and never
@@ -63,13 +63,13 @@ public static partial class CultivationEngine {
         internal readonly Dictionary<(int province, int realm), double[]> Distances = [];
         internal readonly Dictionary<(int cell, int goal), int[]> NextCells = [];
     }
-    internal static CountryDecision te(NationalAction action,string reason,int? target=null,CultivationWarGoal? goal=null)=>new(){Action=action,TargetCountryId=target,Reason=reason,WarGoal=goal};
+    internal static CountryDecision Decision(NationalAction action,string reason,int? target=null,CultivationWarGoal? goal=null)=>new(){Action=action,TargetCountryId=target,Reason=reason,WarGoal=goal};
     /// <summary>
     /// The ellipsis is appended after the cut, so a result can run one character past the length.
     /// For example, "abcdef" with length 3 gives "abc…". Text at or under the length comes back
     /// unchanged.
     /// </summary>
-    internal static string ti(string text,int length)=>text.Length>length?text[..length]+"…":text;
+    internal static string Truncate(string text,int length)=>text.Length>length?text[..length]+"…":text;
     private static readonly ConditionalWeakTable<WorldState, StrategyGeography> StrategyGeographies = [];
     private sealed class StrategyGeography {
         internal int OwnerSignature;

@@ -99,7 +99,7 @@ public static partial class CultivationEngine
         {
             var rivals = c.AtWarWith.Select(w.GetCountry).Cast<CountryState>().Where(x => x?.IsAlive == true)
                 .OrderByDescending(x => StrategyReadyPower(w, x.Id)).ToArray();
-            if (rivals.Length == 0) return te(NationalAction.Hold, "战线已经结束，休整门人。");
+            if (rivals.Length == 0) return Decision(NationalAction.Hold, "战线已经结束，休整门人。");
             // An entry in Wars means a limited war; it is handled by holding or withdrawing, never
             // by the general war logic below.
             var limited = w.Wars.FirstOrDefault(x => c.Id == x.AttackerId || c.Id == x.DefenderId);
@@ -111,25 +111,25 @@ public static partial class CultivationEngine
                 // An attacker that has not yet taken the goal province and is losing withdraws; a
                 // defender withdraws only on low stability or debt.
                 if (c.Stability < 40 || c.Treasury < 0 || (limited.AttackerId == c.Id && goal.CountryId != c.Id && LimitedWarLosses(w, limited, c.Id)))
-                    return te(NationalAction.SeekPeace, objective + goal.Name + "已难承担伤亡与供养，撤回休整。", rivalId, limited.CultivationGoal);
-                return te(NationalAction.Hold, (limited.CultivationGoal == CultivationWarGoal.SpiritVein ? "有限争脉" : "边境扩张") + "围绕" + goal.Name + "，维持这处战线并留力守住传承。", rivalId, limited.CultivationGoal);
+                    return Decision(NationalAction.SeekPeace, objective + goal.Name + "已难承担伤亡与供养，撤回休整。", rivalId, limited.CultivationGoal);
+                return Decision(NationalAction.Hold, (limited.CultivationGoal == CultivationWarGoal.SpiritVein ? "有限争脉" : "边境扩张") + "围绕" + goal.Name + "，维持这处战线并留力守住传承。", rivalId, limited.CultivationGoal);
             }
             double rivalReady = rivals.Sum(x => StrategyReadyPower(w, x.Id));
             // Collapse means readiness below 70% of the last assessment, or being attacked in a
             // battle within the last day.
             bool ownCollapse = state is not null && ownPower < state.AssessedReadyPower * .7 || w.CultivationBattles.Any(b => b.DefenderId == c.Id && (b.StartedAtMonth - 1) * MaximumWarTravelFields + b.StartedAtDay >= StrategyDay(w) - 1);
             if (c.Stability < 40 || c.Treasury < 0 || (ownCollapse && ownPower < rivalReady * .65))
-                return te(NationalAction.SeekPeace, ownPower < rivalReady * .65 ? "主力已不足以支撑战线，止战保全传承。" : "宗门已难以承担战争损耗，止战休整。", rivals[0].Id);
-            return te(NationalAction.Hold, ownPower < rivalReady * .65 ? "敌宗主力占优，集中门人守住战线，争取援助。" : "维持现有战线，集中可调动修士，避免再开战端。");
+                return Decision(NationalAction.SeekPeace, ownPower < rivalReady * .65 ? "主力已不足以支撑战线，止战保全传承。" : "宗门已难以承担战争损耗，止战休整。", rivals[0].Id);
+            return Decision(NationalAction.Hold, ownPower < rivalReady * .65 ? "敌宗主力占优，集中门人守住战线，争取援助。" : "维持现有战线，集中可调动修士，避免再开战端。");
         }
         // Low stability or a treasury under 150 rules out every diplomatic and expedition option.
-        if (c.Stability < 55) return te(NationalAction.ReformGovernment, "凝聚不足，先整顿宗门。");
-        if (c.Treasury < 150) return te(NationalAction.DevelopEconomy, "灵石不足以支撑出征，先经营灵脉。");
+        if (c.Stability < 55) return Decision(NationalAction.ReformGovernment, "凝聚不足，先整顿宗门。");
+        if (c.Treasury < 150) return Decision(NationalAction.DevelopEconomy, "灵石不足以支撑出征，先经营灵脉。");
         var options = new List<StrategyOption>
         {
-                new(te(NationalAction.DevelopEconomy, "积蓄灵石，维持传承与修士供养。"), 22 + Math.Max(0, 500 - c.Treasury) / 20),
-                new(te(NationalAction.BuildMilitary, scholarly ? "保障门人潜修，积累下一次突破的实力。" : "培养门人，补充可调动修士。"), scholarly ? 34 : 27),
-                new(te(NationalAction.ReformGovernment, "稳固宗门与后方灵脉。"), 18 + Math.Max(0, 75 - c.Stability) * 1.4 + (defensive ? 6 : 0))
+                new(Decision(NationalAction.DevelopEconomy, "积蓄灵石，维持传承与修士供养。"), 22 + Math.Max(0, 500 - c.Treasury) / 20),
+                new(Decision(NationalAction.BuildMilitary, scholarly ? "保障门人潜修，积累下一次突破的实力。" : "培养门人，补充可调动修士。"), scholarly ? 34 : 27),
+                new(Decision(NationalAction.ReformGovernment, "稳固宗门与后方灵脉。"), 18 + Math.Max(0, 75 - c.Stability) * 1.4 + (defensive ? 6 : 0))
             };
         foreach (var other in neighbors.Where(n => !c.AtWarWith.Contains(n.Id)))
         {
@@ -146,7 +146,7 @@ public static partial class CultivationEngine
                 : "改善与" + other.Name + "的关系，减少边境冲突。";
             double score = 19 + (diplomatic ? 25 : 0) + Math.Min(26, Math.Max(0, pressure - 1) * 18) + ratio * (diplomatic ? 4 : 1)
                 + (relation >= 20 ? 8 : 0) - (relation < -25 ? 20 : 0);
-            options.Add(new(te(action, reason, other.Id), score));
+            options.Add(new(Decision(action, reason, other.Id), score));
         }
         foreach (var rival in neighbors.Where(n => c.Relations.GetValueOrDefault(n.Id) < CountryStrategy.HostileRelationThreshold))
         {
@@ -205,7 +205,7 @@ public static partial class CultivationEngine
                 if (committed) reason = "主力已抵达边境，灵石储备充足。" + reason;
                 if (!ally && demonic) reason = "魔道倾向主动征伐，" + reason;
                 else if (!ally && wary) reason = "警惕魔道扩张，" + reason;
-                options.Add(new(te(action, reason, rival.Id, goal), score));
+                options.Add(new(Decision(action, reason, rival.Id, goal), score));
             }
         }
         bool recompute = state is null || state.NeedsAssessment || LargePowerChange(state.AssessedReadyPower, ownPower)
