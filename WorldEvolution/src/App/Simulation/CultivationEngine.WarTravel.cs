@@ -235,7 +235,7 @@ public static partial class CultivationEngine
             // subtracting one gives the real cost. A start cell stored as 1 therefore costs 0.
             var cost = field.Distance[from] - 1;
             if (metrics.Queries.Count >= MaximumWarTravelQueries) metrics.Queries.Clear();
-            metrics.Queries[queryKey] = (float)cost;
+            metrics.Queries[queryKey] = cost;
             return cost <= maximumCost + .0001 ? cost : double.PositiveInfinity;
         }
         // The search grows outward from the target and stops once the cheapest frontier entry
@@ -253,7 +253,7 @@ public static partial class CultivationEngine
             if (cell == from)
             {
                 if (metrics.Queries.Count >= MaximumWarTravelQueries) metrics.Queries.Clear();
-                metrics.Queries[queryKey] = (float)cellCost;
+                metrics.Queries[queryKey] = cellCost;
             }
             for (var edge = 0; edge < metrics.Neighbors[cell].Length; edge++)
             {
@@ -264,7 +264,7 @@ public static partial class CultivationEngine
                 // infinitely far rather than free.
                 var existing = field.Distance[next] == 0 ? double.PositiveInfinity : field.Distance[next] - 1;
                 if (candidate >= existing - .0001) continue;
-                field.Distance[next] = (float)(candidate + 1);
+                field.Distance[next] = candidate + 1;
                 field.Frontier.Enqueue(next, field.Distance[next] - 1);
             }
             if (cell == from) return cellCost;
