@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using WorldEvolution.App.AI;
+using WorldEvolution.App.Simulation;
 
 namespace WorldEvolution.Bridge;
 
@@ -141,7 +142,7 @@ internal static class BridgeProtocol
     /// </summary>
     public static bool ValidMemory(string text) =>
         !string.IsNullOrWhiteSpace(text) &&
-        StringInfo.ParseCombiningCharacters(text).Length <= 100;
+        StringInfo.ParseCombiningCharacters(text).Length <= CountryMemory.MaximumCharacters;
 
     /// <summary>
     /// Both bounds are inclusive; a value equal to min or max passes.

@@ -492,7 +492,7 @@ public sealed class AiGateway
     /// Length is counted in text elements, not UTF-16 units. A letter plus a combining mark counts
     /// as 1 of the 100.
     /// </summary>
-    private static bool ValidMemory(string text) => text.Length > 0 && StringInfo.ParseCombiningCharacters(text).Length <= 100;
+    private static bool ValidMemory(string text) => text.Length > 0 && StringInfo.ParseCombiningCharacters(text).Length <= CountryMemory.MaximumCharacters;
     private static void ValidateCountryIds(IEnumerable<string> ids)
     {
         var seen = new HashSet<string>(StringComparer.Ordinal);

@@ -502,7 +502,7 @@ public static partial class CultivationEngine
                     province.SpiritEnergy, person.Talent, elder,
                     country?.CurrentPolicy.Action == NationalAction.BuildMilitary) *
                 TechniqueGrowthMultiplier(country);
-            if (person.Realm < 9 &&
+            if (person.Realm < CultivationRealmCatalog.MaxRealm &&
                 person.Cultivation >= CultivationRealmCatalog.BreakthroughCost(person.Realm))
             {
                 // The breakthrough cost is spent whether or not the attempt succeeds.

@@ -55,7 +55,7 @@ internal static class GeographyValidation
             // lake that owns the cell. Downstream is -1 or another cell, and a river cell must be
             // land with a downstream.
             int body = world.WaterBodyIds[i], downstream = world.RiverDownstream[i];
-            if (world.Elevation[i] is < 0 or > 100 || !double.IsFinite(world.RiverFlow[i]) || world.RiverFlow[i] < 0 || (world.Cells[i] >= 0 && (world.Elevation[i] < 50 || body != -1)) || (world.Cells[i] < 0 && (body < 0 || body > 0 && (!lakeIds.Contains(body) || !lakeCells.Contains(i)))) || downstream < -1 || downstream >= n || downstream == i || world.Rivers[i] && (world.Cells[i] < 0 || downstream < 0))
+            if (world.Elevation[i] is < 0 or > 100 || !double.IsFinite(world.RiverFlow[i]) || world.RiverFlow[i] < 0 || (world.Cells[i] >= 0 && (world.Elevation[i] < GeographyEngine.SeaLevel || body != -1)) || (world.Cells[i] < 0 && (body < 0 || body > 0 && (!lakeIds.Contains(body) || !lakeCells.Contains(i)))) || downstream < -1 || downstream >= n || downstream == i || world.Rivers[i] && (world.Cells[i] < 0 || downstream < 0))
                 throw new InvalidDataException($"地图第{i}格的高程或排水数据无效。");
         }
     }

@@ -632,12 +632,12 @@ public static class WorldMapEditor
         // 50 or above and subtracts one if the cell is land now.
         int projectedLand = world.Cells.Count(owner => owner >= 0);
         foreach (KeyValuePair<int, int> change in changes)
-            projectedLand += (change.Value >= 50 ? 1 : 0) - (world.Cells[change.Key] >= 0 ? 1 : 0);
+            projectedLand += (change.Value >= GeographyEngine.SeaLevel ? 1 : 0) - (world.Cells[change.Key] >= 0 ? 1 : 0);
         if (projectedLand == 0) throw new InvalidDataException("地图至少须保留一个陆地地块。");
         // The edit is a no-op only if both the height and the land/water state are unchanged for
         // every cell.
         if (changes.All(change => world.Elevation[change.Key] == change.Value
-            && world.Cells[change.Key] >= 0 == change.Value >= 50)) return false;
+            && world.Cells[change.Key] >= 0 == change.Value >= GeographyEngine.SeaLevel)) return false;
         // Nearest-land owners must be taken before any cell flips, because the loop below changes
         // which cells count as land.
         int[] owners = NearestLandCells(world);
@@ -652,7 +652,7 @@ public static class WorldMapEditor
             world.Elevation[cell] = elevation;
             // Below 50 a cell becomes ocean. Owner and province are both set to -1, which the rest
             // of the code treats as water.
-            if (elevation < 50)
+            if (elevation < GeographyEngine.SeaLevel)
             {
                 world.Cells[cell] = -1;
                 world.ProvinceIds[cell] = -1;
