@@ -2,7 +2,7 @@ namespace WorldEvolution.App.AI;
 
 /// <summary>
 /// One AI call, success or failure. Deliberately free of prompt and response text: only sizes and token counts may
-/// reach logs or sharing material (spec §5.6).
+/// reach logs or sharing material.
 /// </summary>
 public sealed record AiUsageRecord(
     DateTimeOffset At,

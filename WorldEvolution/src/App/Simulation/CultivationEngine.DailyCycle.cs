@@ -66,7 +66,7 @@ public static partial class CultivationEngine
             var decision = sect.PendingPlayerPolicy ?? (decisions?.TryGetValue(sect.Id, out var supplied) == true ? supplied : RuleDecision(world, sect, random));
             bool playerDirected = sect.PendingPlayerPolicy is not null || decisions?.ContainsKey(sect.Id) == true;
             ApplyPolicy(world, sect, decision, events, monthlyEffects: true);
-            if (playerDirected) // §2.6：玩家政令优先生效数日，期满后宗门才自行考虑更新
+            if (playerDirected) // 玩家政令优先生效数日，期满后宗门才自行考虑更新
                 sect.CultivationStrategy.PlayerPolicyUntilDay = (world.ElapsedMonths + 1) * MaximumWarTravelFields + 1;
             ObserveStrategy(world, sect);
             sect.PendingPlayerPolicy = null;
@@ -230,7 +230,7 @@ public static partial class CultivationEngine
         return WorldQueryIndex.CountryProvinces(world, army.CountryId).OrderBy(p => Distance(army.CurrentProvinceId, p.Id, adjacency)).ThenBy(p => p.Id).Select(p => (int?)p.Id).FirstOrDefault();
     }
 
-    // §2.6 宗门结盟/破盟：声誉与盟史物化为 DiplomaticMemory；背盟产生轻度敌意，不强制开战。
+    // 宗门结盟/破盟：声誉与盟史物化为 DiplomaticMemory；背盟产生轻度敌意，不强制开战。
     internal static bool CanFormSectAlliance(WorldState world, CountryState first, CountryState second)
     {
         if (first.Id == second.Id || !first.IsAlive || !second.IsAlive || first.AtWarWith.Contains(second.Id) || second.AtWarWith.Contains(first.Id)) return false;

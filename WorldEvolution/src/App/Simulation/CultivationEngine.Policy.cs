@@ -11,7 +11,7 @@ public static partial class CultivationEngine
         var target = d.TargetCountryId is int id ? world.GetCountry(id) : null;
         // The `&&` binds tighter than `is ... or ...`, so the target check applies only to
         // SeekPeace; for the other four targeted actions a missing, dead or self target is not
-        // reset here, and line 17 and later cases dereference target with `!`.
+        // reset here, and the adjacency check below and later cases dereference target with `!`.
         if (d.Action is NationalAction.PrepareForWar or NationalAction.DiplomaticOutreach or NationalAction.OfferAlliance or NationalAction.DeclareWar or NationalAction.SeekPeace && (target is null || !target.IsAlive || target.Id == c.Id)) d = new();
         // Same precedence: only DeclareWar is reset when the target is not adjacent or is allied;
         // PrepareForWar passes through this check untouched.
