@@ -16,7 +16,7 @@ public static partial class CultivationEngine
         // The stamp packs month and day into one number so that armies which already moved this
         // day can be left out of the fighting. Days must stay below 32 for the stamps to be
         // unique.
-        var adjacency = StrategyProvinceAdjacency(w); var provinces = WorldQueryIndex.ProvinceLookup(w); var stamp = w.ElapsedMonths * 32 + w.Day;
+        var adjacency = StrategyProvinceAdjacency(w); var provinces = WorldQueryIndex.ProvinceLookup(w); var stamp = w.ElapsedMonths * DayStampMonthLength + w.Day;
         // Wars are iterated over a snapshot because EndWar and the objective logic can remove wars
         // mid-loop. Ordering by Id keeps the use of the shared Random deterministic.
         foreach (var war in w.Wars.OrderBy(x => x.Id).ToArray())
@@ -109,7 +109,7 @@ public static partial class CultivationEngine
     {
         foreach (var province in w.Provinces)
         {
-            var stamp = w.ElapsedMonths * MaximumWarTravelFields + w.Day; var armies = WorldQueryIndex.ProvinceArmies(w, province.Id).Where(a => !a.IsTraveling && !a.PlayerDestinationProvinceId.HasValue && !a.TreasureExpeditionId.HasValue && a.Health >= 35 && !a.IsRetreating && a.LastMovedAtDay != stamp).ToArray();
+            var stamp = w.ElapsedMonths * DayStampMonthLength + w.Day; var armies = WorldQueryIndex.ProvinceArmies(w, province.Id).Where(a => !a.IsTraveling && !a.PlayerDestinationProvinceId.HasValue && !a.TreasureExpeditionId.HasValue && a.Health >= 35 && !a.IsRetreating && a.LastMovedAtDay != stamp).ToArray();
             var countries = armies.Select(a => a.CountryId).Distinct().Order().ToArray();
             // The ids are sorted and the pairs need first < second, so each pair fights once and
             // the lower id always acts as the attacker.

@@ -67,7 +67,7 @@ public static partial class CultivationEngine
             bool playerDirected = sect.PendingPlayerPolicy is not null || decisions?.ContainsKey(sect.Id) == true;
             ApplyPolicy(world, sect, decision, events, monthlyEffects: true);
             if (playerDirected) // 玩家政令优先生效数日，期满后宗门才自行考虑更新
-                sect.CultivationStrategy.PlayerPolicyUntilDay = (world.ElapsedMonths + 1) * MaximumWarTravelFields + 1;
+                sect.CultivationStrategy.PlayerPolicyUntilDay = (world.ElapsedMonths + 1) * DayStampMonthLength + 1;
             ObserveStrategy(world, sect);
             sect.PendingPlayerPolicy = null;
             // Snapshotted after ApplyPolicy, so it records the policy actually in force.
@@ -149,7 +149,7 @@ public static partial class CultivationEngine
         AssignTreasureJourneys(world, events);
         AssignSecretRealmJourneys(world, adjacency);
         // Global day-stamp; LastMovedAtDay against it stops an army moving twice in one day.
-        int daily = world.ElapsedMonths * MaximumWarTravelFields + world.Day;
+        int daily = world.ElapsedMonths * DayStampMonthLength + world.Day;
         foreach (var army in world.Armies.OrderBy(a => a.Id).ToArray())
         {
             // Armies removed earlier in this loop (by battle or transfer) are skipped through the

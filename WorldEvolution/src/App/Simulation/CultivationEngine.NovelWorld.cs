@@ -346,7 +346,7 @@ public static partial class CultivationEngine
             OpportunityVersion = 1, Kind = kind, Scale = scale,
             OpenedAtMonth = month, OpensAtMonth = month + openingDelay, ClosesAtMonth = month + openingDelay + durationMonths,
             MaxParticipants = scale switch { 2 => random.Next(30, 51), 0 => random.Next(3, 9), _ => random.Next(10, 26) },
-            ExplorationDays = scale == 0 ? 8 : kind == nameof(OpportunityKind.AncientBattlefield) ? MaximumWarTravelFields : scale == 2 ? 45 : 24,
+            ExplorationDays = scale == 0 ? 8 : kind == nameof(OpportunityKind.AncientBattlefield) ? 32 : scale == 2 ? 45 : 24,
             OpeningAnnounced = openingDelay == 0
         };
         w.SecretRealms.Add(realm);

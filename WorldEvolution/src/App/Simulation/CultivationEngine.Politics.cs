@@ -375,7 +375,7 @@ public static partial class CultivationEngine
     }
 
     private static int StrategyDay(WorldState w) =>
-        w.ElapsedMonths * MaximumWarTravelFields + w.Day;
+        w.ElapsedMonths * DayStampMonthLength + w.Day;
 
     internal static double StrategyReadyPower(WorldState w, int id) =>
         WorldQueryIndex.CountryArmies(w, id)

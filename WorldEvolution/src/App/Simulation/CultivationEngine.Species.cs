@@ -96,7 +96,7 @@ public static partial class CultivationEngine
                 var country = peaceful[i];
                 var scout = w.Armies.Where(a => a.CountryId == country.Id && a.Health >= 60 && !a.TreasureExpeditionId.HasValue && !a.IsTraveling &&
                     !a.JourneyProvinceId.HasValue && !a.PlayerDestinationProvinceId.HasValue && !w.SecretRealms.Any(r => !r.Resolved && r.SelectedIds.Contains(a.Id)) &&
-                    a.LastMovedAtDay != w.ElapsedMonths * MaximumWarTravelFields + w.Day)
+                    a.LastMovedAtDay != w.ElapsedMonths * DayStampMonthLength + w.Day)
                     .OrderByDescending(a => a.Ambition).FirstOrDefault(a => adjacency[a.CurrentProvinceId].Any(id => byId[id].CountryId == 0));
                 if (scout == null) continue;
                 var target = adjacency[scout.CurrentProvinceId].Select(id => byId[id]).Where(p => p.CountryId == 0)

@@ -117,7 +117,7 @@ public static partial class CultivationEngine
             double rivalReady = rivals.Sum(x => StrategyReadyPower(w, x.Id));
             // Collapse means readiness below 70% of the last assessment, or being attacked in a
             // battle within the last day.
-            bool ownCollapse = state is not null && ownPower < state.AssessedReadyPower * .7 || w.CultivationBattles.Any(b => b.DefenderId == c.Id && (b.StartedAtMonth - 1) * MaximumWarTravelFields + b.StartedAtDay >= StrategyDay(w) - 1);
+            bool ownCollapse = state is not null && ownPower < state.AssessedReadyPower * .7 || w.CultivationBattles.Any(b => b.DefenderId == c.Id && (b.StartedAtMonth - 1) * DayStampMonthLength + b.StartedAtDay >= StrategyDay(w) - 1);
             if (c.Stability < 40 || c.Treasury < 0 || (ownCollapse && ownPower < rivalReady * .65))
                 return Decision(NationalAction.SeekPeace, ownPower < rivalReady * .65 ? "主力已不足以支撑战线，止战保全传承。" : "宗门已难以承担战争损耗，止战休整。", rivals[0].Id);
             return Decision(NationalAction.Hold, ownPower < rivalReady * .65 ? "敌宗主力占优，集中门人守住战线，争取援助。" : "维持现有战线，集中可调动修士，避免再开战端。");

@@ -396,8 +396,8 @@ public static partial class CultivationEngine
         Func<int, bool> permitted, int? destinationCell = null)
     {
         // Builds a day key from elapsed months and the day so the LastMovedAtDay check allows one
-        // advance per day. It stays unique only while Day is below MaximumWarTravelFields.
-        var day = w.ElapsedMonths * MaximumWarTravelFields + w.Day;
+        // advance per day. It stays unique only while Day is below DayStampMonthLength.
+        var day = w.ElapsedMonths * DayStampMonthLength + w.Day;
         if (a.LastMovedAtDay == day) return false;
         var destinationProvince = w.Provinces.FirstOrDefault(p => p.Id == destination);
         if (destinationProvince is null)

@@ -86,7 +86,7 @@ public static partial class CultivationEngine
         // gives peace until day 164.
         int until = StrategyDay(w) + (orderedWithdrawal ? BorderExpansionTruceDays
             : limited ? 64
-            : MaximumWarTravelFields);
+            : 32);
         first.CultivationStrategy ??= new();
         second.CultivationStrategy ??= new();
         // Both sides get the same end day, so neither can declare war on the other earlier.

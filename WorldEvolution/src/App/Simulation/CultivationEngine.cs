@@ -13,6 +13,9 @@ public static partial class CultivationEngine
     internal const int SpiritVeinCaptureAllowanceDays = 4;
     const int SpiritVeinCampaignLimitDays = SpiritVeinHoldDays * 8;
     const int MaximumWarTravelFields = 32;
+    // Day stamps are ElapsedMonths * DayStampMonthLength + Day; no month has that many days, so
+    // each day gets its own stamp.
+    const int DayStampMonthLength = 32;
     const int MaximumWarTravelQueries = 32768;
     internal const int BorderExpansionProvinceLimit = 3;
     internal const int BorderExpansionCampaignLimitDays = 160;
