@@ -125,7 +125,7 @@ public static partial class CultivationEngine
             FieldArmyState npc = CreateCultivator(world, ids.GetValueOrDefault(person.SectId), provinceIds[person.RegionId], random, realm, person.Species);
             // Lifespan is raised to at least age + 40, so a named elder never starts past the end
             // of their life.
-            npc.Name = person.Name; npc.Talent = person.Talent; npc.AgeMonths = person.Age * SpiritVeinHoldDays; npc.LifespanYears = Math.Max(npc.LifespanYears, person.Age + 40);
+            npc.Name = person.Name; npc.Talent = person.Talent; npc.AgeMonths = person.Age * MonthsPerYear; npc.LifespanYears = Math.Max(npc.LifespanYears, person.Age + 40);
             npc.Career.Clear(); npc.Career.Add((person.IsSandboxAddition ? "沙盒补全人物：" : "小说开局设定：") + person.Setting + (person.SourceRealm.Length == 0 ? "" : "；原著境界：" + person.SourceRealm));
         }
         foreach (var sect in blueprint.Sects)
@@ -229,11 +229,11 @@ public static partial class CultivationEngine
 
     private static int OpportunityMonthStart(int elapsedMonths)
     {
-        int years = elapsedMonths / SpiritVeinHoldDays;
+        int years = elapsedMonths / MonthsPerYear;
         // Uses the same leap-year count as OpportunityDay, with the whole years before the current
         // one taken first.
         int day = years * 365 + years / 4 - years / 100 + years / 400 + 1;
-        for (int month = 1; month <= elapsedMonths % SpiritVeinHoldDays; month++) day += DaysInMonth(years + 1, month);
+        for (int month = 1; month <= elapsedMonths % MonthsPerYear; month++) day += DaysInMonth(years + 1, month);
         return day;
     }
 

@@ -192,7 +192,7 @@ public static partial class CultivationEngine
     }
     /// <summary>
     /// The conquest month is compared with the next month. A conquest counts as recent for up to
-    /// SpiritVeinHoldDays months, and only while loyalty is below 45.
+    /// 12 months, and only while loyalty is below 45.
     /// </summary>
-    private static bool PoliticsRecentConquest(WorldState w, ProvinceState p) => p.LastConqueredAtMonth > 0 && w.ElapsedMonths + 1 >= p.LastConqueredAtMonth && w.ElapsedMonths + 1 - p.LastConqueredAtMonth <= SpiritVeinHoldDays && p.Loyalty < 45;
+    private static bool PoliticsRecentConquest(WorldState w, ProvinceState p) => p.LastConqueredAtMonth > 0 && w.ElapsedMonths + 1 >= p.LastConqueredAtMonth && w.ElapsedMonths + 1 - p.LastConqueredAtMonth <= 12 && p.Loyalty < 45;
 }

@@ -478,8 +478,8 @@ public static partial class CultivationEngine
         foreach (var person in w.Armies.OrderBy(a => a.Id).ToArray())
         {
             person.AgeMonths++;
-            // AgeMonths is compared against LifespanYears scaled by SpiritVeinHoldDays, not by 12.
-            if (person.AgeMonths >= person.LifespanYears * SpiritVeinHoldDays)
+            // AgeMonths is compared against LifespanYears converted to months.
+            if (person.AgeMonths >= person.LifespanYears * MonthsPerYear)
             {
                 Die(w, person, "寿元耗尽", events);
                 continue;

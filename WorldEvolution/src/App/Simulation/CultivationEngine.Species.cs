@@ -43,7 +43,7 @@ public static partial class CultivationEngine
             OpportunityVersion = 1,
             OpenedAtMonth = w.ElapsedMonths,
             OpensAtMonth = w.ElapsedMonths,
-            ClosesAtMonth = w.ElapsedMonths + SpiritVeinHoldDays,
+            ClosesAtMonth = w.ElapsedMonths + 12,
             OpeningAnnounced = true
         };
         w.SecretRealms.Add(realm);
@@ -63,10 +63,9 @@ public static partial class CultivationEngine
 
     private static void TickWorldEvents(WorldState w, Random random, List<WorldEvent> events)
     {
-        const int holdDays = SpiritVeinHoldDays;
-        // Spirit energy shifts once per SpiritVeinHoldDays-month cycle by 20 up or down, clamped
-        // to 0..100; locked provinces are never chosen.
-        if (w.ElapsedMonths % holdDays == 5)
+        // Spirit energy shifts once a year by 20 up or down, clamped to 0..100; locked provinces
+        // are never chosen.
+        if (w.ElapsedMonths % MonthsPerYear == 5)
         {
             var provinces = w.Provinces.Where(p => !p.SpiritLocked).ToArray();
             if (provinces.Length > 0)
@@ -110,9 +109,9 @@ public static partial class CultivationEngine
         {
             var province = byId[army.CurrentProvinceId];
             // A founding needs a wandering cultivator of realm 1 or more on unowned land, only
-            // after the first SpiritVeinHoldDays months, only in months where the remainder by
-            // SpiritVeinHoldDays is 11, and then only with a 12% chance per cultivator.
-            if (province.CountryId != 0 || army.Realm < 1 || w.ElapsedMonths <= SpiritVeinHoldDays || w.ElapsedMonths % SpiritVeinHoldDays != 11 || !(random.NextDouble() < 0.12)) continue;
+            // after the first MonthsPerYear months, only in months where the remainder by
+            // MonthsPerYear is 11, and then only with a 12% chance per cultivator.
+            if (province.CountryId != 0 || army.Realm < 1 || w.ElapsedMonths <= MonthsPerYear || w.ElapsedMonths % MonthsPerYear != 11 || !(random.NextDouble() < 0.12)) continue;
             // The new id is one above the current maximum, so ids stay unique even when earlier
             // sects have fallen; the cultivator's species carries over to the sect.
             var sect = NewSect(w, w.Countries.Max(c => c.Id) + 1, army.Name + "门", province, SectDisposition.Balanced, SectPath.Immortal, army.Species);
@@ -315,7 +314,7 @@ public static partial class CultivationEngine
         int living = w.LivingCountries.Count;
         // For example 20 living sects give a cap of 5 treasures and a cap of 3 unheld ones; the
         // total cap is at least 3.
-        int cap = Math.Clamp((living + 3) / 4, 3, SpiritVeinHoldDays);
+        int cap = Math.Clamp((living + 3) / 4, 3, 12);
         int freeCap = Math.Clamp((living + 7) / 8, 1, 4);
         if (w.SpiritualTreasures.Count >= cap || w.SpiritualTreasures.Count(t => !t.HolderId.HasValue) >= freeCap) return;
         var inhabited = w.Armies.Select(a => a.CurrentProvinceId).ToHashSet();

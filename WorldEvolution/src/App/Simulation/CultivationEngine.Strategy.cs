@@ -166,9 +166,9 @@ public static partial class CultivationEngine
                 // weighed, so progress is not lost to switching goals.
                 if (state?.PreparedTargetId == rival.Id && state.PreparationWarGoal is { } priorGoal && goal != priorGoal) continue;
                 // Conquest needs an expansionist or demonic sect, relation at or below -25, a
-                // rival holding provinces, and a sect older than SpiritVeinHoldDays.
+                // rival holding provinces, and a sect at least 12 months old.
                 if (goal == CultivationWarGoal.Conquest && ((!(expansionist || demonic) || relation > -25) || !w.Provinces.Any(p => p.CountryId == rival.Id)
-                    || w.ElapsedMonths - c.FoundedAtMonth < SpiritVeinHoldDays)) continue;
+                    || w.ElapsedMonths - c.FoundedAtMonth < 12)) continue;
                 if (goal == CultivationWarGoal.BorderExpansion && (ally || !CanConsiderBorderExpansion(w, c, rival))) continue;
                 if (!HasPotentialExpeditionPower(w, c, rival.Id, goal)) continue;
                 var plan = PlanExpedition(w, c.Id, rival.Id, goal);
@@ -186,7 +186,7 @@ public static partial class CultivationEngine
                     - (scholarly ? 16 : 0) + Math.Clamp(Math.Log2(net), 0, 4) * 10 + goalProvince.SpiritEnergy * .14
                     - Math.Min(20, plan.TravelDays * .45)
                     + (ally ? 0 : (demonic ? 18 : 0) + (wary ? 14 : 0));
-                if (goal == CultivationWarGoal.Conquest) score -= SpiritVeinHoldDays + Math.Min(18, w.Provinces.Count(p => p.CountryId == rival.Id));
+                if (goal == CultivationWarGoal.Conquest) score -= 12 + Math.Min(18, w.Provinces.Count(p => p.CountryId == rival.Id));
                 if (goal == CultivationWarGoal.BorderExpansion) score += 10;
                 if (ally) score += diplomatic ? 55 : defensive ? 30 : 15;
                 int preparationDays = state?.PreparedTargetId == rival.Id ? day - state.PreparationStartedDay : 0;

@@ -286,9 +286,9 @@ public static partial class CultivationEngine
 
     static void TickTechniqueInnovation(WorldState world, List<WorldEvent> events)
     {
-        // This runs only on the last month of each SpiritVeinHoldDays cycle. Countries then also
+        // This runs only on the last month of each year. Countries then also
         // need at least 60 months since their last innovation.
-        if (world.ElapsedMonths % SpiritVeinHoldDays != SpiritVeinHoldDays - 1) return;
+        if (world.ElapsedMonths % MonthsPerYear != MonthsPerYear - 1) return;
         var month = world.ElapsedMonths + 1;
         foreach (var country in world.LivingCountries.Where(c => c.Id > 0).OrderBy(c => c.Id))
         {

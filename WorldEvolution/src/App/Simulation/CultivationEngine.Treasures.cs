@@ -118,7 +118,7 @@ public static partial class CultivationEngine
         relationship.FirstId = Math.Min(first.Id, second.Id);
         relationship.SecondId = Math.Max(first.Id, second.Id);
         // The stored value is clamped before and after the change, so an out-of-range saved value
-        // cannot carry through. For example, 95 plus an aid of SpiritVeinHoldDays stays capped at
+        // cannot carry through. For example, 95 plus an aid of 12 stays capped at
         // 100, and -95 minus 30 for a killing becomes -100.
         relationship.Affinity = Math.Clamp(
             Math.Clamp(relationship.Affinity, -100, 100) + change, -100, 100);
@@ -126,11 +126,11 @@ public static partial class CultivationEngine
         relationship.SourceExpeditionId = expedition.Id;
         relationship.Reason = text;
         relationship.Evidence.Add($"{w.Year}年{w.Month}月{w.Day}日：{text}");
-        // Evidence keeps only the newest SpiritVeinHoldDays entries and drops the oldest from the
+        // Evidence keeps only the newest 12 entries and drops the oldest from the
         // front.
-        if (relationship.Evidence.Count > SpiritVeinHoldDays)
+        if (relationship.Evidence.Count > 12)
             relationship.Evidence.RemoveRange(0,
-                relationship.Evidence.Count - SpiritVeinHoldDays);
+                relationship.Evidence.Count - 12);
         return true;
     }
 
@@ -161,10 +161,10 @@ public static partial class CultivationEngine
             !TreasureRelationshipAliveAtSite(w, expedition, helped))
             return;
         string text = $"{helper.Name}在灵宝争夺现场援助{helped.Name}，二人记下这次同进退的情义。";
-        // Aid raises affinity by SpiritVeinHoldDays. Hostility lowers it by 10 and a killing by
+        // Aid raises affinity by 12. Hostility lowers it by 10 and a killing by
         // 30, and each witness of a killing loses 18 toward the killer.
         if (!RememberTreasureInteraction(w, expedition, helper, helped,
-                "Aid", SpiritVeinHoldDays, text)) return;
+                "Aid", 12, text)) return;
         RememberTreasureCareer(w, helper, $"在灵宝争夺中到场援助{helped.Name}。");
         RememberTreasureCareer(w, helped, $"在灵宝争夺中得到{helper.Name}到场援助。");
         TreasureRelationshipEvent(w, expedition, helped, helper,

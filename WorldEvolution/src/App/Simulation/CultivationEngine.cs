@@ -16,6 +16,7 @@ public static partial class CultivationEngine
     // Day stamps are ElapsedMonths * DayStampMonthLength + Day; no month has that many days, so
     // each day gets its own stamp.
     const int DayStampMonthLength = 32;
+    const int MonthsPerYear = 12;
     const int MaximumWarTravelQueries = 32768;
     internal const int BorderExpansionProvinceLimit = 3;
     internal const int BorderExpansionCampaignLimitDays = 160;
@@ -208,8 +209,8 @@ public static partial class CultivationEngine
         UpgradeSettlementSelection(world);
         var territories = world.Countries.Select(c => new { Sect = c, Provinces = world.Provinces.Where(p => p.CountryId == c.Id).ToArray() }).ToArray();
         var occupied = territories.ToDictionary(x => x.Sect.Id, _ => 4);
-        // Opening ceilings use 100 energy per slot and are capped at SpiritVeinHoldDays (12).
-        var ceilings = territories.ToDictionary(x => x.Sect.Id, x => Math.Clamp(4 + (int)(x.Provinces.Sum(p => p.SpiritEnergy) / 100.0), 4, SpiritVeinHoldDays));
+        // Opening ceilings use 100 energy per slot and are capped at 12.
+        var ceilings = territories.ToDictionary(x => x.Sect.Id, x => Math.Clamp(4 + (int)(x.Provinces.Sum(p => p.SpiritEnergy) / 100.0), 4, 12));
         // 588 plus the 12 wanderers below adds up to the 600 automatic cultivator limit; each sect
         // starts with 4 and the rest is handed out round-robin.
         int remaining = 588 - territories.Length * 4;
@@ -246,7 +247,7 @@ public static partial class CultivationEngine
         }
         var wanderingSpace = world.Provinces.Where(p => p.CountryId == 0).ToArray();
         var openingWanderingSpecies = OpeningWanderingYaoSpecies(world);
-        for (int i = 0; i < SpiritVeinHoldDays && wanderingSpace.Length > 0; i++)
+        for (int i = 0; i < 12 && wanderingSpace.Length > 0; i++)
             CreateCultivator(world, 0, wanderingSpace[i % wanderingSpace.Length].Id, random, i % 3 == 0 ? 1 : 0, i == 3 ? openingWanderingSpecies[0] : i == 9 ? openingWanderingSpecies[1] : "human");
         AssignOffices(world, world.Events);
         Recalculate(world);
