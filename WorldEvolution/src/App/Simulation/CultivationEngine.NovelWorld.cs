@@ -204,7 +204,7 @@ public static partial class CultivationEngine
                 {
                     var profile = (BiomeKind)world.Biomes[i] switch
                     {
-                        BiomeKind.Hills => (Base: AutomaticPoliticsSectLimit, Cap: 74),
+                        BiomeKind.Hills => (Base: 120, Cap: 74),
                         BiomeKind.Snow => (Base: 210, Cap: 95),
                         _ => (Base: 190, Cap: 88)
                     };

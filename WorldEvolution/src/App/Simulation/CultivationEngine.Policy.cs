@@ -296,7 +296,7 @@ public static partial class CultivationEngine
         if (w.NextCultivatorId <= w.Armies.Concat(w.Deceased).Select(a => a.Id).DefaultIfEmpty().Max())
             throw new InvalidDataException("修士身份序列无效。");
         if (w.SpiritualTreasures is null
-            || w.SpiritualTreasures.Count > AutomaticPoliticsSectLimit
+            || w.SpiritualTreasures.Count > 120
             || w.SpiritualTreasures.Select(t => t.Id).Distinct().Count() != w.SpiritualTreasures.Count
             || w.NextTreasureId <= w.SpiritualTreasures.Select(t => t.Id).DefaultIfEmpty().Max())
             throw new InvalidDataException("灵宝身份或归属无效。");

@@ -35,7 +35,7 @@ public static partial class CultivationEngine
                 // Per-officer loyalty loss is capped at 3 per month regardless of the summed
                 // pressure, and loyalty never drops below 0.
                 var pressure = (strongerLeader && unstable ? .8d : 0d)
-                    + (successionCrisis && unstable ? BorderExpansionAdvantage : 0d)
+                    + (successionCrisis && unstable ? 1.5d : 0d)
                     + (gateOccupied ? 2d : 0d)
                     + (locallyRecentConquest && unstable ? 1d : 0d);
                 if (pressure > 0d)

@@ -148,9 +148,8 @@ public static partial class CultivationEngine
             foreach (var province in world.Provinces.Where(p => p.CountryId == country.Id && !gates.Contains(p.CityId) && p.Id % 8 == 0).OrderBy(p => p.Id))
             {
                 var cells = provinceCells[province.Id];
-                // A province is released only if the sect keeps at least BorderExpansionTruceDays
-                // cells without it.
-                if (occupied.Count - cells.Count < BorderExpansionTruceDays) continue;
+                // A province is released only if the sect keeps at least 128 cells without it.
+                if (occupied.Count - cells.Count < 128) continue;
                 // Only border provinces qualify: some cell must touch an invalid cell or land held
                 // by another sect.
                 if (!cells.Any(cell => GeographyEngine.Neighbors(world, cell).Any(next => world.Cells[next] < 0 || provinces[world.ProvinceIds[next]].CountryId != country.Id))) continue;

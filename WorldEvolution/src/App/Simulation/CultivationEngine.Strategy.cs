@@ -221,7 +221,7 @@ public static partial class CultivationEngine
             return preferred.Decision;
         return best.Decision;
     }
-    private static double ExpeditionCost(CultivationExpeditionPlan plan) => AutomaticPoliticsSectLimit + plan.TravelDays * 2 + plan.Members.Sum(a => CultivationRealmCatalog.MonthlyUpkeep(a.Realm));
+    private static double ExpeditionCost(CultivationExpeditionPlan plan) => 120 + plan.TravelDays * 2 + plan.Members.Sum(a => CultivationRealmCatalog.MonthlyUpkeep(a.Realm));
     private static ExpeditionRoutes ExpeditionRoutesFor(WorldState w)
     {
         // The cache signature covers map shape, province ownership and capitals, and every war

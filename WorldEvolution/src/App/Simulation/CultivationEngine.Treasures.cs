@@ -234,8 +234,8 @@ public static partial class CultivationEngine
         string description, List<WorldEvent> events, FieldArmyState? holder,
         bool natural)
     {
-        // AutomaticPoliticsSectLimit doubles as the cap on how many treasures may exist.
-        if (w.SpiritualTreasures.Count >= AutomaticPoliticsSectLimit)
+        // At most 120 treasures may exist.
+        if (w.SpiritualTreasures.Count >= 120)
             throw new ArgumentException("此天地已有120件灵宝。");
         var t = new SpiritualTreasureState { Id = w.NextTreasureId++,
             Name = name.Trim(), Origin = origin.Trim(), Description = description.Trim(),

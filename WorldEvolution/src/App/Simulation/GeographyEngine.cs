@@ -755,14 +755,14 @@ internal static class GeographyEngine
         {
             lake.Inflow = 0;
             // Evaporation per cell rises with temperature and falls with moisture; missing climate
-            // data counts as sea level.
-            lake.Evaporation = lake.Cells.Sum(c => (0.18 + (ReadClimate(world.Temperature, c, SeaLevel) * 0.006)) * (1 - (ReadClimate(world.Moisture, c, SeaLevel) * 0.005)));
+            // data counts as 50.
+            lake.Evaporation = lake.Cells.Sum(c => (0.18 + (ReadClimate(world.Temperature, c, 50) * 0.006)) * (1 - (ReadClimate(world.Moisture, c, 50) * 0.005)));
         }
         for (int cell = 0; cell < n; cell++)
         {
             // Ocean cells make no runoff; land makes 0.35 and lake water 0.15, plus moisture /
             // 100.
-            flow[cell] = world.WaterBodyIds[cell] == 0 ? 0 : (world.Cells[cell] >= 0 ? .35 : .15) + (ReadClimate(world.Moisture, cell, SeaLevel) / 100.0);
+            flow[cell] = world.WaterBodyIds[cell] == 0 ? 0 : (world.Cells[cell] >= 0 ? .35 : .15) + (ReadClimate(world.Moisture, cell, 50) / 100.0);
             int next = hasOutgoing ? outgoing[cell] : -1;
             if (next >= 0 && next < n && next != cell) indegree[next]++;
         }

@@ -69,8 +69,8 @@ public static class SimulationEngine
                 Economy = 35 + random.Next(36),
                 Stability = 55 + random.Next(31),
                 Military = 12 + random.Next(21),
-                Technology = InitialCountryCount + random.Next(41),
-                Treasury = MaximumInitialCountryCount + random.Next(71),
+                Technology = 30 + random.Next(41),
+                Treasury = 60 + random.Next(71),
                 FoundedAtMonth = 0,
                 PendingAiSetup = true,
                 FoundingReason = "世界开局国家"
@@ -364,7 +364,7 @@ public static class SimulationEngine
             // Provinces more than 10 grid steps (Manhattan distance) from the capital lose 0.015
             // loyalty per extra step. Non-core provinces and a treasury below -30 add further
             // penalties.
-            double loyaltyChange = (country.Stability - 50) * 0.025 + (province.CoreCountryId == country.Id ? 0.08 : -0.35) - Math.Max(0, distance - MinimumInitialCountryCount) * 0.015 + (country.Treasury < -30 ? -0.35 : 0);
+            double loyaltyChange = (country.Stability - 50) * 0.025 + (province.CoreCountryId == country.Id ? 0.08 : -0.35) - Math.Max(0, distance - 10) * 0.015 + (country.Treasury < -30 ? -0.35 : 0);
             province.Loyalty = Clamp(province.Loyalty + loyaltyChange);
             treasuryChange += province.Population / 130000.0 * biomeBonus * resourceBonus * (0.7 + province.Infrastructure / 100.0) * (0.65 + country.Economy / 150.0);
         }
