@@ -66,8 +66,8 @@ public static partial class CultivationEngine
             var decision = sect.PendingPlayerPolicy ?? (decisions?.TryGetValue(sect.Id, out var supplied) == true ? supplied : RuleDecision(world, sect, random));
             bool playerDirected = sect.PendingPlayerPolicy is not null || decisions?.ContainsKey(sect.Id) == true;
             ApplyPolicy(world, sect, decision, events, monthlyEffects: true);
-            if (playerDirected) // §2.6：玩家政令优先生效数日，期满后宗门才自行考虑更新
-                sect.CultivationStrategy.PlayerPolicyUntilDay = (world.ElapsedMonths + 1) * MaximumWarTravelFields + 1;
+            if (playerDirected) // 玩家政令优先生效数日，期满后宗门才自行考虑更新
+                sect.CultivationStrategy.PlayerPolicyUntilDay = (world.ElapsedMonths + 1) * DayStampMonthLength + 1;
             ObserveStrategy(world, sect);
             sect.PendingPlayerPolicy = null;
             // Snapshotted after ApplyPolicy, so it records the policy actually in force.
@@ -105,8 +105,8 @@ public static partial class CultivationEngine
                 if (existing is not null) Transfer(world, existing, sect.Id, events);
                 else
                 {
-                    var cul = CreateCultivator(world, sect.Id, Capital(world, sect.Id), random);
-                    AddEvent(world, events, WorldEventType.Recruitment, sect.Id, null, sect.Name + "培养的新修士" + cul.Name + "开始历练。", cul.CurrentProvinceId, cul.Id);
+                    var cultivator = CreateCultivator(world, sect.Id, Capital(world, sect.Id), random);
+                    AddEvent(world, events, WorldEventType.Recruitment, sect.Id, null, sect.Name + "培养的新修士" + cultivator.Name + "开始历练。", cultivator.CurrentProvinceId, cultivator.Id);
                 }
                 // The 100 cost applies to both recruitment and absorption, and the condition above
                 // guarantees it is affordable.
@@ -125,7 +125,7 @@ public static partial class CultivationEngine
         TickTechniqueInnovation(world, events);
         // One rogue cultivator appears per year, in the year's last month.
         if (world.ElapsedMonths % 12 == 11 && world.Armies.Count < AutomaticCultivatorLimit)
-        { var land = world.Provinces[random.Next(world.Provinces.Count)]; var cul = CreateCultivator(world, 0, land.Id, random); AddEvent(world, events, WorldEventType.Recruitment, 0, null, $"散修{cul.Name}现身{land.Name}。", land.Id, cul.Id); }
+        { var land = world.Provinces[random.Next(world.Provinces.Count)]; var cultivator = CreateCultivator(world, 0, land.Id, random); AddEvent(world, events, WorldEventType.Recruitment, 0, null, $"散修{cultivator.Name}现身{land.Name}。", land.Id, cultivator.Id); }
         Recalculate(world);
         AssignOffices(world, events);
         // Covers this month's events already in the log plus today's events, which AdvanceDay
@@ -149,7 +149,7 @@ public static partial class CultivationEngine
         AssignTreasureJourneys(world, events);
         AssignSecretRealmJourneys(world, adjacency);
         // Global day-stamp; LastMovedAtDay against it stops an army moving twice in one day.
-        int daily = world.ElapsedMonths * MaximumWarTravelFields + world.Day;
+        int daily = world.ElapsedMonths * DayStampMonthLength + world.Day;
         foreach (var army in world.Armies.OrderBy(a => a.Id).ToArray())
         {
             // Armies removed earlier in this loop (by battle or transfer) are skipped through the
@@ -230,7 +230,7 @@ public static partial class CultivationEngine
         return WorldQueryIndex.CountryProvinces(world, army.CountryId).OrderBy(p => Distance(army.CurrentProvinceId, p.Id, adjacency)).ThenBy(p => p.Id).Select(p => (int?)p.Id).FirstOrDefault();
     }
 
-    // §2.6 宗门结盟/破盟：声誉与盟史物化为 DiplomaticMemory；背盟产生轻度敌意，不强制开战。
+    // 宗门结盟/破盟：声誉与盟史物化为 DiplomaticMemory；背盟产生轻度敌意，不强制开战。
     internal static bool CanFormSectAlliance(WorldState world, CountryState first, CountryState second)
     {
         if (first.Id == second.Id || !first.IsAlive || !second.IsAlive || first.AtWarWith.Contains(second.Id) || second.AtWarWith.Contains(first.Id)) return false;

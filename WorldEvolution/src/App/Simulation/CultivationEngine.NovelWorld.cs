@@ -79,14 +79,14 @@ public static partial class CultivationEngine
             // Seed-dependent wobble of up to ±7.5% on the squared land radius. It roughens
             // coastlines while keeping each map reproducible for its seed.
             double coast = 1d + .075 * Math.Sin(x * 39 + seed % 37) * Math.Cos(y * 31 + seed % 23);
-            NovelRegion nearest = land.MinBy(r => tc(x, y, r))!;
-            bool inLand = land.Any(r => tc(x, y, r) < r.Radius * r.Radius * coast);
+            NovelRegion nearest = land.MinBy(r => DistanceSquared(x, y, r))!;
+            bool inLand = land.Any(r => DistanceSquared(x, y, r) < r.Radius * r.Radius * coast);
             // A cell within squared distance .001 of its nearest land center (about 0.0316 in
             // normalized units) stays land even when a sea region covers it.
-            bool ocean = tc(x, y, nearest) < .001;
+            bool ocean = DistanceSquared(x, y, nearest) < .001;
             // Cells outside every land disk, or inside a sea disk, become ocean. Their Cells and
             // ProvinceIds stay -1 and only elevation and moisture are set.
-            if (!inLand || (!ocean && seas.Any(r => tc(x, y, r) < r.Radius * r.Radius)))
+            if (!inLand || (!ocean && seas.Any(r => DistanceSquared(x, y, r) < r.Radius * r.Radius)))
             {
                 world.Elevation[i] = 25; world.Moisture[i] = 100; continue;
             }
@@ -125,7 +125,7 @@ public static partial class CultivationEngine
             FieldArmyState npc = CreateCultivator(world, ids.GetValueOrDefault(person.SectId), provinceIds[person.RegionId], random, realm, person.Species);
             // Lifespan is raised to at least age + 40, so a named elder never starts past the end
             // of their life.
-            npc.Name = person.Name; npc.Talent = person.Talent; npc.AgeMonths = person.Age * SpiritVeinHoldDays; npc.LifespanYears = Math.Max(npc.LifespanYears, person.Age + 40);
+            npc.Name = person.Name; npc.Talent = person.Talent; npc.AgeMonths = person.Age * MonthsPerYear; npc.LifespanYears = Math.Max(npc.LifespanYears, person.Age + 40);
             npc.Career.Clear(); npc.Career.Add((person.IsSandboxAddition ? "沙盒补全人物：" : "小说开局设定：") + person.Setting + (person.SourceRealm.Length == 0 ? "" : "；原著境界：" + person.SourceRealm));
         }
         foreach (var sect in blueprint.Sects)
@@ -204,7 +204,7 @@ public static partial class CultivationEngine
                 {
                     var profile = (BiomeKind)world.Biomes[i] switch
                     {
-                        BiomeKind.Hills => (Base: AutomaticPoliticsSectLimit, Cap: 74),
+                        BiomeKind.Hills => (Base: 120, Cap: 74),
                         BiomeKind.Snow => (Base: 210, Cap: 95),
                         _ => (Base: 190, Cap: 88)
                     };
@@ -229,11 +229,11 @@ public static partial class CultivationEngine
 
     private static int OpportunityMonthStart(int elapsedMonths)
     {
-        int longCycle = elapsedMonths / SpiritVeinHoldDays;
-        // Uses the same leap-year count as OpportunityDay, with longCycle full cycles taken before
-        // the current one.
-        int day = longCycle * 365 + longCycle / 4 - longCycle / 100 + longCycle / 400 + 1;
-        for (int month = 1; month <= elapsedMonths % SpiritVeinHoldDays; month++) day += DaysInMonth(longCycle + 1, month);
+        int years = elapsedMonths / MonthsPerYear;
+        // Uses the same leap-year count as OpportunityDay, with the whole years before the current
+        // one taken first.
+        int day = years * 365 + years / 4 - years / 100 + years / 400 + 1;
+        for (int month = 1; month <= elapsedMonths % MonthsPerYear; month++) day += DaysInMonth(years + 1, month);
         return day;
     }
 
@@ -346,7 +346,7 @@ public static partial class CultivationEngine
             OpportunityVersion = 1, Kind = kind, Scale = scale,
             OpenedAtMonth = month, OpensAtMonth = month + openingDelay, ClosesAtMonth = month + openingDelay + durationMonths,
             MaxParticipants = scale switch { 2 => random.Next(30, 51), 0 => random.Next(3, 9), _ => random.Next(10, 26) },
-            ExplorationDays = scale == 0 ? 8 : kind == nameof(OpportunityKind.AncientBattlefield) ? MaximumWarTravelFields : scale == 2 ? 45 : 24,
+            ExplorationDays = scale == 0 ? 8 : kind == nameof(OpportunityKind.AncientBattlefield) ? 32 : scale == 2 ? 45 : 24,
             OpeningAnnounced = openingDelay == 0
         };
         w.SecretRealms.Add(realm);

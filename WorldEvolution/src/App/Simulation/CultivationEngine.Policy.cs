@@ -11,7 +11,7 @@ public static partial class CultivationEngine
         var target = d.TargetCountryId is int id ? world.GetCountry(id) : null;
         // The `&&` binds tighter than `is ... or ...`, so the target check applies only to
         // SeekPeace; for the other four targeted actions a missing, dead or self target is not
-        // reset here, and line 17 and later cases dereference target with `!`.
+        // reset here, and the adjacency check below and later cases dereference target with `!`.
         if (d.Action is NationalAction.PrepareForWar or NationalAction.DiplomaticOutreach or NationalAction.OfferAlliance or NationalAction.DeclareWar or NationalAction.SeekPeace && (target is null || !target.IsAlive || target.Id == c.Id)) d = new();
         // Same precedence: only DeclareWar is reset when the target is not adjacent or is allied;
         // PrepareForWar passes through this check untouched.
@@ -296,7 +296,7 @@ public static partial class CultivationEngine
         if (w.NextCultivatorId <= w.Armies.Concat(w.Deceased).Select(a => a.Id).DefaultIfEmpty().Max())
             throw new InvalidDataException("修士身份序列无效。");
         if (w.SpiritualTreasures is null
-            || w.SpiritualTreasures.Count > AutomaticPoliticsSectLimit
+            || w.SpiritualTreasures.Count > 120
             || w.SpiritualTreasures.Select(t => t.Id).Distinct().Count() != w.SpiritualTreasures.Count
             || w.NextTreasureId <= w.SpiritualTreasures.Select(t => t.Id).DefaultIfEmpty().Max())
             throw new InvalidDataException("灵宝身份或归属无效。");

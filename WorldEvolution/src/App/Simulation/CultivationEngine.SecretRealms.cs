@@ -244,8 +244,8 @@ public static partial class CultivationEngine
                     .Where(c => !double.IsInfinity(c.Cost))
                     .OrderByDescending(c => 400 / (c.Cost + 150) + c.Person.Realm * 5 +
                         (c.Person.Career.Any(text => text.Contains("秘境") || text.Contains("遗藏")) ? 8 : 0) +
-                        (w.Wars.Any(wr => wr.AttackerId == c.Person.CountryId ||
-                            wr.DefenderId == c.Person.CountryId) ? -18 : 0))
+                        (w.Wars.Any(war => war.AttackerId == c.Person.CountryId ||
+                            war.DefenderId == c.Person.CountryId) ? -18 : 0))
                     .ThenBy(c => c.Person.Id)
                     .ToArray();
                 foreach (var candidate in candidates)
@@ -478,8 +478,8 @@ public static partial class CultivationEngine
         foreach (var person in w.Armies.OrderBy(a => a.Id).ToArray())
         {
             person.AgeMonths++;
-            // AgeMonths is compared against LifespanYears scaled by SpiritVeinHoldDays, not by 12.
-            if (person.AgeMonths >= person.LifespanYears * SpiritVeinHoldDays)
+            // AgeMonths is compared against LifespanYears converted to months.
+            if (person.AgeMonths >= person.LifespanYears * MonthsPerYear)
             {
                 Die(w, person, "寿元耗尽", events);
                 continue;
@@ -502,7 +502,7 @@ public static partial class CultivationEngine
                     province.SpiritEnergy, person.Talent, elder,
                     country?.CurrentPolicy.Action == NationalAction.BuildMilitary) *
                 TechniqueGrowthMultiplier(country);
-            if (person.Realm < 9 &&
+            if (person.Realm < CultivationRealmCatalog.MaxRealm &&
                 person.Cultivation >= CultivationRealmCatalog.BreakthroughCost(person.Realm))
             {
                 // The breakthrough cost is spent whether or not the attempt succeeds.

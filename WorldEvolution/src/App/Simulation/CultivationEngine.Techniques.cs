@@ -286,9 +286,9 @@ public static partial class CultivationEngine
 
     static void TickTechniqueInnovation(WorldState world, List<WorldEvent> events)
     {
-        // This runs only on the last month of each SpiritVeinHoldDays cycle. Countries then also
+        // This runs only on the last month of each year. Countries then also
         // need at least 60 months since their last innovation.
-        if (world.ElapsedMonths % SpiritVeinHoldDays != SpiritVeinHoldDays - 1) return;
+        if (world.ElapsedMonths % MonthsPerYear != MonthsPerYear - 1) return;
         var month = world.ElapsedMonths + 1;
         foreach (var country in world.LivingCountries.Where(c => c.Id > 0).OrderBy(c => c.Id))
         {
@@ -396,8 +396,8 @@ public static partial class CultivationEngine
         Func<int, bool> permitted, int? destinationCell = null)
     {
         // Builds a day key from elapsed months and the day so the LastMovedAtDay check allows one
-        // advance per day. It stays unique only while Day is below MaximumWarTravelFields.
-        var day = w.ElapsedMonths * MaximumWarTravelFields + w.Day;
+        // advance per day. It stays unique only while Day is below DayStampMonthLength.
+        var day = w.ElapsedMonths * DayStampMonthLength + w.Day;
         if (a.LastMovedAtDay == day) return false;
         var destinationProvince = w.Provinces.FirstOrDefault(p => p.Id == destination);
         if (destinationProvince is null)
