@@ -39,7 +39,7 @@ namespace WorldEvolution.Unity
             // Realm representative colours are the designer's own module
             // definitions. Their hue is still the domain: only the old glowing
             // saturation and light are reduced to an occupation wash on paper.
-            Color age = Color.Lerp(
+            Color agedPaper = Color.Lerp(
                 new Color32(203, 198, 181, 255), Paper, value * .20f);
             // Hues runs from 0 to 1 and always ends at 1, so any hue from RGBToHSV matches here;
             // the fallback return is only reached when no stop is crossed.
@@ -54,7 +54,7 @@ namespace WorldEvolution.Unity
                         Mathf.InverseLerp(Hues[i - 1], Hues[i], hue));
                     // Saturation at or above 0.40 gives the full pigment; greys (saturation 0)
                     // return only the aged paper tone.
-                    return Color.Lerp(age, pigment,
+                    return Color.Lerp(agedPaper, pigment,
                         Mathf.SmoothStep(0f, 1f, saturation / .40f));
                 }
             }

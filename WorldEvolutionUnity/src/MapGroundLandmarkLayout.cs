@@ -162,8 +162,8 @@ namespace WorldEvolution.Unity
                     if (overviewSettlements != null && !overviewSettlements.Contains(city.id)) continue;
                     bool capital = world.countries != null
                         && world.countries.Any(c => c != null && c.capitalCityId == city.id);
-                    ProvinceData osite = Array.Find(world.provinces, p => p != null && p.id == city.provinceId);
-                    var marker = MapLandmarkArtwork.SettlementKind(capital, city.name, osite != null ? osite.name : null);
+                    ProvinceData province = Array.Find(world.provinces, p => p != null && p.id == city.provinceId);
+                    var marker = MapLandmarkArtwork.SettlementKind(capital, city.name, province != null ? province.name : null);
                     Rect ink = MapLandmarkArtwork.InkBounds(MapLandmarkArtwork.Bounds(
                         local(city.cellIndex), marker, 1f), marker);
                     (capital || marker == MapLandmarkKind.Grotto ? mandatory : reserved)

@@ -1299,18 +1299,18 @@ namespace WorldEvolution.Unity
                 bool movedJustNow = army.lastMovedAtMonth > 0 &&
                     army.lastMovedAtMonth == world.elapsedMonths && army.previousProvinceId != army.currentProvinceId;
                 ProvinceData origin = null;
-                bool drawn_ = false;
+                bool arrowDrawn = false;
                 if (movedJustNow && provinces.TryGetValue(army.previousProvinceId, out origin))
-                    drawn_ |= DrawDirection(ToLocal(mapCellToScreen(origin.capitalCell), mapRect),
+                    arrowDrawn |= DrawDirection(ToLocal(mapCellToScreen(origin.capitalCell), mapRect),
                         ToLocal(mapCellToScreen(current.capitalCell), mapRect), mapRect, Friendly, false, pixel,
                         blocked);
                 if (army.targetProvinceId != army.currentProvinceId &&
                     provinces.TryGetValue(army.targetProvinceId, out ProvinceData target))
-                    drawn_ |= DrawDirection(ToLocal(armyPosition == null ? mapCellToScreen(current.capitalCell)
+                    arrowDrawn |= DrawDirection(ToLocal(armyPosition == null ? mapCellToScreen(current.capitalCell)
                         : armyPosition(army), mapRect), ToLocal(mapCellToScreen(target.capitalCell), mapRect), mapRect,
                         Goal, true, pixel, blocked);
                 // Only armies that actually drew an arrow count toward the limit.
-                if (!drawn_) continue;
+                if (!arrowDrawn) continue;
                 if (++drawn >= limit) break;
             }
         }
@@ -1688,9 +1688,9 @@ namespace WorldEvolution.Unity
                 }
                 else
                     MapArmySymbols.Draw(bounds, symbol, markInk, importantCultivator ? 2.3f : 2f);
-                Rect count_ = new Rect(marked.x + 2 * zoom, world.isCultivation ? bounds.yMax + zoom
+                Rect countRect = new Rect(marked.x + 2 * zoom, world.isCultivation ? bounds.yMax + zoom
                     : marked.y + side - 2 * zoom, marked.width - 4 * zoom, nameHeight);
-                if (!string.IsNullOrEmpty(count)) MapArmySymbols.DrawCount(count_, count, _countStyle, markInk, 1.4f * zoom);
+                if (!string.IsNullOrEmpty(count)) MapArmySymbols.DrawCount(countRect, count, _countStyle, markInk, 1.4f * zoom);
                 if (marker.selectedArmy && !world.isCultivation)
                 {
                     Rect route = new Rect(marked.center.x - 20 * zoom, marked.yMax - 3, 40 * zoom, 3);
@@ -1717,7 +1717,7 @@ namespace WorldEvolution.Unity
                     if (!string.IsNullOrEmpty(count))
                         ArmyHits.Add(new ArmyHit
                         {
-                            rect = new Rect(count_.position + mapRect.position, count_.size),
+                            rect = new Rect(countRect.position + mapRect.position, countRect.size),
                             armyId = army.id,
                             drawOrder = hitOrder,
                             label = true
@@ -1725,7 +1725,7 @@ namespace WorldEvolution.Unity
                 }
                 // hitOrder follows draw order, so PickArmyHit prefers what is visibly on top.
                 hitOrder++;
-                bool labelHovered = !string.IsNullOrEmpty(count) && count_.Contains(mouse);
+                bool labelHovered = !string.IsNullOrEmpty(count) && countRect.Contains(mouse);
                 if (!((world.isCultivation && !MapCultivatorPortraits.UsesAtlasSymbol(army)
                             ? MapCultivatorPortraits.Contains(hitArea, mouse) : hitArea.Contains(mouse)) ||
                       labelHovered)) continue;
@@ -2385,11 +2385,11 @@ namespace WorldEvolution.Unity
                     float u = column / (float)(columns - 1);
                     float swallow = Mathf.Sin(age * 3 - u * 2) * .4f * scale * u;
                     Vector2 point = top + new Vector2(2 * scale + u * depth, 2 * scale + swallow);
-                    float cloth_ = length - Mathf.Abs(u - .5f) * 9 * scale;
+                    float clothLength = length - Mathf.Abs(u - .5f) * 9 * scale;
                     if (index == 0)
                         Fill(new Rect(point.x - .55f * scale, point.y - .55f * scale,
-                            1.1f * scale, cloth_ + 1.1f * scale), edge, pixel);
-                    else Fill(new Rect(point.x, point.y, .55f * scale, cloth_), cloth, pixel);
+                            1.1f * scale, clothLength + 1.1f * scale), edge, pixel);
+                    else Fill(new Rect(point.x, point.y, .55f * scale, clothLength), cloth, pixel);
                 }
             DrawLine(top + new Vector2(1, 1) * scale, top + new Vector2(21, 1) * scale, 1.4f * scale, edge, pixel);
             Vector2 swallowMark = top + new Vector2(11, 13) * scale;

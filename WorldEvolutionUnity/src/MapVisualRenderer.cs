@@ -425,10 +425,10 @@ namespace WorldEvolution.Unity
             float wc2 = values[c] < 0 ? -1 : wc + (values[a] == values[c] ? wa : 0) + (values[b] == values[c] ? wb : 0) + (values[d] == values[c] ? wd : 0);
             float wd2 = values[d] < 0 ? -1 : wd + (values[a] == values[d] ? wa : 0) + (values[b] == values[d] ? wb : 0) + (values[c] == values[d] ? wc : 0);
             int best = a;
-            float ww = wa2;
-            if (wb2 > ww) { best = b; ww = wb2; }
-            if (wc2 > ww) { best = c; ww = wc2; }
-            if (wd2 > ww) best = d;
+            float bestScore = wa2;
+            if (wb2 > bestScore) { best = b; bestScore = wb2; }
+            if (wc2 > bestScore) { best = c; bestScore = wc2; }
+            if (wd2 > bestScore) best = d;
             // Among the corners that share the winning value, this picks the one with the largest
             // single weight. That corner is the returned cell, which then gives the province.
             float support = values[a] == values[best] ? wa : -1;

@@ -397,7 +397,7 @@ namespace WorldEvolution.Unity
             // how many more the detailed view lists.
             foreach (WarCampaignData war in detailed ? campaigns : campaigns.Take(2))
             {
-                bool atk = war.attackerId == country.id;
+                bool isAttacker = war.attackerId == country.id;
                 ProvinceData goal = world.provinces == null
                     ? null
                     : world.provinces.FirstOrDefault(
@@ -405,7 +405,7 @@ namespace WorldEvolution.Unity
                 if (world.isCultivation && !string.IsNullOrEmpty(war.cultivationGoal))
                     DrawAtlasCountryRow("战役", CultivationWarGoalLabel(war.cultivationGoal));
                 DrawAtlasCountryRow(
-                    atk ? "进攻目标" : "敌方目标",
+                    isAttacker ? "进攻目标" : "敌方目标",
                     goal != null
                         ? goal.name
                         : "未提供目标地区"
@@ -413,7 +413,7 @@ namespace WorldEvolution.Unity
                 if (detailed)
                     AtlasTextLayout.Label(
                         "对手 " + CountryNames(
-                            new[] { atk ? war.defenderId : war.attackerId }) +
+                            new[] { isAttacker ? war.defenderId : war.attackerId }) +
                         " · 进攻方战分 " + Number(war.attackerWarScore),
                         _mutedStyle
                     );
