@@ -12,7 +12,7 @@ namespace WorldEvolution.Unity
         internal static readonly Color RiverInk = new Color32(53, 122, 133, 255);
         internal static readonly Color Cinnabar = new Color32(170, 63, 42, 255);
         internal static readonly Vector4 PaperSettings = new Vector4(
-            0.910784f, (float)0.66, (float)1.15, 0f);
+            0.910784f, 0.66f, 1.15f, 0f);
 
         /// <summary>
         /// Hue stops and Pigments must stay the same length and in step; the first and last

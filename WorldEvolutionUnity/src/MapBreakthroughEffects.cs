@@ -113,7 +113,7 @@ namespace WorldEvolution.Unity
                 // Prefers the cultivator's own map position and otherwise uses the province
                 // capital cell. With no province, that means cell 0.
                 Vector2 position = person != null && person.hasMapPosition
-                    ? new Vector2((float)person.mapX, (float)person.mapY)
+                    ? new Vector2(person.mapX, person.mapY)
                     : MapWorldGeometry.Center(world, province == null ? 0 : province.capitalCell);
                 // At most 6 cues. The oldest, which is first in the list, is evicted to make room.
                 if (Cues.Count >= 6) Cues.RemoveAt(0);

@@ -118,7 +118,7 @@ namespace WorldEvolution.Unity
                     Array.Find(world.provinces, p => p != null && p.id == fact.provinceId);
                 if ((person == null || !person.hasMapPosition) && province == null) continue;
                 Vector2 position = person != null && person.hasMapPosition
-                    ? new Vector2((float)person.mapX, (float)person.mapY)
+                    ? new Vector2(person.mapX, person.mapY)
                     : MapWorldGeometry.Center(world, province.capitalCell);
                 // Non-finite positions are dropped here rather than being stored.
                 if (float.IsNaN(position.x) || float.IsInfinity(position.x) ||

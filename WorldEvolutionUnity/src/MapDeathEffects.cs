@@ -161,7 +161,7 @@ namespace WorldEvolution.Unity
                 || double.IsNaN(person.mapY) || double.IsInfinity(person.mapY)) return false;
             // Positions outside the world bounds count as unknown.
             if (person.mapX < 0d || person.mapY < 0d || person.mapX >= world.width || person.mapY >= world.height) return false;
-            position = new Vector2((float)person.mapX, (float)person.mapY); return true;
+            position = new Vector2(person.mapX, person.mapY); return true;
         }
 
         private static Color Ink(WorldData world, int countryId)

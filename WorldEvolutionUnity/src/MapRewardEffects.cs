@@ -299,11 +299,11 @@ namespace WorldEvolution.Unity {
             // Positions must be finite and inside [0,width) x [0,height). Anything else counts as
             // having no position.
             if (person == null || !person.hasMapPosition ||
-                !Finite((float)person.mapX) || !Finite((float)person.mapY) ||
+                !Finite(person.mapX) || !Finite(person.mapY) ||
                 person.mapX < 0 || person.mapY < 0 ||
                 person.mapX >= world.width || person.mapY >= world.height)
                 return false;
-            point = new Vector2((float)person.mapX, (float)person.mapY);
+            point = new Vector2(person.mapX, person.mapY);
             return true;
         }
 

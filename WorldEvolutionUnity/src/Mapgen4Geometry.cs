@@ -316,8 +316,8 @@ namespace WorldEvolution.Unity
                 int t = TriangleOrder[r], down = _downstream[t];
                 if (down < 0) continue;
                 int next = OppositeSide[down] / 3;
-                TriangleFlow[next] = (float)(TriangleFlow[next] + TriangleFlow[t]);
-                Flow[down] = (float)(Flow[down] + TriangleFlow[t]);
+                TriangleFlow[next] = TriangleFlow[next] + TriangleFlow[t];
+                Flow[down] = Flow[down] + TriangleFlow[t];
                 // A land triangle lowers its downstream neighbour to its own height, so rivers
                 // never climb.
                 if (TriangleElevations[next] > TriangleElevations[t] && TriangleElevations[t] >= 0) TriangleElevations[next] = TriangleElevations[t];
