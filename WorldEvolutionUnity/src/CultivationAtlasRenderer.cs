@@ -252,9 +252,7 @@ namespace WorldEvolution.Unity
                 var land = world.cells[cell] >= 0;
                 var value = Value(world.elevation, cell, land ? 60 : 25);
                 var waterBody = Value(world.waterBodyIds, cell, 0);
-                int surface;
-                var surfaceSaved = lakeSurfaces.TryGetValue(waterBody, out surface);
-                var lakeSurface = surfaceSaved ? surface : 50;
+                var lakeSurface = lakeSurfaces.TryGetValue(waterBody, out var surface) ? surface : 50;
                 var relief = land ? LandHeight(world, cell) : 0f;
                 // Water depth is measured below the lake surface, or below 50 when the lake is
                 // unknown, over 50 units. For example, elevation 30 under a surface of 50 gives

@@ -96,8 +96,7 @@ namespace WorldEvolution.Unity
 
         internal static int HitViewport(Vector2 viewportUv, WorldData world)
         {
-            bool has = HasWorldPresentation;
-            return has ? (Cache._useAtlas ? Cache._atlas.Hit(viewportUv, world) : Cache._renderer.HitWorldView(viewportUv, world)) : -1;
+            return HasWorldPresentation ? (Cache._useAtlas ? Cache._atlas.Hit(viewportUv, world) : Cache._renderer.HitWorldView(viewportUv, world)) : -1;
         }
 
         /// <summary>

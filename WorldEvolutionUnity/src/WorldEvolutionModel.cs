@@ -688,14 +688,14 @@ namespace WorldEvolution.Unity
                 Vector2 n = new Vector2(-d.y, d.x).normalized * width * 0.5f;
                 // Edge −1/+1 marks the two long sides of the quad so the shader can fade across
                 // the stroke. The width is also passed per vertex in UV1.
-                int q = Vertex(a - n, color, -1, clip, width), base_ = q;
+                int baseVertex = Vertex(a - n, color, -1, clip, width);
                 Vertex(a + n, color, 1, clip, width);
                 Vertex(b + n, color, 1, clip, width);
                 Vertex(b - n, color, -1, clip, width);
-                // Two triangles split the quad a-n, a+n, b+n, b-n along the diagonal from base_ to
-                // base_+2.
-                Triangle(base_, base_ + 1, base_ + 2);
-                Triangle(base_, base_ + 2, base_ + 3);
+                // Two triangles split the quad a-n, a+n, b+n, b-n along the diagonal from baseVertex
+                // to baseVertex+2.
+                Triangle(baseVertex, baseVertex + 1, baseVertex + 2);
+                Triangle(baseVertex, baseVertex + 2, baseVertex + 3);
             }
         }
 
