@@ -79,7 +79,7 @@ namespace WorldEvolution.Unity
         {
             // Realms outside 0..9 are clamped, so negative or overlarge ranks still map to a
             // frame.
-            var clamped = Mathf.Clamp(realm, 0, 9);
+            var clamped = Mathf.Clamp(realm, 0, WorldEvolution.Shared.CultivationRealmCatalog.MaxRealm);
             // A style with exactly four frames groups the ten realms: 0 → 0, 1–2 → 1, 3–4 → 2, 5–9
             // → 3. Any other count uses the clamped realm directly, which Texture then checks
             // against the array length.

@@ -214,7 +214,7 @@ namespace WorldEvolution.Unity
         internal static float UnitSize(FieldArmyData person, bool important, float zoom)
         {
             // Realm is clamped to 0–9 to match the ten realm frames.
-            int realm = Mathf.Clamp(person?.realm ?? 0, 0, 9);
+            int realm = Mathf.Clamp(person?.realm ?? 0, 0, WorldEvolution.Shared.CultivationRealmCatalog.MaxRealm);
             // 关闭头像仍保留轻微境界区分。
             float oneToOne = (ShowPortraits ? 24f : 16f) + realm * (ShowPortraits ? 4f : 2f);
             if (important) oneToOne += ShowPortraits ? 1f : 0.5f;

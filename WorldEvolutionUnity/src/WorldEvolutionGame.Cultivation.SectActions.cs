@@ -130,7 +130,7 @@ namespace WorldEvolution.Unity
             }
             // Realm 9 and above counts as capped: no breakthrough cost, bar or breakthrough hint
             // is shown.
-            bool topRealm = person.realm >= 9;
+            bool topRealm = person.realm >= CultivationRealmCatalog.MaxRealm;
             double cost = CultivationRealmCatalog.BreakthroughCost(person.realm);
             AtlasArmyRow("修为", topRealm ? person.cultivation.ToString("0.##") + " · 境界已封顶"
                 : person.cultivation.ToString("0.##") + " / " + cost.ToString("0")

@@ -454,7 +454,7 @@ namespace WorldEvolution.Unity
             GUILayout.BeginHorizontal();
             // Grades 0 to 4 are offered as buttons; validity is still checked through
             // SectTechniqueCatalog.IsValid.
-            for (int grade = 0; grade <= 4; grade++)
+            for (int grade = 0; grade <= SectTechniqueCatalog.MaxGrade; grade++)
             {
                 bool selected = grade == _techniqueGrade;
                 if (AtlasTextLayout.Button(SectTechniqueCatalog.GradeName(grade), selected ? _atlasSelectedButtonStyle : _buttonStyle, GUILayout.MinWidth(0f), GUILayout.ExpandWidth(true), GUILayout.Height(AtlasControlHeight)))

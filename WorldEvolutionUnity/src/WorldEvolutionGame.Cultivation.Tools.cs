@@ -245,7 +245,7 @@ namespace WorldEvolution.Unity
             // survive the many GUI frames that redraw the same person.
             if (_cultDraftPersonId == person.id) { return; }
             _cultDraftPersonId = person.id; _cultName = person.name;
-            _cultRealm = Mathf.Clamp(person.realm, 0, 9);
+            _cultRealm = Mathf.Clamp(person.realm, 0, WorldEvolution.Shared.CultivationRealmCatalog.MaxRealm);
             // Age is stored in months and shown in whole years, with a minimum of 1. For example,
             // 30 months shows as 2 and 5 months shows as 1.
             _cultAge = Math.Max(1, person.ageMonths / 12).ToString();
