@@ -2,8 +2,8 @@ namespace WorldEvolution.Unity
 {
     using UnityEngine;
 
-    // Cartographic grammar taken from the shared world, cultivation, campaign,
-    // and guidance mockups rather than from Unity's generic controls.
+    // Ink-on-paper palette for the cultivation atlas: paper, sea, border, river
+    // and cinnabar inks, the paper shader settings, and muted sect colours.
     internal static class CultivationAtlasStyle
     {
         internal static readonly Color Paper = new Color32(245, 240, 220, 255);
@@ -36,9 +36,9 @@ namespace WorldEvolution.Unity
         {
             float hue, saturation, value;
             Color.RGBToHSV(representative, out hue, out saturation, out value);
-            // Realm representative colours are the designer's own module
-            // definitions. Their hue is still the domain: only the old glowing
-            // saturation and light are reduced to an occupation wash on paper.
+            // Only the hue picks the pigment. Brightness lightens the aged paper
+            // tone at most a fifth of the way to Paper, and saturation sets how
+            // strongly the pigment shows over it, so sects read as muted washes.
             Color agedPaper = Color.Lerp(
                 new Color32(203, 198, 181, 255), Paper, value * .20f);
             // Hues runs from 0 to 1 and always ends at 1, so any hue from RGBToHSV matches here;
