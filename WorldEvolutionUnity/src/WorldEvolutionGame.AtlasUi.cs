@@ -48,7 +48,7 @@ namespace WorldEvolution.Unity {
             var wallpaperBoundary=AtlasBottomButtonRect(9);
             AtlasDivider(wallpaperBoundary.x-4,wallpaperBoundary.y+6,wallpaperBoundary.height-AtlasWindowGap);
             if(DrawAtlasToolbarDestination(9,"设为壁纸","将当前世界显示在桌面",_atlasWallpaperSetupOpen))ToggleAtlasWallpaperPrimary();
-            if(DrawAtlasToolbarDestination(AtlasMinimumOpeningSects,"菜单选项","设置、操作帮助与高级工具",_atlasMenu==AtlasMenu.More))ToggleAtlasMenu(AtlasMenu.More);
+            if(DrawAtlasToolbarDestination(10,"菜单选项","设置、操作帮助与高级工具",_atlasMenu==AtlasMenu.More))ToggleAtlasMenu(AtlasMenu.More);
         }
         private bool DrawAtlasToolbarDestination(int index,string label,string tooltip,bool selected){
             var rect=AtlasBottomButtonRect(index);string controlName="AtlasToolbar."+index;GUI.SetNextControlName(controlName);
@@ -79,9 +79,8 @@ namespace WorldEvolution.Unity {
             if(IsAtlasWindowOpen(pane))CloseAtlasWindow(pane);else OpenAtlasPane(pane);
         }
         private Rect AtlasBottomButtonRect(int index){
-            // Indices are clamped to AtlasMinimumOpeningSects, which is also the index used by the
-            // menu button at the end of the bar.
-            var bar=AtlasBottomRect;index=Mathf.Clamp(index,0,AtlasMinimumOpeningSects);
+            // Indices are clamped to 10, the index of the menu button at the end of the bar.
+            var bar=AtlasBottomRect;index=Mathf.Clamp(index,0,10);
             // rows is a ceiling division. Example: with wrapping and 11 buttons, columns = 6 gives
             // rows = 2, and index 7 falls at row 1, column 1.
             int columns=AtlasNavigationWraps?6:AtlasNavigationButtonCount,row=index/columns,column=index%columns,rows=(AtlasNavigationButtonCount+columns-1)/columns;

@@ -83,7 +83,7 @@ namespace WorldEvolution.Unity
             return Mathf.FloorToInt(Mathf.Clamp(
                 territoryTarget,
                 atlas ? (float)AtlasMutedFontSize : 16f,
-                atlas ? 52f : (float)AtlasMaximumOpeningSects));
+                atlas ? 52f : 60f));
         }
         Rect CountryNameBounds(string text,int fontSize,Vector2 center)
         {

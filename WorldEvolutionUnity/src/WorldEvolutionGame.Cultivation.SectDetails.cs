@@ -71,11 +71,10 @@ namespace WorldEvolution.Unity
                 GUILayout.Height(AtlasControlHeight));
             GUILayout.Space(8);
             GUI.SetNextControlName("AtlasOpeningSeed");
-            // The seed field's maximum length is AtlasMinimumOpeningSects, the same constant that
-            // bounds the sect count, so the two limits change together.
+            // The seed field takes at most 10 characters, the digits of the largest int seed.
             _atlasOpeningSeed = GUILayout.TextField(
                 _atlasOpeningSeed,
-                AtlasMinimumOpeningSects,
+                10,
                 _inputStyle,
                 GUILayout.MinWidth(0),
                 GUILayout.ExpandWidth(true),
@@ -86,12 +85,12 @@ namespace WorldEvolution.Unity
             if (string.IsNullOrEmpty(_atlasOpeningSeed)
                 && GUI.GetNameOfFocusedControl() != "AtlasOpeningSeed")
             {
-                // The hint style is built once and cached; its left padding reuses
-                // AtlasMinimumOpeningSects to line the placeholder up with typed text.
+                // The hint style is built once and cached; its left padding of 10 sets the
+                // placeholder in from the field's edge.
                 _atlasOpeningSeedHint ??= new GUIStyle(_mutedStyle)
                 {
                     alignment = TextAnchor.MiddleLeft,
-                    padding = new RectOffset(AtlasMinimumOpeningSects, 0, 0, 0),
+                    padding = new RectOffset(10, 0, 0, 0),
                 };
                 AtlasText.Label(seedRect, "随机", _atlasOpeningSeedHint);
             }

@@ -537,7 +537,7 @@ public sealed partial class WorldEvolutionGame : MonoBehaviour
         }
         else
         {
-            Application.targetFrameRate = AtlasMaximumOpeningSects;
+            Application.targetFrameRate = 60;
             if (PlayerPrefs.GetInt(NativePreviewStartupPreference, 0) != 0) EnterNativeMapPreview();
             else StartSimulationServices();
         }

@@ -24,9 +24,9 @@ namespace WorldEvolution.Unity
             // the atlas baseline enable them.
             var showOrdinary = _mapLayer == 0 && (geographic ? MapZoom >= 1.65f : (world.isCultivation || _wallpaperMode || MapZoom >= AtlasScaleBaseline));
             // Outside cultivation worlds the ordinary count scales with map width, one per 28
-            // pixels, clamped to at least 20. A 1120 pixel map allows 40 before the upper clamp
-            // applies.
-            var ordinaryLimit = showOrdinary ? (world.isCultivation ? world.cities.Length : Mathf.Clamp(Mathf.RoundToInt(mapRect.width / 28f), 20, AtlasMaximumOpeningSects)) : 0;
+            // pixels, clamped to between 20 and 60. A 1120 pixel map allows 40 before the upper
+            // clamp applies.
+            var ordinaryLimit = showOrdinary ? (world.isCultivation ? world.cities.Length : Mathf.Clamp(Mathf.RoundToInt(mapRect.width / 28f), 20, 60)) : 0;
             var ordinaryShown = 0;
             IEnumerable<CityData> orderedCities = world.cities.Where(c => c != null);
             // Ordering decides which settlements win the limited ordinary slots. Non-cultivation
@@ -337,9 +337,8 @@ namespace WorldEvolution.Unity
             GUILayout.EndHorizontal();
             if (World.events == null || World.events.Length == 0) { AtlasTextLayout.Label("世界尚无事件。", _bodyStyle); return; }
             var shown = 0;
-            // Walks events newest first and stops after AtlasMaximumOpeningSects entries have been
-            // shown.
-            for (var i = World.events.Length - 1; i >= 0 && shown < AtlasMaximumOpeningSects; i--)
+            // Walks events newest first and stops after 60 entries have been shown.
+            for (var i = World.events.Length - 1; i >= 0 && shown < 60; i--)
             {
                 var item = World.events[i];
                 if (_historyFrame != null && item.elapsedMonth != _historyFrame.elapsedMonth) continue;
