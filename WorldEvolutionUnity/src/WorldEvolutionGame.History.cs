@@ -663,13 +663,13 @@ namespace WorldEvolution.Unity
             GUI.Window(AtlasLogGuiWindowId, r, id =>
             {
                 var previousScope = AtlasUiMotionControls.Scope;
-                // When the GUI is disabled, scroll events are swapped for another event type
+                // When the GUI is disabled, scroll events are swapped for EventType.Ignore
                 // during drawing, so nothing inside the window scrolls. The original type and the
                 // motion scope are restored in finally, even if drawing throws.
                 var swallowScroll = Event.current.type == EventType.ScrollWheel && !GUI.enabled;
                 AtlasUiMotionControls.Scope = AtlasLogGuiWindowId;
                 if (swallowScroll)
-                    Event.current.type = (EventType)AtlasNavigationButtonCount;
+                    Event.current.type = EventType.Ignore;
                 try
                 {
                     DrawAtlasLogContent(new Rect(0f, 0f, r.width, r.height));

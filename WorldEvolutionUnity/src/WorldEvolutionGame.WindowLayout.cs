@@ -251,7 +251,7 @@ namespace WorldEvolution.Unity
                 // A window that does not receive input does not get scroll events.
                 bool swallowGlobalInput = Event.current.type == EventType.ScrollWheel && !receivesInput;
                 if (swallowGlobalInput)
-                    Event.current.type = (EventType)AtlasNavigationButtonCount;
+                    Event.current.type = EventType.Ignore;
                 try
                 {
                     DrawAtlasDrawer();
