@@ -269,7 +269,7 @@ namespace WorldEvolution.Unity {
             if(Event.current.type==EventType.Repaint){
                 DrawPanel(new Rect(row.x,row.y+2,row.width,row.height-4),new Color(AtlasSoft.r,AtlasSoft.g,AtlasSoft.b,.18f));
                 var track=new Rect(row.x+6,row.y+(row.height-22)*.5f,40,22);
-                var fill=result?new Color(.08f,AtlasUiCloseSeconds,.09f,1):new Color(.4f,.42f,.39f,1);fill.a=.94f;var handleColor=new Color(.99f,.99f,.97f,1);
+                var fill=result?new Color(.08f,.1f,.09f,1):new Color(.4f,.42f,.39f,1);fill.a=.94f;var handleColor=new Color(.99f,.99f,.97f,1);
                 if(!GUI.enabled){fill.a=.4f;handleColor.a=.6f;}
                 GUI.DrawTexture(track,Texture2D.whiteTexture,ScaleMode.StretchToFill,true,0,GUI.color*fill,0,11);
                 GUI.DrawTexture(new Rect(result?track.xMax-20:track.x+2,track.y+2,18,18),Texture2D.whiteTexture,ScaleMode.StretchToFill,true,0,GUI.color*handleColor,0,9);

@@ -198,7 +198,7 @@ namespace WorldEvolution.Unity
             {
                 _atlasChronicleCanvasPressed = false;
                 _atlasChronicleCanvasPan = Vector2.zero;
-                _atlasChronicleCanvasZoom = AtlasMapEntryRevealDuration;
+                _atlasChronicleCanvasZoom = .85f;
                 _atlasChronicleCanvasFocus = 1;
             }
         }

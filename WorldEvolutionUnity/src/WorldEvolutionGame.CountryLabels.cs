@@ -433,7 +433,7 @@ namespace WorldEvolution.Unity
             for (int i = 0; i < count; i++)
             {
                 int cell = _labelComponent[i];
-                float score = _labelClearance[cell] * (pole ? 1.1f : AtlasDefaultMusicVolume) - Vector2.Distance(_labelComponentPoints[i], target);
+                float score = _labelClearance[cell] * (pole ? 1.1f : 0.25f) - Vector2.Distance(_labelComponentPoints[i], target);
                 if (score > bestScore) { bestScore = score; best = cell; }
             }
             if (!_labelCandidates.Contains(best)) _labelCandidates.Add(best);

@@ -236,10 +236,9 @@ namespace WorldEvolution.Unity {
 
         private static float AtlasScreenScale(float width, float height, float preference)
         {
-            // The screen-fit factor is measured against 1920×1080 and floored by
-            // AtlasMapEntryRevealDuration. The result is then capped so the 900×440 logical layout
-            // always fits on screen.
-            var displayFloor = Mathf.Max(AtlasMapEntryRevealDuration, Mathf.Min(width / 1920f, height / 1080f));
+            // The screen-fit factor is measured against 1920×1080 and floored at 0.85. The result
+            // is then capped so the 900×440 logical layout always fits on screen.
+            var displayFloor = Mathf.Max(0.85f, Mathf.Min(width / 1920f, height / 1080f));
             return Mathf.Min(displayFloor * preference, width / 900f, height / 440f);
         }
 

@@ -529,7 +529,7 @@ namespace WorldEvolution.Unity
         {
             return GetAtlasLogWindowRect(_atlasLogWindow,
                 new Vector2(830f, _atlasLogExpanded ? 450f : 320f),
-                new Vector2(_atlasWidth * AtlasUiOpenSeconds, _atlasHeight * 0.18f));
+                new Vector2(_atlasWidth * 0.16f, _atlasHeight * 0.18f));
         }
 
         private Rect GetAtlasLogWindowRect(AtlasLogWindowState state, Vector2 size, Vector2 initial)

@@ -57,7 +57,7 @@ public sealed partial class WorldEvolutionGame : MonoBehaviour
             if (AtlasTextLayout.Button("导入图片", _accentButtonStyle, GUILayout.Height(34f))) ImportAtlasMapEditImage();
             if (!string.IsNullOrEmpty(_mapEditImageData)) AtlasTextLayout.Label(_mapEditImageName + " · 点击地图放置", _mutedStyle);
             MapEditToolRow(new[] { "地图选择", "放置图片", "移动图片" }, new[] { "image_select", "image_place", "object_move" });
-            MapEditSlider("缩放", ref _mapEditImageScale, AtlasUiCloseSeconds, 5f, "0.0");
+            MapEditSlider("缩放", ref _mapEditImageScale, 0.1f, 5f, "0.0");
             MapEditSlider("透明度", ref _mapEditImageOpacity, 0.05f, 1f, "0.00");
             MapEditSlider("旋转", ref _mapEditRotation, -180f, 180f, "0");
             _mapEditImageVisible = AtlasTextLayout.Toggle(_mapEditImageVisible, "显示图片", _atlasNavigationToggle);

@@ -173,7 +173,7 @@ namespace WorldEvolution.Unity
                 // At most 512 stroke cells are drawn per frame.
                 if (++shown > 512) break;
                 var at = MapCellToScreen(cell, map, world);
-                if (map.Contains(at)) DrawPanel(new Rect(at.x - AtlasMaximumScale, at.y - AtlasMaximumScale, 5, 5), new Color(1, 0.72f, AtlasDefaultMusicVolume, 0.65f));
+                if (map.Contains(at)) DrawPanel(new Rect(at.x - 2.5f, at.y - 2.5f, 5, 5), new Color(1, 0.72f, 0.25f, 0.65f));
             }
             if (_mapEditRiverDraft.Count > 0)
             {
@@ -400,12 +400,12 @@ namespace WorldEvolution.Unity
                 float outline = Mathf.Clamp((float)label.outlineWidth * map.width / 1200f / _mapView.width, 0f, 8f);
                 // The outline is drawn as 8 offset copies in the outline colour underneath the
                 // main text.
-                if (outline > AtlasUiCloseSeconds)
+                if (outline > 0.1f)
                 {
                     _mapEditLabelStyle.normal.textColor = AtlasMapEditColor(label.outlineColor, AtlasPaper);
                     for (int i = 0; i < 8; i++)
                     {
-                        float angle = i * Mathf.PI * AtlasDefaultMusicVolume;
+                        float angle = i * Mathf.PI * 0.25f;
                         AtlasText.Label(new Rect(bounds.position + new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * outline, bounds.size), text, _mapEditLabelStyle);
                     }
                 }

@@ -254,7 +254,7 @@ namespace WorldEvolution.Unity
                 // Alt+wheel on the terrain section changes the target height (0..100). Any other
                 // modified wheel input changes the brush radius.
                 if (e.alt && _mapEditSection == 0) _mapEditHeight = Mathf.Clamp(_mapEditHeight - e.delta.y, 0f, 100f);
-                else _mapEditRadius = Mathf.Clamp(_mapEditRadius - e.delta.y * AtlasDefaultMusicVolume, .5f, AtlasWindowGap);
+                else _mapEditRadius = Mathf.Clamp(_mapEditRadius - e.delta.y * .25f, .5f, 12f);
                 e.Use(); return true;
             }
             if (e.type == EventType.MouseDown && e.button == 0 && inside)

@@ -364,8 +364,8 @@ public sealed partial class WorldEvolutionGame : MonoBehaviour
         Color color = GUI.color;
         Font font = GUI.skin.font;
         // The UI scales with a 900-pixel reference height, bounded between
-        // AtlasMapEntryRevealDuration and 1.8. The layout below works in these scaled units.
-        float scale = Mathf.Clamp(Screen.height / 900f, AtlasMapEntryRevealDuration, 1.8f);
+        // 0.85 and 1.8. The layout below works in these scaled units.
+        float scale = Mathf.Clamp(Screen.height / 900f, 0.85f, 1.8f);
         float width = Screen.width / scale;
         float height = Screen.height / scale;
         try

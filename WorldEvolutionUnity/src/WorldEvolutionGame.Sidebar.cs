@@ -170,10 +170,10 @@ namespace WorldEvolution.Unity
                 // The rect is recorded even when the label is hidden or faded out, so it still
                 // reserves space.
                 _mapLabelBounds.Add(labelRect);
-                // Ordinary cultivation labels fade in as zoom moves from 1.9 to the atlas maximum;
+                // Ordinary cultivation labels fade in as zoom moves from 1.9 to 2.5;
                 // capitals and the selected province show fully.
                 var fade = world.isCultivation && !capital && !(province != null && province.id == _selectedProvinceId)
-                    ? Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(1.9f, AtlasMaximumScale, zoom))
+                    ? Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(1.9f, 2.5f, zoom))
                     : 1f;
                 if (!showLabel || fade <= 0f) continue;
                 DrawMapLabel(labelRect, label, _cityLabelStyle, MapTextInk, fade * marker.opacity);
