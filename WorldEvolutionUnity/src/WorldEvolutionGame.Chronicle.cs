@@ -280,8 +280,8 @@ namespace WorldEvolution.Unity
                 var world = (before - _atlasChronicleCanvasPan) / _atlasChronicleCanvasZoom;
                 // Scrolling scales zoom exponentially, so equal wheel steps change it by equal
                 // ratios. A delta.y of 3 multiplies zoom by exp(-0.27), about 0.76. The result is
-                // clamped between 0.35 and AtlasScaleBaseline.
-                _atlasChronicleCanvasZoom = Mathf.Clamp(_atlasChronicleCanvasZoom * Mathf.Exp(-evt.delta.y * 0.09f), 0.35f, AtlasScaleBaseline);
+                // clamped between 0.35 and 1.5.
+                _atlasChronicleCanvasZoom = Mathf.Clamp(_atlasChronicleCanvasZoom * Mathf.Exp(-evt.delta.y * 0.09f), 0.35f, 1.5f);
                 // Solves the pan so the point under the cursor stays fixed after the zoom change.
                 _atlasChronicleCanvasPan = before - world * _atlasChronicleCanvasZoom;
                 evt.Use();
@@ -337,7 +337,7 @@ namespace WorldEvolution.Unity
                 // Fits the bounds with AtlasPrimaryControlHeight kept free on each axis, clamped
                 // to the same zoom range as scrolling.
                 _atlasChronicleCanvasZoom = Mathf.Clamp(Mathf.Min((viewport.width - AtlasPrimaryControlHeight) / _atlasChronicleCanvasBounds.width,
-                    (viewport.height - AtlasPrimaryControlHeight) / _atlasChronicleCanvasBounds.height), 0.35f, AtlasScaleBaseline);
+                    (viewport.height - AtlasPrimaryControlHeight) / _atlasChronicleCanvasBounds.height), 0.35f, 1.5f);
                 _atlasChronicleCanvasPan = viewport.size * .5f - _atlasChronicleCanvasBounds.center * _atlasChronicleCanvasZoom;
             }
             else

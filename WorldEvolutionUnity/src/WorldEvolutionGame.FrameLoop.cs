@@ -399,10 +399,10 @@ namespace WorldEvolution.Unity {
         }
 
         /// <summary>
-        /// Cultivation worlds open on an offset view sized by AtlasScaleBaseline. All other cases
+        /// Cultivation worlds open on an offset view sized by AtlasOpeningViewSpan. All other cases
         /// show the whole unit map.
         /// </summary>
-        private void ResetMapView() { CancelAtlasMapViewMotion(); ClearAtlasSelectionMotion(); _mapView = _wallpaperMode || MapWorld == null || !MapWorld.isCultivation ? new Rect(0, 0, 1, 1) : new Rect(-0.25f, -0.13f, AtlasScaleBaseline, AtlasScaleBaseline); _mapDragButton = -1; _mapPointerPressed = false; }
+        private void ResetMapView() { CancelAtlasMapViewMotion(); ClearAtlasSelectionMotion(); _mapView = _wallpaperMode || MapWorld == null || !MapWorld.isCultivation ? new Rect(0, 0, 1, 1) : new Rect(-0.25f, -0.13f, AtlasOpeningViewSpan, AtlasOpeningViewSpan); _mapDragButton = -1; _mapPointerPressed = false; }
         private Vector2 MapPointerPosition() { return Event.current.mousePosition; }
 
         private Vector2 MapCellToScreen(int cellIndex, Rect mapRect, WorldData world)

@@ -162,7 +162,7 @@ namespace WorldEvolution.Unity
                     {
                         float angle = i * Mathf.PI * 2 / 48f;
                         var next = pointer + new Vector2(Mathf.Cos(angle) * x, Mathf.Sin(angle) * y);
-                        DrawAtlasMapEditLine(previous, next, AtlasScaleBaseline, color);
+                        DrawAtlasMapEditLine(previous, next, 1.5f, color);
                         previous = next;
                     }
                 }

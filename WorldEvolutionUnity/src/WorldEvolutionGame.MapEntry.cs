@@ -158,7 +158,7 @@ public sealed partial class WorldEvolutionGame : MonoBehaviour
 
         Rect map = new Rect(0f, 0f, _atlasWidth, _atlasHeight);
         Rect view = world == null
-            ? new Rect(-0.25f, -0.13f, AtlasScaleBaseline, AtlasScaleBaseline)
+            ? new Rect(-0.25f, -0.13f, AtlasOpeningViewSpan, AtlasOpeningViewSpan)
             : CurrentMapView;
         GUI.DrawTexture(ScrollSheetRect(ScrollWorldRect(map, view)), _mapScrollSheet,
             ScaleMode.StretchToFill, true);
@@ -212,7 +212,7 @@ public sealed partial class WorldEvolutionGame : MonoBehaviour
         }
 
         Rect view = world == null
-            ? new Rect(-0.25f, -0.13f, AtlasScaleBaseline, AtlasScaleBaseline)
+            ? new Rect(-0.25f, -0.13f, AtlasOpeningViewSpan, AtlasOpeningViewSpan)
             : CurrentMapView;
         Rect world_rect = ScrollWorldRect(viewport, view);
         Rect clip = Rect.MinMaxRect(Mathf.Max(world_rect.xMin, viewport.xMin), Mathf.Max(world_rect.yMin, viewport.yMin),

@@ -20,9 +20,9 @@ namespace WorldEvolution.Unity
             var geographic = MapVisualRenderer.IsCultivationAtlas;
             HashSet<int> physicalSites = geographic ? MapSettlementPresence.VisibleIds(world, mapRect.size) : null;
             // Ordinary (non-capital) settlements appear only on layer 0. On the geographic atlas
-            // they need zoom 1.65 or more; otherwise cultivation worlds, wallpaper mode or zoom at
-            // the atlas baseline enable them.
-            var showOrdinary = _mapLayer == 0 && (geographic ? MapZoom >= 1.65f : (world.isCultivation || _wallpaperMode || MapZoom >= AtlasScaleBaseline));
+            // they need zoom 1.65 or more; otherwise cultivation worlds, wallpaper mode or zoom
+            // 1.5 or more enable them.
+            var showOrdinary = _mapLayer == 0 && (geographic ? MapZoom >= 1.65f : (world.isCultivation || _wallpaperMode || MapZoom >= 1.5f));
             // Outside cultivation worlds the ordinary count scales with map width, one per 28
             // pixels, clamped to between 20 and 60. A 1120 pixel map allows 40 before the upper
             // clamp applies.

@@ -360,6 +360,11 @@ namespace WorldEvolution.Unity
         /// Upper limit on how far the scroll presentation view may span.
         /// </summary>
         private const float ScrollMaximumViewSpan = 4f;
+        /// <summary>
+        /// Width and height of the offset view that cultivation worlds open on, which is also the
+        /// framing drawn before any world exists; above 1, so the whole map shows zoomed out.
+        /// </summary>
+        private const float AtlasOpeningViewSpan = 1.5f;
         private GUIStyle _rankCardBodySource;
         private GUIStyle _rankCardMutedSource;
         private GUIStyle _rankCardButtonSource;
