@@ -72,7 +72,7 @@ namespace WorldEvolution.Unity
                 bool pinned = _atlasPinnedWindows.Contains(_atlasPane);
                 if (_atlasPane != AtlasPane.NewWorld && DrawButton(new Rect(rect.xMax - 180f, rect.yMax - 42f, 80f, AtlasControlHeight), pinned ? "已固定" : "固定", pinned))
                 { if (pinned) _atlasPinnedWindows.Remove(_atlasPane); else _atlasPinnedWindows.Add(_atlasPane); SaveAtlasWindowPosition(_atlasPane); }
-                if (DrawButton(new Rect(rect.xMax - AtlasDossierLabelWidth, rect.yMax - 42f, 80f, AtlasControlHeight), _atlasPane == AtlasPane.NewWorld ? "取消" : "关闭", false)) CloseAtlasPane();
+                if (DrawButton(new Rect(rect.xMax - 92f, rect.yMax - 42f, 80f, AtlasControlHeight), _atlasPane == AtlasPane.NewWorld ? "取消" : "关闭", false)) CloseAtlasPane();
             }
             // Re-check after the shell: the close button above may have just closed the pane
             // during this same frame.

@@ -102,7 +102,7 @@ namespace WorldEvolution.Unity
                 Event.current.Use();
                 return;
             }
-            var rect = new Rect((_atlasWidth - 620) * 0.5f, (_atlasHeight - AtlasChronicleCanvasYearStep) * 0.5f, 620, AtlasChronicleCanvasYearStep);
+            var rect = new Rect((_atlasWidth - 620) * 0.5f, (_atlasHeight - 230) * 0.5f, 620, 230);
             DrawAtlasSurface(rect);
             // Codes: 1 regenerate, 2 sample import, 5 Chongzhen import, 3 switch sect with unsaved
             // edits, 4 switch memory with unsaved edits.

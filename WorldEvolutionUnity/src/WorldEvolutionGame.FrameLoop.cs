@@ -259,7 +259,7 @@ namespace WorldEvolution.Unity {
 
         private void DrawMapPanel()
         {
-            DrawPanel(new Rect(20, AtlasDossierLabelWidth, 842f, 548f), Panel);
+            DrawPanel(new Rect(20, 92, 842f, 548f), Panel);
             var mapWorld = MapWorld;
             AtlasText.Label(new Rect(36, 101, 318f, AtlasControlHeight), _historyFrame != null && _tab == 2 ? "历史疆域" : "世界地图", _headingStyle);
             if (DrawButton(new Rect(440, 100, 93f, 34f), "全图", false)) _mapFocus = true;
@@ -279,7 +279,7 @@ namespace WorldEvolution.Unity {
             var blockingHoverVisible = MapMilitaryOverlay.Draw(mapWorld, rect, cellIndex => MapCellToScreen(cellIndex, rect, mapWorld), MapZoom, _selectedId, _selectedProvinceId, _tab == 2 && _historyFrame != null, _white, _mapLabelBounds, true, army => ArmyScreenPosition(army, rect, mapWorld), 0, true, true, _monthPlayback, true);
             DrawMapNameLayer(rect);
             if (!blockingHoverVisible) DrawMapHoverTooltip(rect, mapWorld, new Rect());
-            AtlasText.Label(new Rect(36, 606, UiHeight, 25), mapWorld == null ? "随机地图 · 开局 10 国" : _tab == 2 && _historyFrame != null ? "第 " + _historyFrame.year + " 年 " + _historyFrame.month + " 月初 · 历史回放 · " + MapZoom.ToString("0.0") + "×" : "地图种子 " + mapWorld.seed + "  ·  " + MapZoom.ToString("0.0") + "×  ·  滚轮缩放，右键拖动", _mutedStyle);
+            AtlasText.Label(new Rect(36, 606, 720, 25), mapWorld == null ? "随机地图 · 开局 10 国" : _tab == 2 && _historyFrame != null ? "第 " + _historyFrame.year + " 年 " + _historyFrame.month + " 月初 · 历史回放 · " + MapZoom.ToString("0.0") + "×" : "地图种子 " + mapWorld.seed + "  ·  " + MapZoom.ToString("0.0") + "×  ·  滚轮缩放，右键拖动", _mutedStyle);
             if (DrawButton(new Rect(766, 602, 76f, AtlasControlHeight), "复位", false)) ResetMapView();
         }
 

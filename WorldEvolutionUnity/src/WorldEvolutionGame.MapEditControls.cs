@@ -320,7 +320,7 @@ public sealed partial class WorldEvolutionGame : MonoBehaviour
         var available = Mathf.Max(minListWidth, AtlasDrawerRect.width - AtlasControlHeight);
         var wideLayout = available >= 620f;
         var listWidth = wideLayout
-            ? Mathf.Clamp(available * 0.34f, AtlasChronicleCanvasYearStep, AtlasControlHeight * 9)
+            ? Mathf.Clamp(available * 0.34f, 230f, 270f)
             : available;
         var listHeight = wideLayout
             ? Mathf.Clamp(AtlasDrawerRect.height - 265f, 190f, comfortableListHeight)

@@ -202,7 +202,7 @@ namespace WorldEvolution.Unity
         }
         void DrawSidebar()
         {
-            DrawPanel(new Rect(876, AtlasDossierLabelWidth, 384, 548), Panel);
+            DrawPanel(new Rect(876, 92, 384, 548), Panel);
             string[] labels = new[] { "宗门", "世界", "历史", "系统" };
             for (var i = 0; i < labels.Length; i++)
             {
@@ -351,7 +351,7 @@ namespace WorldEvolution.Unity
                 var text = item.text ?? "";
                 // Rough line count from text length, turned into a button height held between 56
                 // and 138.
-                var lines = Math.Max(1, (text.Length + 17) / AtlasHeadingFontSize);
+                var lines = Math.Max(1, (text.Length + 17) / 18);
                 var height = Mathf.Clamp(24 + lines * 23, 56, 138);
                 if (DrawAtlasEventButton(text, item, _buttonStyle, GUILayout.Height(height))) RequestHistory(item.elapsedMonth);
                 GUILayout.Space(7); shown++;

@@ -218,7 +218,7 @@ namespace WorldEvolution.Unity
             {
                 _atlasStatisticsCategoryExpanded = !_atlasStatisticsCategoryExpanded;
             }
-            float listY = AtlasDossierLabelWidth;
+            float listY = 92f;
             float listHeight = Mathf.Max(1f, body.height - listY);
             bool oldEnabled = GUI.enabled;
             // The rows are disabled while the picker overlay is open. Otherwise a click on a

@@ -34,7 +34,7 @@ namespace WorldEvolution.Unity
                 }
             }
 
-            DrawPanel(new Rect(r.x + 14, r.y + AtlasDossierLabelWidth, r.width - 28, 1), AtlasSoft);
+            DrawPanel(new Rect(r.x + 14, r.y + 92, r.width - 28, 1), AtlasSoft);
             // The content width has a floor of 240. DrawAtlasLogLine subtracts 113 from this value
             // for the message column (105 for the time label plus 8), so the column never drops
             // below 127.
