@@ -2,8 +2,8 @@ namespace WorldEvolution.Unity
 {
     using UnityEngine;
 
-    // Cartographic grammar taken from the shared world, cultivation, campaign,
-    // and guidance mockups rather than from Unity's generic controls.
+    // Ink-on-paper palette for the cultivation atlas: paper, sea, border, river
+    // and cinnabar inks, the paper shader settings, and muted sect colours.
     internal static class CultivationAtlasStyle
     {
         internal static readonly Color Paper = new Color32(245, 240, 220, 255);
@@ -12,7 +12,7 @@ namespace WorldEvolution.Unity
         internal static readonly Color RiverInk = new Color32(53, 122, 133, 255);
         internal static readonly Color Cinnabar = new Color32(170, 63, 42, 255);
         internal static readonly Vector4 PaperSettings = new Vector4(
-            0.910784f, (float)0.66, (float)1.15, 0f);
+            0.910784f, 0.66f, 1.15f, 0f);
 
         /// <summary>
         /// Hue stops and Pigments must stay the same length and in step; the first and last
@@ -36,10 +36,10 @@ namespace WorldEvolution.Unity
         {
             float hue, saturation, value;
             Color.RGBToHSV(representative, out hue, out saturation, out value);
-            // Realm representative colours are the designer's own module
-            // definitions. Their hue is still the domain: only the old glowing
-            // saturation and light are reduced to an occupation wash on paper.
-            Color age = Color.Lerp(
+            // Only the hue picks the pigment. Brightness lightens the aged paper
+            // tone at most a fifth of the way to Paper, and saturation sets how
+            // strongly the pigment shows over it, so sects read as muted washes.
+            Color agedPaper = Color.Lerp(
                 new Color32(203, 198, 181, 255), Paper, value * .20f);
             // Hues runs from 0 to 1 and always ends at 1, so any hue from RGBToHSV matches here;
             // the fallback return is only reached when no stop is crossed.
@@ -54,7 +54,7 @@ namespace WorldEvolution.Unity
                         Mathf.InverseLerp(Hues[i - 1], Hues[i], hue));
                     // Saturation at or above 0.40 gives the full pigment; greys (saturation 0)
                     // return only the aged paper tone.
-                    return Color.Lerp(age, pigment,
+                    return Color.Lerp(agedPaper, pigment,
                         Mathf.SmoothStep(0f, 1f, saturation / .40f));
                 }
             }

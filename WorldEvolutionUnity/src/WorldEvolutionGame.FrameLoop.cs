@@ -236,10 +236,9 @@ namespace WorldEvolution.Unity {
 
         private static float AtlasScreenScale(float width, float height, float preference)
         {
-            // The screen-fit factor is measured against 1920×1080 and floored by
-            // AtlasMapEntryRevealDuration. The result is then capped so the 900×440 logical layout
-            // always fits on screen.
-            var displayFloor = Mathf.Max(AtlasMapEntryRevealDuration, Mathf.Min(width / 1920f, height / 1080f));
+            // The screen-fit factor is measured against 1920×1080 and floored at 0.85. The result
+            // is then capped so the 900×440 logical layout always fits on screen.
+            var displayFloor = Mathf.Max(0.85f, Mathf.Min(width / 1920f, height / 1080f));
             return Mathf.Min(displayFloor * preference, width / 900f, height / 440f);
         }
 
@@ -260,7 +259,7 @@ namespace WorldEvolution.Unity {
 
         private void DrawMapPanel()
         {
-            DrawPanel(new Rect(20, AtlasDossierLabelWidth, 842f, 548f), Panel);
+            DrawPanel(new Rect(20, 92, 842f, 548f), Panel);
             var mapWorld = MapWorld;
             AtlasText.Label(new Rect(36, 101, 318f, AtlasControlHeight), _historyFrame != null && _tab == 2 ? "历史疆域" : "世界地图", _headingStyle);
             if (DrawButton(new Rect(440, 100, 93f, 34f), "全图", false)) _mapFocus = true;
@@ -280,7 +279,7 @@ namespace WorldEvolution.Unity {
             var blockingHoverVisible = MapMilitaryOverlay.Draw(mapWorld, rect, cellIndex => MapCellToScreen(cellIndex, rect, mapWorld), MapZoom, _selectedId, _selectedProvinceId, _tab == 2 && _historyFrame != null, _white, _mapLabelBounds, true, army => ArmyScreenPosition(army, rect, mapWorld), 0, true, true, _monthPlayback, true);
             DrawMapNameLayer(rect);
             if (!blockingHoverVisible) DrawMapHoverTooltip(rect, mapWorld, new Rect());
-            AtlasText.Label(new Rect(36, 606, UiHeight, 25), mapWorld == null ? "随机地图 · 开局 10 国" : _tab == 2 && _historyFrame != null ? "第 " + _historyFrame.year + " 年 " + _historyFrame.month + " 月初 · 历史回放 · " + MapZoom.ToString("0.0") + "×" : "地图种子 " + mapWorld.seed + "  ·  " + MapZoom.ToString("0.0") + "×  ·  滚轮缩放，右键拖动", _mutedStyle);
+            AtlasText.Label(new Rect(36, 606, 720, 25), mapWorld == null ? "随机地图 · 开局 10 国" : _tab == 2 && _historyFrame != null ? "第 " + _historyFrame.year + " 年 " + _historyFrame.month + " 月初 · 历史回放 · " + MapZoom.ToString("0.0") + "×" : "地图种子 " + mapWorld.seed + "  ·  " + MapZoom.ToString("0.0") + "×  ·  滚轮缩放，右键拖动", _mutedStyle);
             if (DrawButton(new Rect(766, 602, 76f, AtlasControlHeight), "复位", false)) ResetMapView();
         }
 
@@ -400,10 +399,10 @@ namespace WorldEvolution.Unity {
         }
 
         /// <summary>
-        /// Cultivation worlds open on an offset view sized by AtlasScaleBaseline. All other cases
+        /// Cultivation worlds open on an offset view sized by AtlasOpeningViewSpan. All other cases
         /// show the whole unit map.
         /// </summary>
-        private void ResetMapView() { CancelAtlasMapViewMotion(); ClearAtlasSelectionMotion(); _mapView = _wallpaperMode || MapWorld == null || !MapWorld.isCultivation ? new Rect(0, 0, 1, 1) : new Rect(-0.25f, -0.13f, AtlasScaleBaseline, AtlasScaleBaseline); _mapDragButton = -1; _mapPointerPressed = false; }
+        private void ResetMapView() { CancelAtlasMapViewMotion(); ClearAtlasSelectionMotion(); _mapView = _wallpaperMode || MapWorld == null || !MapWorld.isCultivation ? new Rect(0, 0, 1, 1) : new Rect(-0.25f, -0.13f, AtlasOpeningViewSpan, AtlasOpeningViewSpan); _mapDragButton = -1; _mapPointerPressed = false; }
         private Vector2 MapPointerPosition() { return Event.current.mousePosition; }
 
         private Vector2 MapCellToScreen(int cellIndex, Rect mapRect, WorldData world)

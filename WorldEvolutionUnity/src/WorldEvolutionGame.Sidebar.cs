@@ -20,13 +20,13 @@ namespace WorldEvolution.Unity
             var geographic = MapVisualRenderer.IsCultivationAtlas;
             HashSet<int> physicalSites = geographic ? MapSettlementPresence.VisibleIds(world, mapRect.size) : null;
             // Ordinary (non-capital) settlements appear only on layer 0. On the geographic atlas
-            // they need zoom 1.65 or more; otherwise cultivation worlds, wallpaper mode or zoom at
-            // the atlas baseline enable them.
-            var showOrdinary = _mapLayer == 0 && (geographic ? MapZoom >= 1.65f : (world.isCultivation || _wallpaperMode || MapZoom >= AtlasScaleBaseline));
+            // they need zoom 1.65 or more; otherwise cultivation worlds, wallpaper mode or zoom
+            // 1.5 or more enable them.
+            var showOrdinary = _mapLayer == 0 && (geographic ? MapZoom >= 1.65f : (world.isCultivation || _wallpaperMode || MapZoom >= 1.5f));
             // Outside cultivation worlds the ordinary count scales with map width, one per 28
-            // pixels, clamped to at least 20. A 1120 pixel map allows 40 before the upper clamp
-            // applies.
-            var ordinaryLimit = showOrdinary ? (world.isCultivation ? world.cities.Length : Mathf.Clamp(Mathf.RoundToInt(mapRect.width / 28f), 20, AtlasMaximumOpeningSects)) : 0;
+            // pixels, clamped to between 20 and 60. A 1120 pixel map allows 40 before the upper
+            // clamp applies.
+            var ordinaryLimit = showOrdinary ? (world.isCultivation ? world.cities.Length : Mathf.Clamp(Mathf.RoundToInt(mapRect.width / 28f), 20, 60)) : 0;
             var ordinaryShown = 0;
             IEnumerable<CityData> orderedCities = world.cities.Where(c => c != null);
             // Ordering decides which settlements win the limited ordinary slots. Non-cultivation
@@ -170,10 +170,10 @@ namespace WorldEvolution.Unity
                 // The rect is recorded even when the label is hidden or faded out, so it still
                 // reserves space.
                 _mapLabelBounds.Add(labelRect);
-                // Ordinary cultivation labels fade in as zoom moves from 1.9 to the atlas maximum;
+                // Ordinary cultivation labels fade in as zoom moves from 1.9 to 2.5;
                 // capitals and the selected province show fully.
                 var fade = world.isCultivation && !capital && !(province != null && province.id == _selectedProvinceId)
-                    ? Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(1.9f, AtlasMaximumScale, zoom))
+                    ? Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(1.9f, 2.5f, zoom))
                     : 1f;
                 if (!showLabel || fade <= 0f) continue;
                 DrawMapLabel(labelRect, label, _cityLabelStyle, MapTextInk, fade * marker.opacity);
@@ -202,7 +202,7 @@ namespace WorldEvolution.Unity
         }
         void DrawSidebar()
         {
-            DrawPanel(new Rect(876, AtlasDossierLabelWidth, 384, 548), Panel);
+            DrawPanel(new Rect(876, 92, 384, 548), Panel);
             string[] labels = new[] { "宗门", "世界", "历史", "系统" };
             for (var i = 0; i < labels.Length; i++)
             {
@@ -337,9 +337,8 @@ namespace WorldEvolution.Unity
             GUILayout.EndHorizontal();
             if (World.events == null || World.events.Length == 0) { AtlasTextLayout.Label("世界尚无事件。", _bodyStyle); return; }
             var shown = 0;
-            // Walks events newest first and stops after AtlasMaximumOpeningSects entries have been
-            // shown.
-            for (var i = World.events.Length - 1; i >= 0 && shown < AtlasMaximumOpeningSects; i--)
+            // Walks events newest first and stops after 60 entries have been shown.
+            for (var i = World.events.Length - 1; i >= 0 && shown < 60; i--)
             {
                 var item = World.events[i];
                 if (_historyFrame != null && item.elapsedMonth != _historyFrame.elapsedMonth) continue;
@@ -352,7 +351,7 @@ namespace WorldEvolution.Unity
                 var text = item.text ?? "";
                 // Rough line count from text length, turned into a button height held between 56
                 // and 138.
-                var lines = Math.Max(1, (text.Length + 17) / AtlasHeadingFontSize);
+                var lines = Math.Max(1, (text.Length + 17) / 18);
                 var height = Mathf.Clamp(24 + lines * 23, 56, 138);
                 if (DrawAtlasEventButton(text, item, _buttonStyle, GUILayout.Height(height))) RequestHistory(item.elapsedMonth);
                 GUILayout.Space(7); shown++;
