@@ -121,8 +121,8 @@ public static partial class CultivationEngine
     }
 
     /// <summary>
-    /// These rules re-check a person who is already selected. The realm rules are looser than the
-    /// admission filter in AssignSecretRealmJourneys: scale 0 admits Realm &lt;= 2 here.
+    /// These rules re-check a person who is already selected. Scale 0 keeps the admission filter's
+    /// cap of Realm &lt;= 2; scale 2 is looser here, admitting Realm &gt;= 2.
     /// </summary>
     private static bool OpportunityEligible(WorldState w, FieldArmyState actor, SecretRealmState realm) =>
         actor.Health >= 60 && actor.PlayerDestinationProvinceId == null &&
