@@ -116,15 +116,16 @@ namespace WorldEvolution.Unity
             _elevation = Target("Mapgen4 elevation", RenderTextureFormat.RHalf, 0, FilterMode.Bilinear);
             _depth = Target("Mapgen4 depth", RenderTextureFormat.RHalf, 16, FilterMode.Point);
             _drape = Target("Mapgen4 drape", RenderTextureFormat.ARGB32, 16, FilterMode.Bilinear);
-            // A single triangle used by pass 4 to copy a finished texture into an output.
+            // A single triangle used by pass 4 to copy a finished texture into an output. It
+            // covers the whole clip square from -1 to 1.
             _fullscreen = new Mesh { name = "Mapgen4 fullscreen triangle" };
             _fullscreen.vertices = new Vector3[]
             {
-                new Vector3(-2f, 0f), new Vector3(0f, -2f), new Vector3(2f, 2f)
+                new Vector3(-1f, -1f), new Vector3(3f, -1f), new Vector3(-1f, 3f)
             };
             _fullscreen.uv = new Vector2[]
             {
-                new Vector2(-2f, 0f), new Vector2(0f, -2f), new Vector2(2f, 2f)
+                new Vector2(-1f, -1f), new Vector2(3f, -1f), new Vector2(-1f, 3f)
             };
             _fullscreen.triangles = new[] { 0, 1, 2 };
             _fullscreen.bounds = new Bounds(Vector3.zero, Vector3.one * 10000f);

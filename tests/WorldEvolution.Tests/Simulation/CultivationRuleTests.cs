@@ -57,6 +57,19 @@ public class CultivationRuleTests
     }
 
     [Fact]
+    public void OfficesGoToFreeMembersSoNoPostIsLeftEmpty()
+    {
+        var world = CultivationEngine.CreateNew(3, "", 12);
+        foreach (var sect in world.LivingCountries)
+        {
+            var members = world.Armies.Where(a => a.CountryId == sect.Id).ToArray();
+            if (members.Length >= 2) Assert.Contains(members, a => a.Office == "长老");
+            var unwarded = world.Provinces.Where(p => p.CountryId == sect.Id && p.CityId != sect.CapitalCityId && !members.Any(a => a.OfficeProvinceId == p.Id));
+            if (members.Any(a => a.Office == "")) Assert.Empty(unwarded);
+        }
+    }
+
+    [Fact]
     public void EndWarKeepsItsReasonAndGivesATruce()
     {
         var world = CultivationEngine.CreateNew(5, "", 12);
@@ -70,6 +83,7 @@ public class CultivationRuleTests
             catch (ArgumentException) { }
         }
         Assert.NotNull(attacker);
+        Assert.Contains("有限争脉", events.Last(e => e.Type == WorldEventType.WarDeclared).Text);
         int day = world.ElapsedMonths * 32 + world.Day;
         var campaign = world.Wars.Single();
         CultivationEngine.EndWar(world, attacker!, defender!, events, "天道令双方罢战");

@@ -54,11 +54,11 @@ public static partial class CultivationEngine
             var state = SectPolitics(w, c);
             var ranked = WorldQueryIndex.CountryArmies(w, c.Id).OrderByDescending(a => a.Realm).ThenByDescending(a => a.Strength).ThenBy(a => a.Id).ToArray();
             foreach (var office in new[] { "宗主", "长老" }) if (!ranked.Any(a => a.Office == office)) { var x = ranked.FirstOrDefault(a => a.Office != "宗主" && PoliticsPersonAvailable(w, a)); if (x != null) Appoint(w, x, office, 0, events); }
-            // The main gate province gets no 镇守. The candidate cost is the id distance plus 2
-            // while on a journey plus 100 for the 宗主, so the leader is picked only as a last
-            // resort.
+            // The main gate province gets no 镇守. A 长老 or a member already posted as 镇守 is not
+            // picked again. The candidate cost is the id distance plus 2 while on a journey plus
+            // 100 for the 宗主, so the leader is picked only as a last resort.
             foreach (var p in w.Provinces.Where(q => q.CountryId == c.Id && q.Id != state.MainGateProvinceId))
-                if (!ranked.Any(a => a.OfficeProvinceId == p.Id)) { var x = ranked.Where(a => PoliticsPersonAvailable(w, a)).OrderBy(a => Math.Abs(a.CurrentProvinceId - p.Id) + (a.JourneyProvinceId.HasValue ? 2 : 0) + (a.Office == "宗主" ? 100 : 0)).FirstOrDefault(); if (x != null) Appoint(w, x, "镇守", p.Id, events); }
+                if (!ranked.Any(a => a.OfficeProvinceId == p.Id)) { var x = ranked.Where(a => a.Office is "" or "宗主" && PoliticsPersonAvailable(w, a)).OrderBy(a => Math.Abs(a.CurrentProvinceId - p.Id) + (a.JourneyProvinceId.HasValue ? 2 : 0) + (a.Office == "宗主" ? 100 : 0)).FirstOrDefault(); if (x != null) Appoint(w, x, "镇守", p.Id, events); }
         }
     }
     public static void Transfer(WorldState w, FieldArmyState a, int sectId, List<WorldEvent> events)
